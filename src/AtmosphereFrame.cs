@@ -34,17 +34,17 @@ sealed class AtmosphereFrame
     public static Color CopperTint(Color color,float amount){var t=AstralSkies.SkyMath.CopperColor(new AstralSkies.Astronomy.Vector(color.r,color.g,color.b),amount);return new Color((float)t.x,(float)t.y,(float)t.z,color.a);}
     static bool SameProbe(SphericalHarmonicsL2 a,SphericalHarmonicsL2 b){for(int c=0;c<3;c++)for(int k=0;k<9;k++)if(a[c,k]!=b[c,k])return false;return true;}
     static Color ScaleRgb(Color color,float factor)=>new Color(color.r*factor,color.g*factor,color.b*factor,color.a);
-    public void Apply(float copper,Vector3? lightDirection,float eclipse=0,float raidDarkness=0){
-        if(eclipse>0)eclipseShaders=new EclipseShaderFrame(eclipse);
+    public void Apply(float copper,Vector3? lightDirection,float eclipse=0,float raidDarkness=0,float skyFloor=.06f){
+        if(eclipse>0)eclipseShaders=new EclipseShaderFrame(eclipse,skyFloor);
         // Copper tint is applied first. Eclipse and raid darkness then scale the tinted colours,
-        // not the originals. For example, full eclipse with no raid darkness leaves 6% of ambient
-        // and 1.5% of light intensity.
-        if(copper>0||eclipse>0||raidDarkness>0){tinted=true;RenderSettings.fogColor=CopperTint(fog,copper);RenderSettings.ambientSkyColor=CopperTint(sky,copper);RenderSettings.ambientEquatorColor=CopperTint(equator,copper);RenderSettings.ambientGroundColor=CopperTint(ground,copper);RenderSettings.ambientLight=CopperTint(ambient,copper);if(eclipse>0||raidDarkness>0){var eclipseFactor=Mathf.Lerp(1,.06f,eclipse)*(float)AstralSkies.SkyMath.RaidLightFactor(1,raidDarkness,.8);RenderSettings.fogColor=ScaleRgb(RenderSettings.fogColor,eclipseFactor);RenderSettings.ambientSkyColor=ScaleRgb(RenderSettings.ambientSkyColor,eclipseFactor);RenderSettings.ambientEquatorColor=ScaleRgb(RenderSettings.ambientEquatorColor,eclipseFactor);RenderSettings.ambientGroundColor=ScaleRgb(RenderSettings.ambientGroundColor,eclipseFactor);RenderSettings.ambientLight=ScaleRgb(RenderSettings.ambientLight,eclipseFactor);if(light){dimmed=true;appliedIntensity=lightIntensity*Mathf.Lerp(1,.015f,eclipse)*(float)AstralSkies.SkyMath.RaidLightFactor(1,raidDarkness,.7);light.intensity=appliedIntensity;}}
+        // not the originals. For example, full eclipse with no raid darkness leaves skyFloor (6% by
+        // default) of ambient and 1.5% of light intensity.
+        if(copper>0||eclipse>0||raidDarkness>0){tinted=true;RenderSettings.fogColor=CopperTint(fog,copper);RenderSettings.ambientSkyColor=CopperTint(sky,copper);RenderSettings.ambientEquatorColor=CopperTint(equator,copper);RenderSettings.ambientGroundColor=CopperTint(ground,copper);RenderSettings.ambientLight=CopperTint(ambient,copper);if(eclipse>0||raidDarkness>0){var eclipseFactor=Mathf.Lerp(1,skyFloor,eclipse)*(float)AstralSkies.SkyMath.RaidLightFactor(1,raidDarkness,.8);RenderSettings.fogColor=ScaleRgb(RenderSettings.fogColor,eclipseFactor);RenderSettings.ambientSkyColor=ScaleRgb(RenderSettings.ambientSkyColor,eclipseFactor);RenderSettings.ambientEquatorColor=ScaleRgb(RenderSettings.ambientEquatorColor,eclipseFactor);RenderSettings.ambientGroundColor=ScaleRgb(RenderSettings.ambientGroundColor,eclipseFactor);RenderSettings.ambientLight=ScaleRgb(RenderSettings.ambientLight,eclipseFactor);if(light){dimmed=true;appliedIntensity=lightIntensity*Mathf.Lerp(1,.015f,eclipse)*(float)AstralSkies.SkyMath.RaidLightFactor(1,raidDarkness,.7);light.intensity=appliedIntensity;}}
         // The ambient probe gets the same copper tint and ambient factor for all 9 coefficients of
         // each channel. It always starts from the captured probe, so repeated Apply calls never
         // compound. Applied colours are recorded even when nothing was tinted, so Restore can
         // compare against them.
-        if(copper>0||eclipse>0||raidDarkness>0){var factor=Mathf.Lerp(1,.06f,eclipse)*(float)AstralSkies.SkyMath.RaidLightFactor(1,raidDarkness,.8);appliedProbe=probe;for(int c=0;c<9;c++){var rgb=AstralSkies.SkyMath.CopperColor(new AstralSkies.Astronomy.Vector(probe[0,c],probe[1,c],probe[2,c]),copper);appliedProbe[0,c]=(float)rgb.x*factor;appliedProbe[1,c]=(float)rgb.y*factor;appliedProbe[2,c]=(float)rgb.z*factor;}probeEdited=true;RenderSettings.ambientProbe=appliedProbe;}appliedFog=RenderSettings.fogColor;appliedSky=RenderSettings.ambientSkyColor;appliedEquator=RenderSettings.ambientEquatorColor;appliedGround=RenderSettings.ambientGroundColor;appliedAmbient=RenderSettings.ambientLight;if(light){light.color=CopperTint(lightColor,copper);appliedLight=light.color;}}
+        if(copper>0||eclipse>0||raidDarkness>0){var factor=Mathf.Lerp(1,skyFloor,eclipse)*(float)AstralSkies.SkyMath.RaidLightFactor(1,raidDarkness,.8);appliedProbe=probe;for(int c=0;c<9;c++){var rgb=AstralSkies.SkyMath.CopperColor(new AstralSkies.Astronomy.Vector(probe[0,c],probe[1,c],probe[2,c]),copper);appliedProbe[0,c]=(float)rgb.x*factor;appliedProbe[1,c]=(float)rgb.y*factor;appliedProbe[2,c]=(float)rgb.z*factor;}probeEdited=true;RenderSettings.ambientProbe=appliedProbe;}appliedFog=RenderSettings.fogColor;appliedSky=RenderSettings.ambientSkyColor;appliedEquator=RenderSettings.ambientEquatorColor;appliedGround=RenderSettings.ambientGroundColor;appliedAmbient=RenderSettings.ambientLight;if(light){light.color=CopperTint(lightColor,copper);appliedLight=light.color;}}
         // The light looks opposite to lightDirection. The rotation is recorded before it is set,
         // so Restore can tell whether anyone else moved the light afterward.
         if(light&&canRestoreRotation&&lightDirection.HasValue&&UnityRotation.Look(-lightDirection.Value,out appliedRotation)){
@@ -86,6 +86,24 @@ sealed class AuroraColorPicker
   // A stale match closes the picker. A failed replace keeps it open so the user can retry.
   if(!Matches(design,count,current)){Cancel();return false;}
   if(replace==null||!replace(Slot,Hex))return false;
+  Cancel();return true;
+ }
+ /// <summary>
+ /// Single-colour form for the light colours: the setting's "Section/Key" context takes the place
+ /// of the design, with one slot.
+ /// </summary>
+ internal bool OpenLight(string context,string current)
+ {
+  Cancel();
+  if(string.IsNullOrEmpty(context)||!AuroraMemory.ValidHex(current))return false;
+  Slot=0;Design=context;Original=current;Hue=0;SetHex(current);IsOpen=true;return true;
+ }
+ internal bool MatchesLight(string context,string current)
+ => IsOpen&&Design==context&&string.Equals(Original,current,StringComparison.OrdinalIgnoreCase);
+ internal bool ApplyLight(string context,string current,Func<string,bool> replace)
+ {
+  if(!MatchesLight(context,current)){Cancel();return false;}
+  if(replace==null||!replace(Hex))return false;
   Cancel();return true;
  }
  internal string Design{get;private set;}="";

@@ -160,6 +160,27 @@ internal sealed class GameApi
 		}
 	}
 
+	public bool IsSeated
+	{
+		get
+		{
+			// Asks the local player itself; no player, or no answer, is not seated.
+			if (Call(LocalPlayer, "IsSitting") is bool result)
+			{
+				return result;
+			}
+			return false;
+		}
+	}
+
+	public bool TryWaterLevel(out float level)
+	{
+		// The world's sea level; false while no zone system or level is known.
+		object value = Get(Instance("ZoneSystem"), "m_waterLevel");
+		level = (value is float number) ? number : float.NaN;
+		return value is float && !float.IsNaN(level) && !float.IsInfinity(level);
+	}
+
 	public bool IsDeepNorth
 	{
 		get

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Astronomy;
+using static AstralSkies.Astronomy;
 
 namespace AstralSkies
 {

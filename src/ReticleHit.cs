@@ -1,4 +1,4 @@
-using Astronomy;
+using static AstralSkies.Astronomy;
 using System;
 using System.Linq;
 using UnityEngine;

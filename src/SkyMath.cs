@@ -4,6 +4,7 @@ public static class SkyMath {
  public const double RaidSkyFloor=0.45;
  public const double RaidAmbientFloor=0.8;
  public const double RaidDirectionalFloor=0.7;
+ public const double Deg=Math.PI/180.0;
  /// <summary>
  /// Gives the positive fractional part, for example -0.25 becomes 0.75.
  /// </summary>

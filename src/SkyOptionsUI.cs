@@ -1105,7 +1105,7 @@ namespace AstralSkies
             if (settings.Eclipses.Value && api.TryDayFraction(out double dayFraction))
             {
                 bool blood = SkyMath.LocalBloodMoon(state.blood, state.night, settings.LocalBloodEnabled.Value);
-                EclipseMath.Frame frame = settings.CelestialFrame(state, dayFraction, blood, true);
+                EclipseMath.Frame frame = settings.CelestialFrame(state, dayFraction, blood ? 1f : 0f, true);
                 GUILayout.Label(T("as_ui_eclipses"), section);
                 GUILayout.Label(blood ? T("as_ui_raid_priority_eclipses_suspended")
                     : !settings.CoherentCycle.Value || !settings.Moon.Value ? T("as_ui_enable_coherent_cycle_and_moon")

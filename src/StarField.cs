@@ -57,7 +57,9 @@ namespace AstralSkies
         }
 
         // Afterglow lunar mask: angular distance minus moon and sprite radii, normalized by sprite radius.
-        public static double LunarMask(double dot, double moonRadius, double spotRadius)
+        // The default is the particle sprite's outer ring (2 × 0.0008 rad), so the mask reaches 1 at
+        // the callers' moonRadius + 0.0032 rad pre-test cone.
+        public static double LunarMask(double dot, double moonRadius, double spotRadius = .0016)
         {
             return SolarLunar.Smooth((Math.Acos(SkyMath.Clamp(dot, -1, 1)) - moonRadius - spotRadius)
                 / Math.Max(spotRadius, .0001));

@@ -1,0 +1,14 @@
+// Stand-in for UnityEngine's SceneManagement and UI namespaces, which the plug-in imports but does not use (engine not available here)
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public string name => "";
+        public bool isLoaded => true;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Graphic : Behaviour { }
+}

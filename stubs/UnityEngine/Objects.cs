@@ -1,0 +1,469 @@
+// Stand-in for UnityEngine's object model: Object, GameObject, Component, Transform, Behaviour, MonoBehaviour, coroutines (engine not available here)
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine;
+
+[Flags]
+public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class DefaultExecutionOrder : Attribute
+{
+    public DefaultExecutionOrder(int order) { this.order = order; }
+    public int order { get; }
+}
+
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class DisallowMultipleComponent : Attribute { }
+[AttributeUsage(AttributeTargets.Field)]
+public sealed class SerializeField : Attribute { }
+[AttributeUsage(AttributeTargets.Field)]
+public sealed class HideInInspector : Attribute { }
+[AttributeUsage(AttributeTargets.Field)]
+public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
+[AttributeUsage(AttributeTargets.Field)]
+public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
+
+public class Object
+{
+    static int nextId;
+    static readonly List<Object> live = new();
+    static int deadCount;
+    internal bool destroyed;
+    int id;
+    string objName = "";
+
+    public Object() { id = System.Threading.Interlocked.Increment(ref nextId); lock (live) live.Add(this); }
+
+    public string name { get => objName; set => objName = value ?? ""; }
+    public HideFlags hideFlags { get; set; }
+    public int GetInstanceID() => id;
+    public override string ToString() => $"{name} ({GetType().FullName})";
+    public override int GetHashCode() => id;
+    public override bool Equals(object other) => ReferenceEquals(this, other) || other == null && destroyed;
+
+    public static implicit operator bool(Object o) => o is not null && !o.destroyed;
+    public static bool operator ==(Object a, Object b)
+    {
+        bool an = a is null || a.destroyed, bn = b is null || b.destroyed;
+        if (an || bn) return an && bn;
+        return ReferenceEquals(a, b);
+    }
+    public static bool operator !=(Object a, Object b) => !(a == b);
+
+    internal virtual void OnDestroyInternal() { }
+
+    public static void Destroy(Object obj) => DestroyImmediate(obj);
+    public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
+    public static void DestroyImmediate(Object obj)
+    {
+        if (obj is null || obj.destroyed) return;
+        if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead."); return; }
+        obj.destroyed = true;
+        obj.OnDestroyInternal();
+        lock (live)
+        {
+            if (++deadCount > 256 && deadCount > live.Count / 2) { live.RemoveAll(o => o.destroyed); deadCount = 0; }
+        }
+    }
+    public static void DontDestroyOnLoad(Object target) { }
+
+    public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
+    public static Object Instantiate(Object original)
+    {
+        if (original is null || original.destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
+        var copy = original.CloneObject();
+        copy.name = original.name + "(Clone)";
+        return copy;
+    }
+    internal virtual Object CloneObject()
+    {
+        var copy = (Object)MemberwiseClone();
+        copy.RegisterClone();
+        return copy;
+    }
+    internal void RegisterClone()
+    {
+        id = System.Threading.Interlocked.Increment(ref nextId);
+        destroyed = false;
+        lock (live) live.Add(this);
+    }
+
+    internal static List<T> All<T>(Func<T, bool> keep = null) where T : class
+    {
+        lock (live) return live.Where(o => !o.destroyed).OfType<T>().Where(o => keep == null || keep(o)).ToList();
+    }
+    public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+    public static T[] FindObjectsOfType<T>() where T : Object => All<T>(InScene).ToArray();
+    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => All<T>(o => InScene(o) && (includeInactive || Active(o))).ToArray();
+    public static Object[] FindObjectsOfType(Type type) => All<Object>(o => type.IsInstanceOfType(o) && InScene(o) && Active(o)).ToArray();
+    static bool InScene(Object o) => o is GameObject || o is Component;
+    static bool Active(Object o) => o switch { GameObject g => g.activeInHierarchy, Component c => c.gameObject.activeInHierarchy, _ => true };
+}
+
+public class GameObject : Object
+{
+    internal readonly List<Component> components = new();
+    bool active = true;
+
+    public GameObject() : this("New Game Object") { }
+    public GameObject(string name) { this.name = name; components.Add(new Transform { go = this }); }
+    public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
+
+    public Transform transform => (Transform)components[0];
+    public GameObject gameObject => this;
+    public string tag { get; set; } = "Untagged";
+    public int layer { get; set; }
+    public bool activeSelf => active;
+    public bool activeInHierarchy => !destroyed && ActiveTree;
+    internal bool ActiveTree => active && (transform.parent is null || transform.parent.gameObject.ActiveTree);
+    public bool CompareTag(string t) => tag == t;
+
+    public void SetActive(bool value)
+    {
+        if (active == value) return;
+        var before = AllBehaviours();
+        var was = before.ToDictionary(b => b, b => b.isActiveAndEnabled);
+        active = value;
+        foreach (var b in before) b.ActivationChanged(was[b]);
+    }
+    List<Behaviour> AllBehaviours() => transform.SelfAndDescendants().SelectMany(t => t.go.components.OfType<Behaviour>()).ToList();
+
+    public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+    public Component AddComponent(Type type)
+    {
+        if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract) throw new ArgumentException($"AddComponent with type {type} is not a Component type.");
+        if (type == typeof(Transform)) return transform;
+        var c = (Component)Activator.CreateInstance(type, true);
+        c.go = this;
+        c.name = name;
+        components.Add(c);
+        if (c is Behaviour b) b.Attached();
+        return c;
+    }
+
+    public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+    public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
+    public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
+    public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
+    public Component[] GetComponents(Type t) => components.Where(c => !c.destroyed && t.IsInstanceOfType(c)).ToArray();
+    public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+    public T[] GetComponentsInChildren<T>(bool includeInactive) =>
+        transform.SelfAndDescendants().Where(t => includeInactive || t.go.activeInHierarchy).SelectMany(t => t.go.GetComponents<T>()).ToArray();
+    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
+        transform.SelfAndDescendants().Where(t => includeInactive || t.go.activeInHierarchy).SelectMany(t => t.go.GetComponents(type)).ToArray();
+    public T GetComponentInParent<T>() { for (var t = transform; t is not null; t = t.parent) { var c = t.go.GetComponent<T>(); if (c != null) return c; } return default; }
+
+    public static GameObject Find(string name) => All<GameObject>(g => g.activeInHierarchy && g.name == name).FirstOrDefault();
+    public static GameObject FindWithTag(string tag) => All<GameObject>(g => g.activeInHierarchy && g.tag == tag).FirstOrDefault();
+    public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
+    public static GameObject[] FindGameObjectsWithTag(string tag) => All<GameObject>(g => g.activeInHierarchy && g.tag == tag).ToArray();
+
+    internal override void OnDestroyInternal()
+    {
+        foreach (Transform child in transform.children.ToArray()) DestroyImmediate(child.go);
+        foreach (var c in components.ToArray())
+        {
+            if (c is Transform) { c.destroyed = true; continue; }
+            DestroyImmediate(c);
+        }
+        transform.SetParent(null);
+    }
+
+    internal override Object CloneObject()
+    {
+        var copy = new GameObject(name) { tag = tag, layer = layer, hideFlags = hideFlags };
+        copy.active = active;
+        var t = transform;
+        copy.transform.localPosition = t.localPosition; copy.transform.localRotation = t.localRotation; copy.transform.localScale = t.localScale;
+        foreach (var c in components.Skip(1))
+        {
+            var n = (Component)c.CloneComponent();
+            n.go = copy;
+            copy.components.Add(n);
+            if (n is Behaviour b) b.Attached();
+        }
+        foreach (Transform child in t.children.ToArray())
+        {
+            var cc = (GameObject)child.go.CloneObject();
+            cc.transform.SetParent(copy.transform, false);
+        }
+        return copy;
+    }
+}
+
+public class Component : Object
+{
+    internal GameObject go;
+    public GameObject gameObject => go;
+    public Transform transform => go?.transform;
+    public string tag { get => go.tag; set => go.tag = value; }
+    public bool CompareTag(string t) => go.tag == t;
+    public T GetComponent<T>() => go.GetComponent<T>();
+    public Component GetComponent(Type t) => go.GetComponent(t);
+    public bool TryGetComponent<T>(out T c) => go.TryGetComponent(out c);
+    public T[] GetComponents<T>() => go.GetComponents<T>();
+    public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
+    public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
+    public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
+    public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
+    internal override void OnDestroyInternal() => go?.components.RemoveAll(c => ReferenceEquals(c, this));
+    internal virtual Object CloneComponent()
+    {
+        var copy = (Component)MemberwiseClone();
+        copy.RegisterClone();
+        return copy;
+    }
+    internal override Object CloneObject() => go.CloneObject() is GameObject g ? g.GetComponent(GetType()) : null;
+}
+
+public class Transform : Component, IEnumerable
+{
+    internal readonly List<Transform> children = new();
+    Transform parentT;
+    Vector3 localPos, localScl = Vector3.one;
+    Quaternion localRot = Quaternion.identity;
+
+    public Vector3 localPosition { get => localPos; set => localPos = value; }
+    public Quaternion localRotation { get => localRot; set => localRot = Quaternion.CheckUnit(value); }
+    public Vector3 localScale { get => localScl; set => localScl = value; }
+    public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
+    public Transform parent { get => parentT; set => SetParent(value); }
+    public Transform root { get { var t = this; while (t.parentT is not null) t = t.parentT; return t; } }
+    public int childCount => children.Count;
+    public Transform GetChild(int i) => children[i];
+    public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+
+    public Vector3 position
+    {
+        get => parentT is null ? localPos : parentT.TransformPoint(localPos);
+        set => localPos = parentT is null ? value : parentT.InverseTransformPoint(value);
+    }
+    public Quaternion rotation
+    {
+        get => parentT is null ? localRot : parentT.rotation * localRot;
+        set { value = Quaternion.CheckUnit(value); localRot = parentT is null ? value : Quaternion.Normalize(Quaternion.Inverse(parentT.rotation) * value); }
+    }
+    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 lossyScale { get { var s = localScl; for (var p = parentT; p is not null; p = p.parentT) s = Vector3.Scale(s, p.localScl); return s; } }
+    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+    public Matrix4x4 localToWorldMatrix => parentT is null ? Matrix4x4.TRS(localPos, localRot, localScl) : parentT.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl);
+    public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+    public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+    public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
+    public Vector3 TransformDirection(Vector3 d) => rotation * d;
+    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+    public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
+    public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
+
+    public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+    public void Translate(Vector3 d) => position += rotation * d;
+    public void Rotate(Vector3 euler) => localRotation = localRot * Quaternion.Euler(euler);
+    public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+    public void Rotate(Vector3 axis, float angle) => localRotation = localRot * Quaternion.AngleAxis(angle, axis);
+    public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
+    public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d, worldUp); }
+    public void LookAt(Transform target) => LookAt(target.position);
+
+    public void SetParent(Transform p) => SetParent(p, true);
+    public void SetParent(Transform p, bool worldPositionStays)
+    {
+        if (ReferenceEquals(p, parentT)) return;
+        for (var a = p; a is not null; a = a.parentT) if (ReferenceEquals(a, this)) return;
+        Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
+        var wasActive = go.GetComponentsInChildren<Behaviour>(true).ToDictionary(b => b, b => b.isActiveAndEnabled);
+        parentT?.children.RemoveAll(c => ReferenceEquals(c, this));
+        parentT = p;
+        p?.children.Add(this);
+        if (worldPositionStays)
+        {
+            position = wp;
+            rotation = wr;
+            var ps = p is null ? Vector3.one : p.lossyScale;
+            localScl = new Vector3(ps.x != 0 ? ws.x / ps.x : ws.x, ps.y != 0 ? ws.y / ps.y : ws.y, ps.z != 0 ? ws.z / ps.z : ws.z);
+        }
+        foreach (var kv in wasActive) kv.Key.ActivationChanged(kv.Value);
+    }
+    public Transform Find(string path)
+    {
+        var t = this;
+        foreach (var part in path.Split('/'))
+        {
+            t = t.children.FirstOrDefault(c => c.go.name == part);
+            if (t is null) return null;
+        }
+        return t;
+    }
+    public bool IsChildOf(Transform p) { for (var t = this; t is not null; t = t.parentT) if (ReferenceEquals(t, p)) return true; return false; }
+    public void SetAsLastSibling() { if (parentT is null) return; parentT.children.RemoveAll(c => ReferenceEquals(c, this)); parentT.children.Add(this); }
+    public int GetSiblingIndex() => parentT?.children.IndexOf(this) ?? 0;
+    public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null); }
+    internal IEnumerable<Transform> SelfAndDescendants()
+    {
+        yield return this;
+        foreach (var c in children.ToArray()) foreach (var d in c.SelfAndDescendants()) yield return d;
+    }
+}
+
+public class Behaviour : Component
+{
+    bool isEnabled = true;
+    internal bool awoken, started;
+    internal int order;
+    internal long creation;
+    static long creationCounter;
+
+    public bool enabled
+    {
+        get => isEnabled;
+        set
+        {
+            if (isEnabled == value) return;
+            bool was = isActiveAndEnabled;
+            isEnabled = value;
+            ActivationChanged(was);
+        }
+    }
+    public bool isActiveAndEnabled => isEnabled && !destroyed && go is not null && go.activeInHierarchy;
+
+    internal void Attached()
+    {
+        creation = ++creationCounter;
+        order = GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        EngineLoop.Register(this);
+        if (go.activeInHierarchy) { Awaken(); if (isActiveAndEnabled) EngineLoop.Send(this, "OnEnable"); }
+    }
+    void Awaken()
+    {
+        if (awoken) return;
+        awoken = true;
+        EngineLoop.Send(this, "Awake");
+    }
+    internal void ActivationChanged(bool was)
+    {
+        if (destroyed) return;
+        if (go.activeInHierarchy) Awaken();
+        bool now = isActiveAndEnabled;
+        if (!awoken || was == now) return;
+        if (now) EngineLoop.Send(this, "OnEnable");
+        else
+        {
+            EngineLoop.Send(this, "OnDisable");
+            if (!go.activeInHierarchy && this is MonoBehaviour mb) mb.StopAllCoroutines();
+        }
+    }
+    internal override void OnDestroyInternal()
+    {
+        if (awoken)
+        {
+            if (isEnabled && go is not null && go.ActiveTree) EngineLoop.Send(this, "OnDisable");
+            EngineLoop.Send(this, "OnDestroy");
+        }
+        if (this is MonoBehaviour mb) mb.StopAllCoroutines();
+        base.OnDestroyInternal();
+    }
+    internal override Object CloneComponent()
+    {
+        var b = (Behaviour)base.CloneComponent();
+        b.awoken = false; b.started = false;
+        return b;
+    }
+}
+
+public class MonoBehaviour : Behaviour
+{
+    internal List<Coroutine> routines = new();
+    public bool useGUILayout { get; set; } = true;
+    internal override Object CloneComponent()
+    {
+        var m = (MonoBehaviour)base.CloneComponent();
+        m.routines = new List<Coroutine>();
+        return m;
+    }
+
+    public Coroutine StartCoroutine(IEnumerator routine)
+    {
+        if (routine == null) throw new NullReferenceException("routine is null");
+        if (go is null || !go.activeInHierarchy)
+        {
+            Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
+            return null;
+        }
+        var c = new Coroutine(this, routine);
+        routines.Add(c);
+        EngineLoop.StartRoutine(c);
+        return c;
+    }
+    public Coroutine StartCoroutine(string methodName)
+    {
+        var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        return StartCoroutine((IEnumerator)m.Invoke(this, null));
+    }
+    public void StopCoroutine(Coroutine c) { if (c is null) return; c.Stop(); routines.Remove(c); }
+    public void StopCoroutine(IEnumerator routine) { foreach (var c in routines.Where(c => c.Root == routine).ToArray()) StopCoroutine(c); }
+    public void StopAllCoroutines() { foreach (var c in routines.ToArray()) c.Stop(); routines.Clear(); }
+    public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
+    IEnumerator InvokeLater(string methodName, float time)
+    {
+        if (time > 0f) yield return new WaitForSeconds(time);
+        EngineLoop.Send(this, methodName);
+    }
+    public static void print(object message) => Debug.Log(message);
+}
+
+public class YieldInstruction { }
+
+public sealed class Coroutine : YieldInstruction
+{
+    internal readonly MonoBehaviour Owner;
+    internal readonly IEnumerator Root;
+    internal readonly Stack<IEnumerator> Stack = new();
+    internal object Waiting;
+    internal int YieldFrame;
+    internal float ResumeTime;
+    internal bool Done;
+    internal Coroutine(MonoBehaviour owner, IEnumerator root) { Owner = owner; Root = root; Stack.Push(root); }
+    internal void Stop() { Done = true; Stack.Clear(); }
+}
+
+public sealed class WaitForSeconds : YieldInstruction
+{
+    internal readonly float Seconds;
+    public WaitForSeconds(float seconds) { Seconds = seconds; }
+}
+public sealed class WaitForSecondsRealtime : YieldInstruction
+{
+    internal readonly float Seconds;
+    public WaitForSecondsRealtime(float seconds) { Seconds = seconds; }
+}
+public sealed class WaitForEndOfFrame : YieldInstruction { }
+public sealed class WaitForFixedUpdate : YieldInstruction { }
+public abstract class CustomYieldInstruction : IEnumerator
+{
+    public abstract bool keepWaiting { get; }
+    public object Current => null;
+    public bool MoveNext() => keepWaiting;
+    public void Reset() { }
+}
+public sealed class WaitUntil : CustomYieldInstruction
+{
+    readonly Func<bool> predicate;
+    public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
+    public override bool keepWaiting => !predicate();
+}
+public sealed class WaitWhile : CustomYieldInstruction
+{
+    readonly Func<bool> predicate;
+    public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
+    public override bool keepWaiting => predicate();
+}
