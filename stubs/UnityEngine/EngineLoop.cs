@@ -83,7 +83,7 @@ public static class EngineLoop
 
         if (GraphicsDevice != GraphicsDeviceType.Null) RenderCameras();
 
-        foreach (var k in keys) GuiPass(new Event(EventType.KeyDown) { keyCode = k, character = KeyChar(k) }, false);
+        foreach (var k in keys) GuiPass(new Event(EventType.KeyDown) { keyCode = k }, false);
         GuiPass(new Event(EventType.Layout), false);
         GuiPass(new Event(EventType.Repaint), true);
         Event.current = new Event(EventType.Layout);
@@ -92,8 +92,6 @@ public static class EngineLoop
         foreach (var c in GuiRecorder.Pending) Debug.LogWarning($"Click: no enabled control \"{c.Label}\" was drawn this frame.");
         GuiRecorder.Pending.Clear();
     }
-
-    static char KeyChar(KeyCode k) => k is >= KeyCode.A and <= KeyCode.Z or >= KeyCode.Alpha0 and <= KeyCode.Alpha9 or KeyCode.Space ? (char)k : '\0';
 
     static void RenderCameras()
     {
@@ -106,9 +104,7 @@ public static class EngineLoop
         foreach (var cam in Camera.allCameras)
         {
             if (!cam.isActiveAndEnabled) continue;
-            Camera.current = cam;
             try { Camera.onPreCull?.Invoke(cam); } catch (Exception e) { Debug.LogException(e); }
-            try { Camera.onPreRender?.Invoke(cam); } catch (Exception e) { Debug.LogException(e); }
             foreach (var mb in cam.GetComponents<MonoBehaviour>())
             {
                 if (!mb.isActiveAndEnabled) continue;
@@ -116,7 +112,6 @@ public static class EngineLoop
                 if (m != null) Invoke(mb, m, new object[] { source, destination });
             }
             try { Camera.onPostRender?.Invoke(cam); } catch (Exception e) { Debug.LogException(e); }
-            Camera.current = null;
         }
     }
 
@@ -161,9 +156,8 @@ public static class EngineLoop
         return c.Waiting switch
         {
             null => Time.frameCount > c.YieldFrame,
-            WaitForSeconds or WaitForSecondsRealtime => Time.frameCount > c.YieldFrame && (c.Waiting is WaitForSeconds ? Time.time : Time.realtimeSinceStartup) >= c.ResumeTime,
+            WaitForSeconds => Time.frameCount > c.YieldFrame && Time.time >= c.ResumeTime,
             Coroutine other => other.Done,
-            CustomYieldInstruction y => !y.keepWaiting,
             _ => true,
         };
     }
@@ -200,9 +194,7 @@ public static class EngineLoop
             switch (y)
             {
                 case WaitForSeconds w: c.ResumeTime = Time.time + w.Seconds; return;
-                case WaitForSecondsRealtime w: c.ResumeTime = Time.realtimeSinceStartup + w.Seconds; return;
                 case Coroutine other: if (other.Done) continue; return;
-                case CustomYieldInstruction: return;
                 case IEnumerator nested: c.Waiting = null; c.Stack.Push(nested); continue;
                 default: return;
             }

@@ -7,13 +7,8 @@ using System.Linq;
 namespace UnityEngine;
 
 public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
-[Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
 public enum TextAnchor { UpperLeft = 0, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 public enum FontStyle { Normal = 0, Bold, Italic, BoldAndItalic }
-public enum ImagePosition { ImageLeft = 0, ImageAbove, ImageOnly, TextOnly }
-public enum TextClipping { Overflow = 0, Clip }
-public enum ScaleMode { StretchToFill = 0, ScaleAndCrop, ScaleToFit }
-public enum FocusType { Passive = 2, Keyboard = 1 }
 
 public sealed class Event
 {
@@ -21,26 +16,13 @@ public sealed class Event
     public EventType type { get; set; }
     public EventType rawType { get; internal set; }
     public KeyCode keyCode { get; set; }
-    public char character { get; set; }
     public int button { get; set; }
-    public int clickCount { get; set; }
     public Vector2 mousePosition { get; set; }
-    public Vector2 delta { get; set; }
-    public EventModifiers modifiers { get; set; }
-    public string commandName { get; set; } = "";
-    public bool shift => (modifiers & EventModifiers.Shift) != 0;
-    public bool control => (modifiers & EventModifiers.Control) != 0;
-    public bool alt => (modifiers & EventModifiers.Alt) != 0;
-    public bool command => (modifiers & EventModifiers.Command) != 0;
     public bool isMouse => type is EventType.MouseDown or EventType.MouseUp or EventType.MouseMove or EventType.MouseDrag;
     public bool isKey => type is EventType.KeyDown or EventType.KeyUp;
-    public bool isScrollWheel => type == EventType.ScrollWheel;
     public Event() { }
-    public Event(Event other) { type = other.type; rawType = other.rawType; keyCode = other.keyCode; character = other.character; button = other.button; mousePosition = other.mousePosition; modifiers = other.modifiers; }
     internal Event(EventType t) { type = rawType = t; mousePosition = new Vector2(-1000f, -1000f); }
     public void Use() { if (type is EventType.Repaint or EventType.Layout) return; type = EventType.Used; }
-    public EventType GetTypeForControl(int controlID) => type;
-    public static Event KeyboardEvent(string key) => new(EventType.KeyDown) { keyCode = Enum.TryParse<KeyCode>(key, true, out var k) ? k : KeyCode.None };
 }
 
 public sealed class ExitGUIException : Exception
@@ -53,21 +35,16 @@ public class GUIContent
     public static GUIContent none => new("");
     public string text { get; set; } = "";
     public string tooltip { get; set; } = "";
-    public Texture image { get; set; }
     public GUIContent() { }
     public GUIContent(string text) { this.text = text ?? ""; }
     public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
-    public GUIContent(Texture image) { this.image = image; }
-    public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
-    public GUIContent(GUIContent src) { text = src.text; tooltip = src.tooltip; image = src.image; }
 }
 
 public sealed class GUIStyleState
 {
     public Texture2D background { get; set; }
     public Color textColor { get; set; } = Color.black;
-    public Texture2D[] scaledBackgrounds { get; set; } = Array.Empty<Texture2D>();
-    internal GUIStyleState Copy() => new() { background = background, textColor = textColor, scaledBackgrounds = (Texture2D[])scaledBackgrounds.Clone() };
+    internal GUIStyleState Copy() => new() { background = background, textColor = textColor };
 }
 
 public sealed class GUIStyle
@@ -85,19 +62,13 @@ public sealed class GUIStyle
     public RectOffset border { get; set; } = new();
     public RectOffset margin { get; set; } = new();
     public RectOffset padding { get; set; } = new();
-    public RectOffset overflow { get; set; } = new();
     public Font font { get; set; }
     public int fontSize { get; set; }
     public FontStyle fontStyle { get; set; }
     public TextAnchor alignment { get; set; }
     public bool wordWrap { get; set; }
-    public bool richText { get; set; } = true;
-    public TextClipping clipping { get; set; }
-    public ImagePosition imagePosition { get; set; }
-    public Vector2 contentOffset { get; set; }
     public float fixedWidth { get; set; }
     public float fixedHeight { get; set; }
-    public bool stretchWidth { get; set; } = true;
     public bool stretchHeight { get; set; }
     public GUIStyle() { }
     public GUIStyle(GUIStyle other)
@@ -106,13 +77,11 @@ public sealed class GUIStyle
         name = other.name;
         normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
         onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-        border = Copy(other.border); margin = Copy(other.margin); padding = Copy(other.padding); overflow = Copy(other.overflow);
+        border = Copy(other.border); margin = Copy(other.margin); padding = Copy(other.padding);
         font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap;
-        richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition; contentOffset = other.contentOffset;
-        fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+        fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchHeight = other.stretchHeight;
     }
     static RectOffset Copy(RectOffset r) => r is null ? new RectOffset() : new RectOffset(r.left, r.right, r.top, r.bottom);
-    public static implicit operator GUIStyle(string styleName) => GUI.skin.Find(styleName);
 
     float Size => fontSize > 0 ? fontSize : 13f;
     public float lineHeight => Mathf.Round(Size * 1.2f);
@@ -132,8 +101,6 @@ public sealed class GUIStyle
             lines += wordWrap ? Math.Max(1, Mathf.CeilToInt(TextWidth(line) / inner)) : 1;
         return lines * lineHeight + padding.vertical;
     }
-    public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
-    public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
     public override string ToString() => $"GUIStyle '{name}'";
 }
 
@@ -149,31 +116,17 @@ public sealed class GUISkin : ScriptableObject
     public GUIStyle textArea { get; set; } = new() { name = "textarea" };
     public GUIStyle horizontalSlider { get; set; } = new() { name = "horizontalslider" };
     public GUIStyle horizontalSliderThumb { get; set; } = new() { name = "horizontalsliderthumb" };
-    public GUIStyle verticalSlider { get; set; } = new() { name = "verticalslider" };
-    public GUIStyle verticalSliderThumb { get; set; } = new() { name = "verticalsliderthumb" };
-    public GUIStyle horizontalScrollbar { get; set; } = new() { name = "horizontalscrollbar" };
-    public GUIStyle horizontalScrollbarThumb { get; set; } = new() { name = "horizontalscrollbarthumb" };
-    public GUIStyle horizontalScrollbarLeftButton { get; set; } = new() { name = "horizontalscrollbarleftbutton" };
-    public GUIStyle horizontalScrollbarRightButton { get; set; } = new() { name = "horizontalscrollbarrightbutton" };
     public GUIStyle verticalScrollbar { get; set; } = new() { name = "verticalscrollbar" };
     public GUIStyle verticalScrollbarThumb { get; set; } = new() { name = "verticalscrollbarthumb" };
     public GUIStyle verticalScrollbarUpButton { get; set; } = new() { name = "verticalscrollbarupbutton" };
     public GUIStyle verticalScrollbarDownButton { get; set; } = new() { name = "verticalscrollbardownbutton" };
-    public GUIStyle scrollView { get; set; } = new() { name = "scrollview" };
-    public GUIStyle[] customStyles { get; set; } = Array.Empty<GUIStyle>();
-    IEnumerable<GUIStyle> Styles() => new[] { box, label, button, toggle, window, textField, textArea, horizontalSlider, horizontalSliderThumb, verticalSlider, verticalSliderThumb, horizontalScrollbar, horizontalScrollbarThumb, horizontalScrollbarLeftButton, horizontalScrollbarRightButton, verticalScrollbar, verticalScrollbarThumb, verticalScrollbarUpButton, verticalScrollbarDownButton, scrollView }.Concat(customStyles);
-    public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle();
-    public GUIStyle FindStyle(string styleName) => Styles().FirstOrDefault(s => s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase));
-    internal GUIStyle Find(string styleName) => FindStyle(styleName) ?? GUIStyle.none;
     internal override Object CloneObject()
     {
         var s = (GUISkin)base.CloneObject();
         s.box = new(box); s.label = new(label); s.button = new(button); s.toggle = new(toggle); s.window = new(window);
         s.textField = new(textField); s.textArea = new(textArea); s.horizontalSlider = new(horizontalSlider); s.horizontalSliderThumb = new(horizontalSliderThumb);
-        s.verticalSlider = new(verticalSlider); s.verticalSliderThumb = new(verticalSliderThumb); s.horizontalScrollbar = new(horizontalScrollbar);
-        s.horizontalScrollbarThumb = new(horizontalScrollbarThumb); s.horizontalScrollbarLeftButton = new(horizontalScrollbarLeftButton); s.horizontalScrollbarRightButton = new(horizontalScrollbarRightButton);
-        s.verticalScrollbar = new(verticalScrollbar); s.verticalScrollbarThumb = new(verticalScrollbarThumb); s.verticalScrollbarUpButton = new(verticalScrollbarUpButton);
-        s.verticalScrollbarDownButton = new(verticalScrollbarDownButton); s.scrollView = new(scrollView); s.customStyles = customStyles.Select(c => new GUIStyle(c)).ToArray();
+        s.verticalScrollbar = new(verticalScrollbar); s.verticalScrollbarThumb = new(verticalScrollbarThumb);
+        s.verticalScrollbarUpButton = new(verticalScrollbarUpButton); s.verticalScrollbarDownButton = new(verticalScrollbarDownButton);
         return s;
     }
 }
@@ -181,26 +134,19 @@ public sealed class GUISkin : ScriptableObject
 public sealed class Font : Object
 {
     static readonly string[] installed = { "Arial", "DejaVu Sans", "Liberation Sans", "Noto Sans", "Noto Sans CJK SC" };
-    public Font() { }
-    public Font(string name) { this.name = name; }
+    readonly string family;
+    public Font(string name) { this.name = family = name; }
     public int fontSize { get; private set; } = 16;
-    public string[] fontNames { get; set; } = Array.Empty<string>();
-    public bool dynamic => true;
     public static string[] GetOSInstalledFontNames() => (string[])installed.Clone();
-    public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname) { fontSize = size, fontNames = new[] { fontname } };
-    public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new(fontnames.FirstOrDefault() ?? "") { fontSize = size, fontNames = fontnames };
+    public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new(fontname) { fontSize = size };
     // Latin, Greek, Cyrillic and common symbols in every font; CJK only in the CJK families.
     public bool HasCharacter(char c)
     {
         if (c < 0x0250 || (c >= 0x0370 && c < 0x0530) || (c >= 0x2000 && c < 0x2700)) return true;
         if ((c >= 0x3000 && c < 0x3040) || (c >= 0x4E00 && c < 0xA000) || (c >= 0xFF00 && c < 0xFFF0))
-        {
-            string n = string.Join(" ", fontNames.Append(name));
-            return new[] { "CJK", "YaHei", "Hei", "SimSun", "PingFang", "Unicode" }.Any(k => n.Contains(k, StringComparison.OrdinalIgnoreCase));
-        }
+            return new[] { "CJK", "YaHei", "Hei", "SimSun", "PingFang", "Unicode" }.Any(k => family.Contains(k, StringComparison.OrdinalIgnoreCase));
         return false;
     }
-    public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
 }
 
 public sealed class GuiControl
@@ -237,7 +183,7 @@ internal static class GuiRecorder
             names = new List<string> { text, tooltip };
             label = text ?? "";
         }
-        if (kind is "Label" or "Box" && !string.IsNullOrWhiteSpace(text)) captions.Add(text);
+        if (kind == "Label" && !string.IsNullOrWhiteSpace(text)) captions.Add(text);
         bool enabled = GUI.enabled;
         Current.Add(new GuiControl { Kind = kind, Label = label, Value = value, Enabled = enabled });
         if (!clickable || !enabled) return null;
@@ -272,17 +218,13 @@ public static class GUI
         set => current = value;
     }
     public static Color color { get; set; } = Color.white;
-    public static Color backgroundColor { get; set; } = Color.white;
-    public static Color contentColor { get; set; } = Color.white;
     public static bool enabled { get; set; } = true;
     public static bool changed { get; set; }
     public static int depth { get; set; }
     public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-    public static string tooltip { get; set; } = "";
-    static string nextName, focused = "";
     internal static void ResetState()
     {
-        color = backgroundColor = contentColor = Color.white;
+        color = Color.white;
         enabled = true;
         changed = false;
         depth = 0;
@@ -295,21 +237,10 @@ public static class GUI
     public static void Label(Rect r, string text, GUIStyle style) => Label(r, new GUIContent(text), style);
     public static void Label(Rect r, GUIContent content) => Label(r, content, skin.label);
     public static void Label(Rect r, GUIContent content, GUIStyle style) => GuiRecorder.Record("Label", content?.text, content?.tooltip, null, false);
-    public static void Label(Rect r, Texture image) { }
-    public static void Box(Rect r, string text) => Box(r, new GUIContent(text), skin.box);
-    public static void Box(Rect r, string text, GUIStyle style) => Box(r, new GUIContent(text), style);
-    public static void Box(Rect r, GUIContent content, GUIStyle style) => GuiRecorder.Record("Box", content?.text, content?.tooltip, null, false);
     public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
     public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
     public static bool Button(Rect r, GUIContent content) => Button(r, content, skin.button);
     public static bool Button(Rect r, GUIContent content, GUIStyle style) => GuiRecorder.Record("Button", content?.text, content?.tooltip, null, true) != null;
-    public static bool Toggle(Rect r, bool value, string text) => Toggle(r, value, new GUIContent(text), skin.toggle);
-    public static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style)
-        => GuiRecorder.Record("Toggle", content?.text, content?.tooltip, value ? "true" : "false", true) != null ? !value : value;
-    public static string TextField(Rect r, string text) => TextField(r, text, -1, skin.textField);
-    public static string TextField(Rect r, string text, int maxLength) => TextField(r, text, maxLength, skin.textField);
-    public static string TextField(Rect r, string text, GUIStyle style) => TextField(r, text, -1, style);
-    public static string TextField(Rect r, string text, int maxLength, GUIStyle style) => EditText(text, maxLength);
     internal static string EditText(string text, int maxLength)
     {
         var hit = GuiRecorder.Record("TextField", null, null, text ?? "", true);
@@ -317,8 +248,6 @@ public static class GUI
         string v = hit.Value ?? "";
         return maxLength >= 0 && v.Length > maxLength ? v.Substring(0, maxLength) : v;
     }
-    public static float HorizontalSlider(Rect r, float value, float left, float right) => Slide(value, left, right);
-    public static float HorizontalSlider(Rect r, float value, float left, float right, GUIStyle slider, GUIStyle thumb) => Slide(value, left, right);
     internal static float Slide(float value, float left, float right)
     {
         var hit = GuiRecorder.Record("Slider", null, null, value.ToString("R", CultureInfo.InvariantCulture), true);
@@ -327,15 +256,7 @@ public static class GUI
         return Mathf.Clamp(v, Mathf.Min(left, right), Mathf.Max(left, right));
     }
     public static void DrawTexture(Rect r, Texture image) { }
-    public static void DrawTexture(Rect r, Texture image, ScaleMode scaleMode) { }
-    public static void DrawTexture(Rect r, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-    public static void SetNextControlName(string name) => nextName = name;
-    public static string GetNameOfFocusedControl() => focused;
-    public static void FocusControl(string name) { focused = name ?? ""; if (name == null) GUIUtility.keyboardControl = 0; }
-    public static void BeginGroup(Rect r) { }
-    public static void EndGroup() { }
-    public static void DragWindow() { }
-    public static void DragWindow(Rect r) { }
+    public static void FocusControl(string name) { if (name == null) GUIUtility.keyboardControl = 0; }
 }
 
 public static class GUILayout
@@ -343,11 +264,7 @@ public static class GUILayout
     public static GUILayoutOption Width(float w) => new("Width", w);
     public static GUILayoutOption Height(float h) => new("Height", h);
     public static GUILayoutOption MinWidth(float w) => new("MinWidth", w);
-    public static GUILayoutOption MaxWidth(float w) => new("MaxWidth", w);
-    public static GUILayoutOption MinHeight(float h) => new("MinHeight", h);
-    public static GUILayoutOption MaxHeight(float h) => new("MaxHeight", h);
     public static GUILayoutOption ExpandWidth(bool e) => new("ExpandWidth", e ? 1 : 0);
-    public static GUILayoutOption ExpandHeight(bool e) => new("ExpandHeight", e ? 1 : 0);
 
     public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
     public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
@@ -357,14 +274,6 @@ public static class GUILayout
         GUILayoutUtility.GetRect(content, style, options);
         GuiRecorder.Record("Label", content?.text, content?.tooltip, null, false);
     }
-    public static void Label(Texture image, params GUILayoutOption[] options) => GUILayoutUtility.GetRect(32f, 32f, options);
-    public static void Box(string text, params GUILayoutOption[] options) => Box(new GUIContent(text), GUI.skin.box, options);
-    public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Box(new GUIContent(text), style, options);
-    public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-    {
-        GUILayoutUtility.GetRect(content, style, options);
-        GuiRecorder.Record("Box", content?.text, content?.tooltip, null, false);
-    }
     public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
     public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(new GUIContent(text), style, options);
     public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
@@ -373,16 +282,12 @@ public static class GUILayout
         GUILayoutUtility.GetRect(content, style, options);
         return GuiRecorder.Record("Button", content?.text, content?.tooltip, null, true) != null;
     }
-    public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, new GUIContent(text), GUI.skin.toggle, options);
-    public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, new GUIContent(text), style, options);
-    public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
+    public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
     {
-        GUILayoutUtility.GetRect(content, style, options);
-        return GuiRecorder.Record("Toggle", content?.text, content?.tooltip, value ? "true" : "false", true) != null ? !value : value;
+        GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.toggle, options);
+        return GuiRecorder.Record("Toggle", text, null, value ? "true" : "false", true) != null ? !value : value;
     }
-    public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
     public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
-    public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, -1, style, options);
     public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
     {
         GUILayoutUtility.GetRect(new GUIContent(text), style, options);
@@ -396,18 +301,11 @@ public static class GUILayout
     public static void Space(float pixels) => GUILayoutUtility.Advance(pixels);
     public static void FlexibleSpace() { }
     public static void BeginHorizontal(params GUILayoutOption[] options) => GUILayoutUtility.Begin(true);
-    public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.Begin(true);
     public static void EndHorizontal() => GUILayoutUtility.End();
-    public static void BeginVertical(params GUILayoutOption[] options) => GUILayoutUtility.Begin(false);
-    public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GUILayoutUtility.Begin(false);
-    public static void EndVertical() => GUILayoutUtility.End();
     public static void BeginArea(Rect r) => GUILayoutUtility.BeginArea(r);
     public static void BeginArea(Rect r, GUIStyle style) => GUILayoutUtility.BeginArea(r);
-    public static void BeginArea(Rect r, string text, GUIStyle style) => GUILayoutUtility.BeginArea(r);
     public static void EndArea() => GUILayoutUtility.EndArea();
-    public static Vector2 BeginScrollView(Vector2 scroll, params GUILayoutOption[] options) { GUILayoutUtility.Begin(false); return scroll; }
     public static Vector2 BeginScrollView(Vector2 scroll, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { GUILayoutUtility.Begin(false); return scroll; }
-    public static Vector2 BeginScrollView(Vector2 scroll, GUIStyle style, params GUILayoutOption[] options) { GUILayoutUtility.Begin(false); return scroll; }
     public static void EndScrollView() => GUILayoutUtility.End();
 }
 
@@ -464,7 +362,6 @@ public static class GUILayoutUtility
         Apply(options, ref width, ref height);
         return Place(width, height);
     }
-    public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => GetRect(width, height, options);
     public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
     {
         style ??= GUIStyle.none;
@@ -474,19 +371,12 @@ public static class GUILayoutUtility
         Apply(options, ref w, ref h);
         return Place(w, h);
     }
-    public static Rect GetLastRect() => last;
 }
 
 public static class GUIUtility
 {
-    static int nextControl;
     public static int hotControl { get; set; }
     public static int keyboardControl { get; set; }
     public static string systemCopyBuffer { get; set; } = "";
     public static void ExitGUI() => throw new ExitGUIException();
-    public static int GetControlID(FocusType focus) => ++nextControl;
-    public static int GetControlID(int hint, FocusType focus) => ++nextControl;
-    public static Vector2 GUIToScreenPoint(Vector2 p) => GUI.matrix.MultiplyPoint3x4(p);
-    public static Vector2 ScreenToGUIPoint(Vector2 p) => GUI.matrix.inverse.MultiplyPoint3x4(p);
-    internal static void ResetControlIds() => nextControl = 0;
 }

@@ -24,7 +24,7 @@ public static class JsonUtility
     }
 
     public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-    public static object FromJson(string json, Type type)
+    static object FromJson(string json, Type type)
     {
         if (string.IsNullOrWhiteSpace(json)) return null;
         if (type.IsAbstract || typeof(Object).IsAssignableFrom(type)) throw new ArgumentException("Cannot deserialize JSON to new instances of type '" + type.Name + ".'");
@@ -32,13 +32,6 @@ public static class JsonUtility
         Overwrite(json, ref target);
         return target;
     }
-    public static void FromJsonOverwrite(string json, object objectToOverwrite)
-    {
-        if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-        if (string.IsNullOrWhiteSpace(json)) return;
-        Overwrite(json, ref objectToOverwrite);
-    }
-
     static void Overwrite(string json, ref object target)
     {
         JsonDocument doc;
@@ -58,7 +51,7 @@ public static class JsonUtility
         foreach (var k in chain)
             foreach (var f in k.GetFields(Fields | BindingFlags.DeclaredOnly))
             {
-                if (f.IsStatic || f.IsInitOnly || f.IsLiteral || f.IsNotSerialized || f.Name.Contains('<')) continue;
+                if (f.IsStatic || f.IsInitOnly || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false) || f.Name.Contains('<')) continue;
                 if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                 if (!Supported(f.FieldType)) continue;
                 yield return f;
@@ -72,7 +65,7 @@ public static class JsonUtility
         if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Supported(t.GetGenericArguments()[0]);
         if (typeof(Object).IsAssignableFrom(t)) return false;
         if (t.Namespace == "UnityEngine" && t.IsValueType) return true;
-        return t.IsSerializable && !t.IsGenericTypeDefinition && !typeof(IEnumerable).IsAssignableFrom(t);
+        return t.IsDefined(typeof(SerializableAttribute), false) && !t.IsGenericTypeDefinition && !typeof(IEnumerable).IsAssignableFrom(t);
     }
 
     static void WriteObject(StringBuilder sb, object obj, bool pretty, int depth)

@@ -10,34 +10,23 @@ public static class Mathf
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
     public const float Epsilon = float.Epsilon;
-    public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Tan(float f) => (float)Math.Tan(f);
     public static float Asin(float f) => (float)Math.Asin(f);
     public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int f) => Math.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static float Min(params float[] v) { float m = v[0]; foreach (var x in v) if (x < m) m = x; return m; }
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static float Max(params float[] v) { float m = v[0]; foreach (var x in v) if (x > m) m = x; return m; }
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float p) => (float)Math.Exp(p);
-    public static float Log(float f) => (float)Math.Log(f);
-    public static float Log(float f, float p) => (float)Math.Log(f, p);
-    public static float Log10(float f) => (float)Math.Log10(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Floor(float f) => (float)Math.Floor(f);
     public static float Round(float f) => (float)Math.Round(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-    public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
@@ -45,16 +34,8 @@ public static class Mathf
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-    public static float LerpAngle(float a, float b, float t) { float d = Repeat(b - a, 360f); if (d > 180f) d -= 360f; return a + d * Clamp01(t); }
     public static float MoveTowards(float current, float target, float maxDelta) => Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
-    public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
-    public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); if (d > 180f) d -= 360f; return d; }
-    public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-    public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
-    public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }
     public static float GammaToLinearSpace(float c) => c <= 0.04045f ? c / 12.92f : Pow((c + 0.055f) / 1.055f, 2.4f);
     public static float LinearToGammaSpace(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * Pow(c, 1f / 2.4f) - 0.055f;
 }
@@ -64,20 +45,10 @@ public struct Vector2 : IEquatable<Vector2>
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new(0, 0);
-    public static Vector2 one => new(1, 1);
-    public static Vector2 up => new(0, 1);
-    public static Vector2 right => new(1, 0);
     public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => Mathf.Sqrt(sqrMagnitude);
     public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public void Normalize() => this = normalized;
-    public void Set(float x, float y) { this.x = x; this.y = y; }
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-    public static Vector2 Min(Vector2 a, Vector2 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
@@ -98,15 +69,12 @@ public struct Vector3 : IEquatable<Vector3>
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0; }
     public static Vector3 zero => new(0, 0, 0);
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
     public static Vector3 down => new(0, -1, 0);
     public static Vector3 right => new(1, 0, 0);
-    public static Vector3 left => new(-1, 0, 0);
     public static Vector3 forward => new(0, 0, 1);
-    public static Vector3 back => new(0, 0, -1);
     public float this[int i]
     {
         get => i switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
@@ -115,29 +83,13 @@ public struct Vector3 : IEquatable<Vector3>
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public Vector3 normalized => Normalize(this);
-    public void Normalize() => this = Normalize(this);
-    public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static float Magnitude(Vector3 v) => v.magnitude;
-    public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
-    public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
     public static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
-    public static Vector3 Project(Vector3 v, Vector3 n) { float d = Dot(n, n); return d < Mathf.Epsilon ? zero : n * (Dot(v, n) / d); }
-    public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-    public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(n, d) * n;
-    public static float Angle(Vector3 a, Vector3 b)
-    {
-        float d = (float)Math.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
-        return d < 1e-15f ? 0f : (float)Math.Acos(Mathf.Clamp(Dot(a, b) / d, -1f, 1f)) * Mathf.Rad2Deg;
-    }
-    public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * Mathf.Sign(Dot(axis, Cross(a, b)));
-    public static Vector3 MoveTowards(Vector3 c, Vector3 t, float maxDelta) { var d = t - c; float m = d.magnitude; return m <= maxDelta || m == 0f ? t : c + d / m * maxDelta; }
     public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
     {
         t = Mathf.Clamp01(t);
@@ -159,16 +111,13 @@ public struct Vector3 : IEquatable<Vector3>
     public override bool Equals(object o) => o is Vector3 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
-    public string ToString(string format) => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", x.ToString(format, CultureInfo.InvariantCulture), y.ToString(format, CultureInfo.InvariantCulture), z.ToString(format, CultureInfo.InvariantCulture));
 }
 
 public struct Vector4 : IEquatable<Vector4>
 {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0; }
     public static Vector4 zero => new(0, 0, 0, 0);
-    public static Vector4 one => new(1, 1, 1, 1);
     public float this[int i]
     {
         get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Vector4 index!") };
@@ -176,10 +125,6 @@ public struct Vector4 : IEquatable<Vector4>
     }
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
     public float magnitude => Mathf.Sqrt(sqrMagnitude);
-    public Vector4 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    public static Vector4 Lerp(Vector4 a, Vector4 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
     public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
     public static Vector4 operator -(Vector4 a) => new(-a.x, -a.y, -a.z, -a.w);
@@ -190,8 +135,6 @@ public struct Vector4 : IEquatable<Vector4>
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
     public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
     public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0, 0);
-    public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
     public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
     public override bool Equals(object o) => o is Vector4 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -208,8 +151,6 @@ public struct Quaternion : IEquatable<Quaternion>
         get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Quaternion index!") };
         set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException("Invalid Quaternion index!"); } }
     }
-    public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public Quaternion normalized => Normalize(this);
     public void Normalize() => this = Normalize(this);
     public static Quaternion Normalize(Quaternion q)
     {
@@ -218,7 +159,6 @@ public struct Quaternion : IEquatable<Quaternion>
     }
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n == 0f ? q : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
-    public static float Angle(Quaternion a, Quaternion b) { float d = Mathf.Min(Mathf.Abs(Dot(a, b)), 1f); return d > 1f - 1e-6f ? 0f : Mathf.Acos(d) * 2f * Mathf.Rad2Deg; }
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
         axis = axis.normalized;
@@ -227,39 +167,9 @@ public struct Quaternion : IEquatable<Quaternion>
         float s = (float)Math.Sin(h);
         return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
     }
-    public void ToAngleAxis(out float angle, out Vector3 axis)
-    {
-        var q = Normalize(this);
-        angle = 2f * Mathf.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-        float s = Mathf.Sqrt(1f - q.w * q.w);
-        axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
-    }
     // Rotation about Z, then X, then Y (degrees).
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
     public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            var m = Matrix4x4.Rotate(Normalize(this));
-            float sx = -m.m12;
-            float ex, ey, ez;
-            if (sx > 0.99999f || sx < -0.99999f)
-            {
-                ex = Mathf.Sign(sx) * 90f;
-                ey = Mathf.Atan2(-m.m20, m.m00) * Mathf.Rad2Deg;
-                ez = 0f;
-            }
-            else
-            {
-                ex = Mathf.Asin(Mathf.Clamp(sx, -1f, 1f)) * Mathf.Rad2Deg;
-                ey = Mathf.Atan2(m.m02, m.m22) * Mathf.Rad2Deg;
-                ez = Mathf.Atan2(m.m10, m.m11) * Mathf.Rad2Deg;
-            }
-            return new Vector3(Mathf.Repeat(ex, 360f), Mathf.Repeat(ey, 360f), Mathf.Repeat(ez, 360f));
-        }
-        set => this = Euler(value);
-    }
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
@@ -322,16 +232,10 @@ public struct Quaternion : IEquatable<Quaternion>
         float wa = (float)(Math.Sin((1 - t) * th) / s), wb = (float)(Math.Sin(t * th) / s);
         return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
     }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
     {
         if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
         return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-    }
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegrees)
-    {
-        float a = Angle(from, to);
-        return a == 0f ? to : SlerpUnclamped(from, to, Mathf.Min(1f, maxDegrees / a));
     }
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -403,17 +307,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
     public Vector4 GetRow(int r) => new(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
     public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
     public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
-    public Vector3 GetPosition() => new(m03, m13, m23);
-    public bool isIdentity => this == identity;
-    public Vector3 lossyScale => new(GetColumn(0).magnitude, GetColumn(1).magnitude, GetColumn(2).magnitude);
-    public Quaternion rotation
-    {
-        get
-        {
-            Vector3 x = GetColumn(0), y = GetColumn(1), z = GetColumn(2);
-            return Quaternion.FromBasis(x.normalized, y.normalized, z.normalized);
-        }
-    }
     public Matrix4x4 transpose
     {
         get
@@ -423,17 +316,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
             return r;
         }
     }
-    public float determinant => Det(this);
     public Matrix4x4 inverse => Inverse(this);
-    static float Det(Matrix4x4 m)
-    {
-        double[] a = Arr(m);
-        double b0 = a[0] * a[5] - a[1] * a[4], b1 = a[0] * a[6] - a[2] * a[4], b2 = a[0] * a[7] - a[3] * a[4];
-        double b3 = a[1] * a[6] - a[2] * a[5], b4 = a[1] * a[7] - a[3] * a[5], b5 = a[2] * a[7] - a[3] * a[6];
-        double b6 = a[8] * a[13] - a[9] * a[12], b7 = a[8] * a[14] - a[10] * a[12], b8 = a[8] * a[15] - a[11] * a[12];
-        double b9 = a[9] * a[14] - a[10] * a[13], b10 = a[9] * a[15] - a[11] * a[13], b11 = a[10] * a[15] - a[11] * a[14];
-        return (float)(b0 * b11 - b1 * b10 + b2 * b9 + b3 * b8 - b4 * b7 + b5 * b6);
-    }
     // Row-major copy in doubles: a[r*4+c].
     static double[] Arr(Matrix4x4 m) { var a = new double[16]; for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) a[r * 4 + c] = m[r, c]; return a; }
     public static Matrix4x4 Inverse(Matrix4x4 m)
@@ -457,8 +340,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = (float)o[i * 4 + j];
         return r;
     }
-    public static Matrix4x4 Transpose(Matrix4x4 m) => m.transpose;
-    public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
     public static Matrix4x4 Scale(Vector3 v) => new() { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1 };
     public static Matrix4x4 Rotate(Quaternion q)
     {
@@ -479,7 +360,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
         return m;
     }
-    public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
     public static Matrix4x4 Perspective(float fov, float aspect, float near, float far)
     {
         float c = 1f / Mathf.Tan(fov * Mathf.Deg2Rad * 0.5f);
@@ -490,14 +370,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
             m32 = -1f
         };
     }
-    public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float near, float far) => new()
-    {
-        m00 = 2f / (right - left), m03 = -(right + left) / (right - left),
-        m11 = 2f / (top - bottom), m13 = -(top + bottom) / (top - bottom),
-        m22 = -2f / (far - near), m23 = -(far + near) / (far - near),
-        m33 = 1f
-    };
-    public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
     public Vector3 MultiplyPoint(Vector3 p)
     {
         float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
@@ -552,11 +424,6 @@ public struct Color : IEquatable<Color>
     public static Color red => new(1, 0, 0, 1);
     public static Color green => new(0, 1, 0, 1);
     public static Color blue => new(0, 0, 1, 1);
-    public static Color yellow => new(1, 0.92156863f, 0.015686275f, 1);
-    public static Color cyan => new(0, 1, 1, 1);
-    public static Color magenta => new(1, 0, 1, 1);
-    public static Color gray => new(0.5f, 0.5f, 0.5f, 1);
-    public static Color grey => gray;
     public float this[int i]
     {
         get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index!") };
@@ -564,43 +431,7 @@ public struct Color : IEquatable<Color>
     }
     public Color linear => new(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
     public Color gamma => new(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-    public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
-    public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(x, y, t); }
-    public static Color LerpUnclamped(Color x, Color y, float t) => new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-    public static Color HSVToRGB(float h, float s, float v) => HSVToRGB(h, s, v, true);
-    public static Color HSVToRGB(float h, float s, float v, bool hdr)
-    {
-        var c = white;
-        if (s == 0f) { c.r = c.g = c.b = v; return c; }
-        if (v == 0f) { c.r = c.g = c.b = 0f; return c; }
-        float h6 = h * 6f;
-        int i = (int)Math.Floor(h6);
-        float f = h6 - i, p = v * (1f - s), q = v * (1f - s * f), t = v * (1f - s * (1f - f));
-        switch (((i % 6) + 6) % 6)
-        {
-            case 0: c.r = v; c.g = t; c.b = p; break;
-            case 1: c.r = q; c.g = v; c.b = p; break;
-            case 2: c.r = p; c.g = v; c.b = t; break;
-            case 3: c.r = p; c.g = q; c.b = v; break;
-            case 4: c.r = t; c.g = p; c.b = v; break;
-            default: c.r = v; c.g = p; c.b = q; break;
-        }
-        if (!hdr) { c.r = Mathf.Clamp01(c.r); c.g = Mathf.Clamp01(c.g); c.b = Mathf.Clamp01(c.b); }
-        return c;
-    }
-    public static void RGBToHSV(Color c, out float h, out float s, out float v)
-    {
-        float max = Mathf.Max(c.r, Mathf.Max(c.g, c.b)), min = Mathf.Min(c.r, Mathf.Min(c.g, c.b)), d = max - min;
-        v = max;
-        s = max > 0f ? d / max : 0f;
-        if (d <= 0f) { h = 0f; return; }
-        if (max == c.r) h = (c.g - c.b) / d;
-        else if (max == c.g) h = 2f + (c.b - c.r) / d;
-        else h = 4f + (c.r - c.g) / d;
-        h /= 6f;
-        if (h < 0f) h += 1f;
-    }
+    public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
     public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
     public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -624,7 +455,6 @@ public struct Color32 : IEquatable<Color32>
     static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
     public static implicit operator Color32(Color c) => new(B(c.r), B(c.g), B(c.b), B(c.a));
     public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-    public static Color32 Lerp(Color32 x, Color32 y, float t) => Color.Lerp(x, y, t);
     public bool Equals(Color32 o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color32 c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -637,23 +467,7 @@ public static class ColorUtility
     {
         color = Color.black;
         if (string.IsNullOrEmpty(s)) return false;
-        if (s[0] != '#')
-        {
-            switch (s.ToLowerInvariant())
-            {
-                case "white": color = Color.white; return true;
-                case "black": color = Color.black; return true;
-                case "red": color = Color.red; return true;
-                case "green": color = Color.green; return true;
-                case "blue": color = Color.blue; return true;
-                case "yellow": color = Color.yellow; return true;
-                case "cyan": color = Color.cyan; return true;
-                case "magenta": color = Color.magenta; return true;
-                case "grey": case "gray": color = Color.gray; return true;
-                case "clear": color = Color.clear; return true;
-                default: return false;
-            }
-        }
+        if (s[0] != '#') return false;
         string h = s.Substring(1);
         if (h.Length == 3 || h.Length == 4) { var sb = new System.Text.StringBuilder(); foreach (char ch in h) sb.Append(ch).Append(ch); h = sb.ToString(); }
         if ((h.Length != 6 && h.Length != 8) || !uint.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
@@ -661,16 +475,12 @@ public static class ColorUtility
         color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
         return true;
     }
-    public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
-    public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
 }
 
 public struct Rect : IEquatable<Rect>
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-    public static Rect zero => new(0, 0, 0, 0);
     public float xMin { get => x; set { float m = xMax; x = value; width = m - x; } }
     public float yMin { get => y; set { float m = yMax; y = value; height = m - y; } }
     public float xMax { get => x + width; set => width = value - x; }
@@ -678,12 +488,8 @@ public struct Rect : IEquatable<Rect>
     public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
     public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
     public Vector2 center { get => new(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
-    public Vector2 min => new(xMin, yMin);
-    public Vector2 max => new(xMax, yMax);
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public bool Contains(Vector3 p) => Contains((Vector2)p);
     public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
     public static bool operator ==(Rect a, Rect b) => a.Equals(b);
     public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
     public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
@@ -699,8 +505,6 @@ public class RectOffset
     public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
     public int horizontal => left + right;
     public int vertical => top + bottom;
-    public Rect Add(Rect r) => new(r.x - left, r.y - top, r.width + horizontal, r.height + vertical);
-    public Rect Remove(Rect r) => new(r.x + left, r.y + top, r.width - horizontal, r.height - vertical);
     public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
 }
 
@@ -712,11 +516,6 @@ public struct Bounds : IEquatable<Bounds>
     public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
     public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
     public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
-    public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public void Expand(float a) => extents += Vector3.one * (a * 0.5f);
-    public bool Contains(Vector3 p) => p.x >= min.x && p.y >= min.y && p.z >= min.z && p.x <= max.x && p.y <= max.y && p.z <= max.z;
-    public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
     public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
     public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds o) => center.Equals(o.center) && extents.Equals(o.extents);
@@ -731,6 +530,5 @@ public struct Ray
     public Ray(Vector3 origin, Vector3 direction) { o = origin; d = direction.normalized; }
     public Vector3 origin { get => o; set => o = value; }
     public Vector3 direction { get => d; set => d = value.normalized; }
-    public Vector3 GetPoint(float distance) => o + d * distance;
     public override string ToString() => $"Origin: {o}, Dir: {d}";
 }

@@ -1,14 +1,10 @@
 // Stand-in for UnityEngine's SceneManagement and UI namespaces, which the plug-in imports but does not use (engine not available here)
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name => "";
-        public bool isLoaded => true;
-    }
+    public struct Scene { }
 }
 
 namespace UnityEngine.UI
 {
-    public class Graphic : Behaviour { }
+    public abstract class Graphic : Behaviour { }
 }

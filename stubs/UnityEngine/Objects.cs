@@ -17,18 +17,8 @@ public sealed class DefaultExecutionOrder : Attribute
     public int order { get; }
 }
 
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
-[AttributeUsage(AttributeTargets.Class)]
-public sealed class DisallowMultipleComponent : Attribute { }
 [AttributeUsage(AttributeTargets.Field)]
 public sealed class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class HideInInspector : Attribute { }
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-[AttributeUsage(AttributeTargets.Field)]
-public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string t) { } }
 
 public class Object
 {
@@ -41,7 +31,11 @@ public class Object
 
     public Object() { id = System.Threading.Interlocked.Increment(ref nextId); lock (live) live.Add(this); }
 
-    public string name { get => objName; set => objName = value ?? ""; }
+    public string name
+    {
+        get => this is Component c && c.go is not null ? c.go.name : objName;
+        set { if (this is Component c && c.go is not null) c.go.name = value; else objName = value ?? ""; }
+    }
     public HideFlags hideFlags { get; set; }
     public int GetInstanceID() => id;
     public override string ToString() => $"{name} ({GetType().FullName})";
@@ -60,7 +54,6 @@ public class Object
     internal virtual void OnDestroyInternal() { }
 
     public static void Destroy(Object obj) => DestroyImmediate(obj);
-    public static void Destroy(Object obj, float t) => DestroyImmediate(obj);
     public static void DestroyImmediate(Object obj)
     {
         if (obj is null || obj.destroyed) return;
@@ -72,7 +65,6 @@ public class Object
             if (++deadCount > 256 && deadCount > live.Count / 2) { live.RemoveAll(o => o.destroyed); deadCount = 0; }
         }
     }
-    public static void DontDestroyOnLoad(Object target) { }
 
     public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
     public static Object Instantiate(Object original)
@@ -100,9 +92,8 @@ public class Object
         lock (live) return live.Where(o => !o.destroyed).OfType<T>().Where(o => keep == null || keep(o)).ToList();
     }
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-    public static T[] FindObjectsOfType<T>() where T : Object => All<T>(InScene).ToArray();
+    public static T[] FindObjectsOfType<T>() where T : Object => All<T>(o => InScene(o) && Active(o)).ToArray();
     public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => All<T>(o => InScene(o) && (includeInactive || Active(o))).ToArray();
-    public static Object[] FindObjectsOfType(Type type) => All<Object>(o => type.IsInstanceOfType(o) && InScene(o) && Active(o)).ToArray();
     static bool InScene(Object o) => o is GameObject || o is Component;
     static bool Active(Object o) => o switch { GameObject g => g.activeInHierarchy, Component c => c.gameObject.activeInHierarchy, _ => true };
 }
@@ -117,13 +108,10 @@ public class GameObject : Object
     public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
 
     public Transform transform => (Transform)components[0];
-    public GameObject gameObject => this;
     public string tag { get; set; } = "Untagged";
-    public int layer { get; set; }
     public bool activeSelf => active;
     public bool activeInHierarchy => !destroyed && ActiveTree;
     internal bool ActiveTree => active && (transform.parent is null || transform.parent.gameObject.ActiveTree);
-    public bool CompareTag(string t) => tag == t;
 
     public void SetActive(bool value)
     {
@@ -142,7 +130,6 @@ public class GameObject : Object
         if (type == typeof(Transform)) return transform;
         var c = (Component)Activator.CreateInstance(type, true);
         c.go = this;
-        c.name = name;
         components.Add(c);
         if (c is Behaviour b) b.Attached();
         return c;
@@ -150,21 +137,13 @@ public class GameObject : Object
 
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
     public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
-    public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
     public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-    public Component[] GetComponents(Type t) => components.Where(c => !c.destroyed && t.IsInstanceOfType(c)).ToArray();
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) =>
         transform.SelfAndDescendants().Where(t => includeInactive || t.go.activeInHierarchy).SelectMany(t => t.go.GetComponents<T>()).ToArray();
-    public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
-        transform.SelfAndDescendants().Where(t => includeInactive || t.go.activeInHierarchy).SelectMany(t => t.go.GetComponents(type)).ToArray();
-    public T GetComponentInParent<T>() { for (var t = transform; t is not null; t = t.parent) { var c = t.go.GetComponent<T>(); if (c != null) return c; } return default; }
 
     public static GameObject Find(string name) => All<GameObject>(g => g.activeInHierarchy && g.name == name).FirstOrDefault();
-    public static GameObject FindWithTag(string tag) => All<GameObject>(g => g.activeInHierarchy && g.tag == tag).FirstOrDefault();
-    public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-    public static GameObject[] FindGameObjectsWithTag(string tag) => All<GameObject>(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
     internal override void OnDestroyInternal()
     {
@@ -179,7 +158,7 @@ public class GameObject : Object
 
     internal override Object CloneObject()
     {
-        var copy = new GameObject(name) { tag = tag, layer = layer, hideFlags = hideFlags };
+        var copy = new GameObject(name) { tag = tag, hideFlags = hideFlags };
         copy.active = active;
         var t = transform;
         copy.transform.localPosition = t.localPosition; copy.transform.localRotation = t.localRotation; copy.transform.localScale = t.localScale;
@@ -204,16 +183,11 @@ public class Component : Object
     internal GameObject go;
     public GameObject gameObject => go;
     public Transform transform => go?.transform;
-    public string tag { get => go.tag; set => go.tag = value; }
-    public bool CompareTag(string t) => go.tag == t;
     public T GetComponent<T>() => go.GetComponent<T>();
-    public Component GetComponent(Type t) => go.GetComponent(t);
-    public bool TryGetComponent<T>(out T c) => go.TryGetComponent(out c);
     public T[] GetComponents<T>() => go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
     internal override void OnDestroyInternal() => go?.components.RemoveAll(c => ReferenceEquals(c, this));
     internal virtual Object CloneComponent()
     {
@@ -224,7 +198,7 @@ public class Component : Object
     internal override Object CloneObject() => go.CloneObject() is GameObject g ? g.GetComponent(GetType()) : null;
 }
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal readonly List<Transform> children = new();
     Transform parentT;
@@ -234,12 +208,9 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => localPos; set => localPos = value; }
     public Quaternion localRotation { get => localRot; set => localRot = Quaternion.CheckUnit(value); }
     public Vector3 localScale { get => localScl; set => localScl = value; }
-    public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
     public Transform parent { get => parentT; set => SetParent(value); }
-    public Transform root { get { var t = this; while (t.parentT is not null) t = t.parentT; return t; } }
     public int childCount => children.Count;
     public Transform GetChild(int i) => children[i];
-    public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
     public Vector3 position
     {
@@ -251,7 +222,6 @@ public class Transform : Component, IEnumerable
         get => parentT is null ? localRot : parentT.rotation * localRot;
         set { value = Quaternion.CheckUnit(value); localRot = parentT is null ? value : Quaternion.Normalize(Quaternion.Inverse(parentT.rotation) * value); }
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale { get { var s = localScl; for (var p = parentT; p is not null; p = p.parentT) s = Vector3.Scale(s, p.localScl); return s; } }
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -261,19 +231,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-    public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-
-    public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-    public void Translate(Vector3 d) => position += rotation * d;
-    public void Rotate(Vector3 euler) => localRotation = localRot * Quaternion.Euler(euler);
-    public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-    public void Rotate(Vector3 axis, float angle) => localRotation = localRot * Quaternion.AngleAxis(angle, axis);
-    public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-    public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d, worldUp); }
-    public void LookAt(Transform target) => LookAt(target.position);
 
     public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
@@ -304,10 +261,6 @@ public class Transform : Component, IEnumerable
         }
         return t;
     }
-    public bool IsChildOf(Transform p) { for (var t = this; t is not null; t = t.parentT) if (ReferenceEquals(t, p)) return true; return false; }
-    public void SetAsLastSibling() { if (parentT is null) return; parentT.children.RemoveAll(c => ReferenceEquals(c, this)); parentT.children.Add(this); }
-    public int GetSiblingIndex() => parentT?.children.IndexOf(this) ?? 0;
-    public void DetachChildren() { foreach (var c in children.ToArray()) c.SetParent(null); }
     internal IEnumerable<Transform> SelfAndDescendants()
     {
         yield return this;
@@ -383,7 +336,6 @@ public class Behaviour : Component
 public class MonoBehaviour : Behaviour
 {
     internal List<Coroutine> routines = new();
-    public bool useGUILayout { get; set; } = true;
     internal override Object CloneComponent()
     {
         var m = (MonoBehaviour)base.CloneComponent();
@@ -404,21 +356,9 @@ public class MonoBehaviour : Behaviour
         EngineLoop.StartRoutine(c);
         return c;
     }
-    public Coroutine StartCoroutine(string methodName)
-    {
-        var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        return StartCoroutine((IEnumerator)m.Invoke(this, null));
-    }
     public void StopCoroutine(Coroutine c) { if (c is null) return; c.Stop(); routines.Remove(c); }
     public void StopCoroutine(IEnumerator routine) { foreach (var c in routines.Where(c => c.Root == routine).ToArray()) StopCoroutine(c); }
     public void StopAllCoroutines() { foreach (var c in routines.ToArray()) c.Stop(); routines.Clear(); }
-    public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-    IEnumerator InvokeLater(string methodName, float time)
-    {
-        if (time > 0f) yield return new WaitForSeconds(time);
-        EngineLoop.Send(this, methodName);
-    }
-    public static void print(object message) => Debug.Log(message);
 }
 
 public class YieldInstruction { }
@@ -441,29 +381,4 @@ public sealed class WaitForSeconds : YieldInstruction
     internal readonly float Seconds;
     public WaitForSeconds(float seconds) { Seconds = seconds; }
 }
-public sealed class WaitForSecondsRealtime : YieldInstruction
-{
-    internal readonly float Seconds;
-    public WaitForSecondsRealtime(float seconds) { Seconds = seconds; }
-}
 public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
-public abstract class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public void Reset() { }
-}
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    readonly Func<bool> predicate;
-    public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-    public override bool keepWaiting => !predicate();
-}
-public sealed class WaitWhile : CustomYieldInstruction
-{
-    readonly Func<bool> predicate;
-    public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-    public override bool keepWaiting => predicate();
-}

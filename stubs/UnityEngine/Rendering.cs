@@ -17,9 +17,6 @@ namespace UnityEngine.Rendering
     [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
     public enum VertexAttribute { Position = 0, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
     public enum VertexAttributeFormat { Float32 = 0, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
-    public enum ShadowCastingMode { Off = 0, On, TwoSided, ShadowsOnly }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum DefaultReflectionMode { Skybox = 0, Custom }
 
     public struct VertexAttributeDescriptor
     {
@@ -56,35 +53,6 @@ namespace UnityEngine.Rendering
             set { if ((uint)rgb > 2 || (uint)coefficient > 8) throw new IndexOutOfRangeException("Invalid index!"); c[rgb * 9 + coefficient] = value; }
         }
         public void Clear() => c = default;
-        public void AddAmbientLight(Color color) { c[0] += color.r; c[9] += color.g; c[18] += color.b; }
-        public void AddDirectionalLight(Vector3 d, Color color, float intensity)
-        {
-            var k = color * (2f * intensity);
-            float[] b = Basis(d);
-            float[] w = { 0.282095f, 0.488603f, 0.488603f, 0.488603f, 1.092548f, 1.092548f, 0.315392f, 1.092548f, 0.546274f };
-            for (int i = 0; i < 9; i++)
-            {
-                c[i] += k.r * b[i] * w[i] * ConvolveScale(i);
-                c[9 + i] += k.g * b[i] * w[i] * ConvolveScale(i);
-                c[18 + i] += k.b * b[i] * w[i] * ConvolveScale(i);
-            }
-        }
-        static float ConvolveScale(int i) => i == 0 ? 1f : i < 4 ? 2f / 3f : 1f / 4f;
-        static float[] Basis(Vector3 d) => new[] { 1f, d.y, d.z, d.x, d.x * d.y, d.y * d.z, 3f * d.z * d.z - 1f, d.x * d.z, d.x * d.x - d.y * d.y };
-        public void Evaluate(Vector3[] directions, Color[] results)
-        {
-            float[] w = { 0.282095f, 0.488603f, 0.488603f, 0.488603f, 1.092548f, 1.092548f, 0.315392f, 1.092548f, 0.546274f };
-            for (int n = 0; n < directions.Length && n < results.Length; n++)
-            {
-                float[] b = Basis(directions[n]);
-                var col = new Color(0, 0, 0, 1);
-                for (int i = 0; i < 9; i++) { col.r += c[i] * b[i] * w[i]; col.g += c[9 + i] * b[i] * w[i]; col.b += c[18 + i] * b[i] * w[i]; }
-                results[n] = col;
-            }
-        }
-        public static SphericalHarmonicsL2 operator *(SphericalHarmonicsL2 h, float s) { for (int i = 0; i < 27; i++) h.c[i] *= s; return h; }
-        public static SphericalHarmonicsL2 operator *(float s, SphericalHarmonicsL2 h) => h * s;
-        public static SphericalHarmonicsL2 operator +(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) { for (int i = 0; i < 27; i++) a.c[i] += b.c[i]; return a; }
         public static bool operator ==(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) => a.Equals(b);
         public static bool operator !=(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) => !a.Equals(b);
         public bool Equals(SphericalHarmonicsL2 o) { for (int i = 0; i < 27; i++) if (c[i] != o.c[i]) return false; return true; }
@@ -101,13 +69,9 @@ namespace UnityEngine.Rendering
         readonly List<DrawCall> recorded = new();
         public string name { get; set; } = "";
         public IReadOnlyList<DrawCall> draws => recorded;
-        public int sizeInBytes => recorded.Count * 64;
         public void Clear() => recorded.Clear();
         public void Release() => recorded.Clear();
         public void Dispose() => Release();
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material) => DrawMesh(mesh, matrix, material, 0, -1, null);
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex) => DrawMesh(mesh, matrix, material, submeshIndex, -1, null);
-        public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass) => DrawMesh(mesh, matrix, material, submeshIndex, shaderPass, null);
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex, int shaderPass, MaterialPropertyBlock properties)
         {
             if (mesh is null) throw new ArgumentNullException(nameof(mesh));
@@ -117,13 +81,6 @@ namespace UnityEngine.Rendering
             recorded.Add(new DrawCall { mesh = mesh, matrix = matrix, material = material, submeshIndex = submeshIndex, shaderPass = shaderPass, properties = copy });
         }
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
-        public void SetGlobalFloat(int id, float v) { }
-        public void SetGlobalFloat(string n, float v) { }
-        public void SetGlobalVector(int id, Vector4 v) { }
-        public void SetGlobalColor(int id, Color v) { }
-        public void Blit(Texture source, RenderTexture dest) { }
-        public void Blit(Texture source, RenderTexture dest, Material mat) { }
-        public void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
     }
 }
 
@@ -131,7 +88,6 @@ namespace UnityEngine
 {
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
     [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, Default = 7, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, RGB111110Float = 22, DefaultHDR = 9 }
@@ -140,24 +96,19 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum CubemapFace { Unknown = -1, PositiveX = 0, NegativeX = 1, PositiveY = 2, NegativeY = 3, PositiveZ = 4, NegativeZ = 5 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-        public static ScriptableObject CreateInstance(Type t) => (ScriptableObject)Activator.CreateInstance(t, true);
     }
 
     public sealed class Camera : Behaviour
     {
         public delegate void CameraCallback(Camera cam);
-        public static CameraCallback onPreCull, onPreRender, onPostRender;
-        public static Camera current { get; internal set; }
+        public static CameraCallback onPreCull, onPostRender;
         public static Camera main => All<Camera>(c => c.isActiveAndEnabled && c.gameObject.tag == "MainCamera").FirstOrDefault();
         public static Camera[] allCameras => All<Camera>(c => c.isActiveAndEnabled).OrderBy(c => c.depth).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         readonly Dictionary<CameraEvent, List<CommandBuffer>> buffers = new();
         float? aspectSet;
@@ -166,40 +117,22 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public CameraType cameraType { get; set; } = CameraType.Game;
         public DepthTextureMode depthTextureMode { get; set; }
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
-        public int cullingMask { get; set; } = -1;
-        public bool allowHDR { get; set; } = true;
-        public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture ? targetTexture.height : Screen.height;
-        public Rect pixelRect => new(0, 0, pixelWidth, pixelHeight);
-        public Rect rect { get; set; } = new(0, 0, 1, 1);
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
         public float aspect { get => aspectSet ?? (float)pixelWidth / pixelHeight; set => aspectSet = value; }
-        public void ResetAspect() => aspectSet = null;
-        public Vector3 velocity => Vector3.zero;
 
         public Matrix4x4 worldToCameraMatrix
         {
             get => viewSet ?? Matrix4x4.Scale(new Vector3(1, 1, -1)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
             set => viewSet = value;
         }
-        public void ResetWorldToCameraMatrix() => viewSet = null;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix
         {
-            get => projSet ?? (orthographic
-                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
-                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
+            get => projSet ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
             set => projSet = value;
         }
-        public void ResetProjectionMatrix() => projSet = null;
-        public Matrix4x4 nonJitteredProjectionMatrix => projectionMatrix;
-        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
 
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
@@ -208,23 +141,6 @@ namespace UnityEngine
             if (clip.w == 0f) return new Vector3(0.5f, 0.5f, -view.z);
             return new Vector3((clip.x / clip.w + 1f) * 0.5f, (clip.y / clip.w + 1f) * 0.5f, -view.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-        public Vector3 ViewportToWorldPoint(Vector3 v)
-        {
-            var inv = (projectionMatrix * worldToCameraMatrix).inverse;
-            var ndc = new Vector3(2f * v.x - 1f, 2f * v.y - 1f, 0f);
-            var near = inv.MultiplyPoint(new Vector3(ndc.x, ndc.y, -1f));
-            var far = inv.MultiplyPoint(new Vector3(ndc.x, ndc.y, 1f));
-            var camPos = transform.position;
-            var dir = (far - near).normalized;
-            var fwd = cameraToWorldMatrix.MultiplyVector(new Vector3(0, 0, -1)).normalized;
-            float along = Vector3.Dot(dir, fwd);
-            if (orthographic || along <= 0f) return near + dir * (v.z - nearClipPlane);
-            return camPos + dir * (v.z / along);
-        }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(ScreenToViewportPoint(s));
-        public Vector3 ScreenToViewportPoint(Vector3 s) => new(s.x / pixelWidth, s.y / pixelHeight, s.z);
-        public Vector3 ViewportToScreenPoint(Vector3 v) => new(v.x * pixelWidth, v.y * pixelHeight, v.z);
         public Ray ViewportPointToRay(Vector3 v)
         {
             var inv = (projectionMatrix * worldToCameraMatrix).inverse;
@@ -232,7 +148,6 @@ namespace UnityEngine
             var far = inv.MultiplyPoint(new Vector3(2f * v.x - 1f, 2f * v.y - 1f, 1f));
             return new Ray(near, far - near);
         }
-        public Ray ScreenPointToRay(Vector3 s) => ViewportPointToRay(ScreenToViewportPoint(s));
 
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
@@ -240,11 +155,7 @@ namespace UnityEngine
             list.Add(buffer);
         }
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { if (buffers.TryGetValue(evt, out var list)) list.Remove(buffer); }
-        public void RemoveCommandBuffers(CameraEvent evt) => buffers.Remove(evt);
-        public void RemoveAllCommandBuffers() => buffers.Clear();
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.TryGetValue(evt, out var list) ? list.ToArray() : Array.Empty<CommandBuffer>();
-        public int commandBufferCount => buffers.Values.Sum(l => l.Count);
-        public void Render() { }
     }
 
     public class Texture : Object
@@ -254,16 +165,11 @@ namespace UnityEngine
         public virtual int height { get => h; set => h = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public virtual bool isReadable => false;
         public uint updateCount { get; internal set; }
         public bool isDataSRGB { get; internal set; } = true;
-        public Vector2 texelSize => new(1f / Mathf.Max(1, width), 1f / Mathf.Max(1, height));
-        public void IncrementUpdateCount() => updateCount++;
         internal void SetSize(int width, int height) { w = width; h = height; }
 
         internal static bool EightBit(TextureFormat f) => f is TextureFormat.RGBA32 or TextureFormat.ARGB32 or TextureFormat.RGB24 or TextureFormat.BGRA32 or TextureFormat.Alpha8 or TextureFormat.R8 or TextureFormat.RGB565;
@@ -295,8 +201,6 @@ namespace UnityEngine
             var fill = new Color(0.8039216f, 0.8039216f, 0.8039216f, 0.8039216f);
             for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(format, fill);
         }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); t.Apply(); return t; } }
-        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(new Color(0, 0, 0, 0), 16).ToArray()); t.Apply(); return t; } }
         public override bool isReadable => readable;
         public override int mipmapCount => MipCount(width, height, mips);
 
@@ -308,28 +212,8 @@ namespace UnityEngine
             return y * width + x;
         }
         public void SetPixel(int x, int y, Color c) { CheckReadable(); if (x < 0 || y < 0 || x >= width || y >= height) return; pixels[y * width + x] = Store(format, c); }
-        public void SetPixel(int x, int y, Color c, int mip) => SetPixel(x, y, c);
         public Color GetPixel(int x, int y) { CheckReadable(); return pixels[Index(x, y)]; }
-        public Color GetPixel(int x, int y, int mip) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            CheckReadable();
-            float fx = u * width - 0.5f, fy = v * height - 0.5f;
-            int x0 = Mathf.FloorToInt(fx), y0 = Mathf.FloorToInt(fy);
-            float tx = fx - x0, ty = fy - y0;
-            var a = Color.LerpUnclamped(pixels[Index(x0, y0)], pixels[Index(x0 + 1, y0)], tx);
-            var b = Color.LerpUnclamped(pixels[Index(x0, y0 + 1)], pixels[Index(x0 + 1, y0 + 1)], tx);
-            return Color.LerpUnclamped(a, b, ty);
-        }
         public Color[] GetPixels() { CheckReadable(); return (Color[])pixels.Clone(); }
-        public Color[] GetPixels(int mip) => GetPixels();
-        public Color[] GetPixels(int x, int y, int w, int h)
-        {
-            CheckReadable();
-            var r = new Color[w * h];
-            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) r[j * w + i] = pixels[(y + j) * width + x + i];
-            return r;
-        }
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
         public void SetPixels(Color[] colors, int mip)
         {
@@ -338,13 +222,7 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(format, colors[i]);
         }
-        public void SetPixels(int x, int y, int w, int h, Color[] colors)
-        {
-            CheckReadable();
-            for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) pixels[(y + j) * width + x + i] = Store(format, colors[j * w + i]);
-        }
         public Color32[] GetPixels32() { CheckReadable(); return pixels.Select(c => (Color32)c).ToArray(); }
-        public Color32[] GetPixels32(int mip) => GetPixels32();
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int mip)
         {
@@ -360,7 +238,6 @@ namespace UnityEngine
             var bytes = MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex));
             LoadBytes(bytes);
         }
-        public void LoadRawTextureData(byte[] data) { CheckReadable(); LoadBytes(data); }
         void LoadBytes(ReadOnlySpan<byte> bytes)
         {
             int n = pixels.Length;
@@ -377,13 +254,6 @@ namespace UnityEngine
                 default: throw new NotSupportedException($"SetPixelData for {format} is not supported by the stand-in.");
             }
         }
-        public byte[] GetRawTextureData()
-        {
-            CheckReadable();
-            var r = new byte[pixels.Length * 4];
-            for (int i = 0; i < pixels.Length; i++) { Color32 c = pixels[i]; r[i * 4] = c.r; r[i * 4 + 1] = c.g; r[i * 4 + 2] = c.b; r[i * 4 + 3] = c.a; }
-            return r;
-        }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
@@ -392,7 +262,6 @@ namespace UnityEngine
             updateCount++;
             if (makeNoLongerReadable) readable = false;
         }
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mips);
         public bool Reinitialize(int width, int height, TextureFormat textureFormat, bool hasMipMap)
         {
             CheckReadable();
@@ -401,7 +270,6 @@ namespace UnityEngine
             pixels = new Color[width * height];
             return true;
         }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
         internal override Object CloneObject()
         {
             var t = (Texture2D)base.CloneObject();
@@ -428,10 +296,8 @@ namespace UnityEngine
         public override int mipmapCount => MipCount(width, width, mips);
         void CheckReadable() { if (!readable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts."); }
         public void SetPixel(CubemapFace face, int x, int y, Color c) { CheckReadable(); if (x < 0 || y < 0 || x >= width || y >= width) return; faces[(int)face][y * width + x] = Store(format, c); }
-        public void SetPixel(CubemapFace face, int x, int y, Color c, int mip) => SetPixel(face, x, y, c);
         public Color GetPixel(CubemapFace face, int x, int y) { CheckReadable(); return faces[(int)face][Mathf.Clamp(y, 0, width - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
         public Color[] GetPixels(CubemapFace face) { CheckReadable(); return (Color[])faces[(int)face].Clone(); }
-        public Color[] GetPixels(CubemapFace face, int mip) => GetPixels(face);
         public void SetPixels(Color[] colors, CubemapFace face) => SetPixels(colors, face, 0);
         public void SetPixels(Color[] colors, CubemapFace face, int mip)
         {
@@ -473,18 +339,9 @@ namespace UnityEngine
         }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public bool sRGB => isDataSRGB;
         public bool Create() { created = true; return true; }
         public void Release() => created = false;
         public bool IsCreated() => created;
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -534,10 +391,6 @@ namespace UnityEngine
         public bool isSupported { get; internal set; } = true;
         public int passCount { get; internal set; } = 1;
         public int renderQueue { get; internal set; } = 2000;
-        public int maximumLOD { get; set; } = -1;
-        public int GetPropertyCount() => properties.Count;
-        public string GetPropertyName(int i) => properties.ElementAt(i);
-        public int FindPropertyIndex(string n) => properties.ToList().IndexOf(n);
 
         public static int PropertyToID(string name)
         {
@@ -553,10 +406,6 @@ namespace UnityEngine
         public static void SetGlobalFloat(int id, float v) => Set(id, v);
         public static float GetGlobalFloat(string n) => Get(PropertyToID(n), 0f);
         public static float GetGlobalFloat(int id) => Get(id, 0f);
-        public static void SetGlobalInt(string n, int v) => Set(PropertyToID(n), (float)v);
-        public static void SetGlobalInt(int id, int v) => Set(id, (float)v);
-        public static int GetGlobalInt(string n) => (int)Get(PropertyToID(n), 0f);
-        public static int GetGlobalInt(int id) => (int)Get(id, 0f);
         public static void SetGlobalColor(string n, Color v) => Set(PropertyToID(n), (Vector4)v);
         public static void SetGlobalColor(int id, Color v) => Set(id, (Vector4)v);
         public static Color GetGlobalColor(string n) => Get(PropertyToID(n), Vector4.zero);
@@ -565,10 +414,6 @@ namespace UnityEngine
         public static void SetGlobalVector(int id, Vector4 v) => Set(id, v);
         public static Vector4 GetGlobalVector(string n) => Get(PropertyToID(n), Vector4.zero);
         public static Vector4 GetGlobalVector(int id) => Get(id, Vector4.zero);
-        public static void SetGlobalMatrix(string n, Matrix4x4 v) => Set(PropertyToID(n), v);
-        public static void SetGlobalMatrix(int id, Matrix4x4 v) => Set(id, v);
-        public static Matrix4x4 GetGlobalMatrix(string n) => Get(PropertyToID(n), Matrix4x4.identity);
-        public static Matrix4x4 GetGlobalMatrix(int id) => Get(id, Matrix4x4.identity);
         public static void SetGlobalTexture(string n, Texture v) => Set(PropertyToID(n), v);
         public static void SetGlobalTexture(int id, Texture v) => Set(id, v);
         public static Texture GetGlobalTexture(string n) => Get<Texture>(PropertyToID(n), null);
@@ -600,10 +445,6 @@ namespace UnityEngine
         public int renderQueue { get => queue >= 0 ? queue : sh ? sh.renderQueue : 2000; set => queue = value; }
         public int passCount => sh ? sh.passCount : 0;
         public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); foreach (var k in value ?? Array.Empty<string>()) keywords.Add(k); } }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
 
         public void CopyPropertiesFromMaterial(Material m)
         {
@@ -615,10 +456,6 @@ namespace UnityEngine
         }
         public bool HasProperty(string n) => sh && sh.properties.Contains(n) || values.ContainsKey(Shader.PropertyToID(n));
         public bool HasProperty(int id) => values.ContainsKey(id) || sh && sh.properties.Any(p => Shader.PropertyToID(p) == id);
-        public bool HasFloat(string n) => HasProperty(n);
-        public bool HasColor(string n) => HasProperty(n);
-        public bool HasVector(string n) => HasProperty(n);
-        public bool HasTexture(string n) => HasProperty(n);
         T Get<T>(int id, T fallback) => values.TryGetValue(id, out var v) && v is T t ? t : fallback;
 
         public void SetFloat(string n, float v) => values[Shader.PropertyToID(n)] = v;
@@ -629,8 +466,6 @@ namespace UnityEngine
         public void SetInt(int id, int v) => values[id] = (float)v;
         public int GetInt(string n) => (int)Get(Shader.PropertyToID(n), 0f);
         public int GetInt(int id) => (int)Get(id, 0f);
-        public void SetInteger(string n, int v) => SetInt(n, v);
-        public int GetInteger(string n) => GetInt(n);
         public void SetColor(string n, Color v) => values[Shader.PropertyToID(n)] = (Vector4)v;
         public void SetColor(int id, Color v) => values[id] = (Vector4)v;
         public Color GetColor(string n) => Get(Shader.PropertyToID(n), Vector4.zero);
@@ -639,16 +474,10 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 v) => values[id] = v;
         public Vector4 GetVector(string n) => Get(Shader.PropertyToID(n), Vector4.zero);
         public Vector4 GetVector(int id) => Get(id, Vector4.zero);
-        public void SetMatrix(string n, Matrix4x4 v) => values[Shader.PropertyToID(n)] = v;
-        public void SetMatrix(int id, Matrix4x4 v) => values[id] = v;
-        public Matrix4x4 GetMatrix(string n) => Get(Shader.PropertyToID(n), Matrix4x4.identity);
         public void SetTexture(string n, Texture v) => values[Shader.PropertyToID(n)] = v;
         public void SetTexture(int id, Texture v) => values[id] = v;
         public Texture GetTexture(string n) => Get<Texture>(Shader.PropertyToID(n), null);
         public Texture GetTexture(int id) => Get<Texture>(id, null);
-        public void SetFloatArray(string n, float[] v) => values[Shader.PropertyToID(n)] = (float[])v.Clone();
-        public void SetVectorArray(string n, Vector4[] v) => values[Shader.PropertyToID(n)] = (Vector4[])v.Clone();
-        public void SetVectorArray(int id, Vector4[] v) => values[id] = (Vector4[])v.Clone();
 
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
@@ -668,7 +497,6 @@ namespace UnityEngine
         public void SetFloat(int id, float v) => values[id] = v;
         public float GetFloat(string n) => Get(Shader.PropertyToID(n), 0f);
         public float GetFloat(int id) => Get(id, 0f);
-        public void SetInt(string n, int v) => values[Shader.PropertyToID(n)] = (float)v;
         public void SetColor(string n, Color v) => values[Shader.PropertyToID(n)] = (Vector4)v;
         public void SetColor(int id, Color v) => values[id] = (Vector4)v;
         public Color GetColor(string n) => Get(Shader.PropertyToID(n), Vector4.zero);
@@ -677,12 +505,10 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 v) => values[id] = v;
         public Vector4 GetVector(string n) => Get(Shader.PropertyToID(n), Vector4.zero);
         public Vector4 GetVector(int id) => Get(id, Vector4.zero);
-        public void SetMatrix(string n, Matrix4x4 v) => values[Shader.PropertyToID(n)] = v;
         public void SetTexture(string n, Texture v) => values[Shader.PropertyToID(n)] = v;
         public void SetTexture(int id, Texture v) => values[id] = v;
         public Texture GetTexture(string n) => Get<Texture>(Shader.PropertyToID(n), null);
         public Texture GetTexture(int id) => Get<Texture>(id, null);
-        public bool HasProperty(string n) => values.ContainsKey(Shader.PropertyToID(n));
     }
 
     public sealed class Mesh : Object
@@ -702,7 +528,6 @@ namespace UnityEngine
 
         public Mesh() { name = ""; }
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => true;
         public int vertexCount { get { Decode(); return verts.Length; } }
         public Bounds bounds { get => box; set => box = value; }
         public int subMeshCount
@@ -711,12 +536,8 @@ namespace UnityEngine
             set { while (subs.Count < value) subs.Add(new Sub()); if (value < subs.Count) subs.RemoveRange(Math.Max(value, 0), subs.Count - Math.Max(value, 0)); }
         }
         public Vector3[] vertices { get { Decode(); return (Vector3[])verts.Clone(); } set { Decode(); verts = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); layout = null; if (verts.Length > 0) RecalculateBounds(); } }
-        public Vector3[] normals { get { Decode(); return (Vector3[])norms.Clone(); } set => norms = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
-        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = (Vector4[])(value ?? Array.Empty<Vector4>()).Clone(); }
         public Color[] colors { get { Decode(); return (Color[])cols.Clone(); } set { Decode(); cols = (Color[])(value ?? Array.Empty<Color>()).Clone(); } }
-        public Color32[] colors32 { get { Decode(); return cols.Select(c => (Color32)c).ToArray(); } set { Decode(); cols = (value ?? Array.Empty<Color32>()).Select(c => (Color)c).ToArray(); } }
         public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
-        public Vector2[] uv2 { get => (Vector2[])uv1.Clone(); set => uv1 = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
         public int[] triangles
         {
             get => subs.Where(s => s.topology == MeshTopology.Triangles).SelectMany(s => s.indices).ToArray();
@@ -724,15 +545,8 @@ namespace UnityEngine
         }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetVertices(List<Vector3> v, int start, int length) => vertices = v.GetRange(start, length).ToArray();
-        public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetColors(Color[] c) => colors = c;
-        public void SetColors(List<Color32> c) => colors32 = c.ToArray();
-        public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); else if (channel == 1) uv2 = v.ToArray(); }
-        public void SetUVs(int channel, Vector2[] v) { if (channel == 0) uv = v; else if (channel == 1) uv2 = v; }
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(vertices); }
-        public void GetColors(List<Color> into) { into.Clear(); into.AddRange(colors); }
 
         public void SetTriangles(int[] t, int submesh) => SetTriangles(t, submesh, true);
         public void SetTriangles(int[] t, int submesh, bool calculateBounds) => SetIndices(t, MeshTopology.Triangles, submesh, calculateBounds);
@@ -755,8 +569,6 @@ namespace UnityEngine
         }
         public int[] GetIndices(int submesh) => (int[])subs[submesh].indices.Clone();
         public int[] GetTriangles(int submesh) => subs[submesh].topology == MeshTopology.Triangles ? GetIndices(submesh) : Array.Empty<int>();
-        public MeshTopology GetTopology(int submesh) => subs[submesh].topology;
-        public SubMeshDescriptor GetSubMesh(int index) => subs[index].desc;
 
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {
@@ -769,8 +581,6 @@ namespace UnityEngine
         int Stride(int stream) => layout.Where(a => a.stream == stream).Sum(a => a.Size);
         public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
             => WriteStream(MemoryMarshal.AsBytes(data.AsSpan(dataStart, count)), meshBufferStart, stream);
-        public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-            => SetVertexBufferData(data.ToArray(), dataStart, meshBufferStart, count, stream, flags);
         void WriteStream(ReadOnlySpan<byte> bytes, int meshBufferStart, int stream)
         {
             if (layout is null || stream >= streams.Length) throw new ArgumentException("SetVertexBufferData: vertex buffer layout not set for this stream");
@@ -824,8 +634,6 @@ namespace UnityEngine
             if (meshBufferStart + count > indexBuffer.Length) throw new ArgumentException("SetIndexBufferData: data exceeds the index buffer size");
             for (int i = 0; i < count; i++) indexBuffer[meshBufferStart + i] = Convert.ToInt32(data[dataStart + i]);
         }
-        public void SetIndexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-            => SetIndexBufferData(data.ToArray(), dataStart, meshBufferStart, count, flags);
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
         {
             if (index >= subs.Count) subMeshCount = index + 1;
@@ -851,22 +659,7 @@ namespace UnityEngine
             foreach (var v in verts) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
             box = new Bounds((min + max) * 0.5f, max - min);
         }
-        public void RecalculateNormals()
-        {
-            Decode();
-            var n = new Vector3[verts.Length];
-            var t = triangles;
-            for (int i = 0; i + 2 < t.Length; i += 3)
-            {
-                var f = Vector3.Cross(verts[t[i + 1]] - verts[t[i]], verts[t[i + 2]] - verts[t[i]]);
-                n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-            }
-            norms = n.Select(v => v.normalized).ToArray();
-        }
-        public void RecalculateTangents() { }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
@@ -893,12 +686,7 @@ namespace UnityEngine
         Material[] mats = Array.Empty<Material>();
         bool instanced;
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public bool forceRenderingOff { get; set; }
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public Bounds bounds { get; set; }
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
         public Material material
@@ -918,30 +706,14 @@ namespace UnityEngine
             for (int i = 0; i < mats.Length; i++)
                 if (mats[i]) { var n = new Material(mats[i]); n.name = mats[i].name + " (Instance)"; mats[i] = n; }
         }
-        MaterialPropertyBlock block;
-        public void SetPropertyBlock(MaterialPropertyBlock b) { block = b is null ? null : new MaterialPropertyBlock(); block?.CopyFrom(b); }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (block != null) dest.CopyFrom(block); }
     }
     public class MeshRenderer : Renderer { }
-    public sealed class MeshFilter : Component
-    {
-        public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
-    }
 
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
     }
 
     public static class RenderSettings
@@ -951,18 +723,11 @@ namespace UnityEngine
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new(0.5f, 0.5f, 0.5f, 1f);
         public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
-        public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;
         public static Color ambientSkyColor { get; set; } = new(0.212f, 0.227f, 0.259f, 1f);
         public static Color ambientEquatorColor { get; set; } = new(0.114f, 0.125f, 0.133f, 1f);
         public static Color ambientGroundColor { get; set; } = new(0.047f, 0.043f, 0.035f, 1f);
         public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
-        public static float ambientIntensity { get; set; } = 1f;
         public static SphericalHarmonicsL2 ambientProbe { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
-        public static DefaultReflectionMode defaultReflectionMode { get; set; }
-        public static Texture customReflectionTexture { get; set; }
     }
 
     public static class Graphics
@@ -970,77 +735,37 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
-        public static void Blit(Texture source, Material mat) { }
-        public static void Blit(Texture source, Material mat, int pass) { }
-        public static void ExecuteCommandBuffer(CommandBuffer buffer) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawTexture(Rect r, Texture t) { }
-        public static void DrawTexture(Rect r, Texture t, Material m) { }
     }
 
     public static class GL
     {
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
-        public static Matrix4x4 modelview { get; set; } = Matrix4x4.identity;
-        public static bool invertCulling { get; set; }
-        public static bool sRGBWrite { get; set; }
+        public const int TRIANGLES = 4, QUADS = 7;
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadOrtho() { }
-        public static void LoadPixelMatrix() { }
-        public static void LoadIdentity() { }
-        public static void LoadProjectionMatrix(Matrix4x4 m) { }
-        public static void MultMatrix(Matrix4x4 m) { }
         public static void Begin(int mode) { }
         public static void End() { }
         public static void Color(Color c) { }
         public static void Vertex3(float x, float y, float z) { }
-        public static void Vertex(Vector3 v) { }
-        public static void TexCoord2(float x, float y) { }
-        public static void TexCoord(Vector3 v) { }
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
-        public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventId) { }
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.All<Object>(o => type.IsInstanceOfType(o)).ToArray();
-        public static T Load<T>(string path) where T : Object => null;
-        public static void UnloadAsset(Object o) { }
-        public static AsyncOperation UnloadUnusedAssets() => new();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1f;
     }
 
     public sealed class AssetBundle : Object
     {
         AssetBundle() { }
         public static AssetBundle LoadFromMemory(byte[] binary) => null;
-        public static AssetBundle LoadFromMemory(byte[] binary, uint crc) => null;
-        public static AssetBundle LoadFromFile(string path) => null;
         public T LoadAsset<T>(string name) where T : Object => null;
-        public Object LoadAsset(string name, Type type) => null;
-        public T[] LoadAllAssets<T>() where T : Object => Array.Empty<T>();
-        public string[] GetAllAssetNames() => Array.Empty<string>();
         public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
     }
 
     public struct LayerMask
     {
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        int mask;
-        public int value { get => mask; set => mask = value; }
-        public static implicit operator int(LayerMask m) => m.mask;
-        public static implicit operator LayerMask(int i) => new() { mask = i };
         public static int NameToLayer(string n) => Array.IndexOf(names, n) is int i && i >= 0 && n != "" ? i : -1;
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -1050,27 +775,8 @@ namespace UnityEngine
     }
 
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public class Collider : Component { }
-    public struct RaycastHit
-    {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Collider collider => null;
-        public Transform transform => null;
-    }
-
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit) { hit = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance) { hit = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { hit = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) { hit = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask) { hit = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) { hit = default; return false; }
     }
 }

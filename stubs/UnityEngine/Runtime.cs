@@ -14,25 +14,18 @@ public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
 
 public static class Debug
 {
-    public static bool isDebugBuild => false;
     public static void Log(object message) => Emit(LogType.Log, message);
     public static void Log(object message, Object context) => Emit(LogType.Log, message);
-    public static void LogFormat(string format, params object[] args) => Emit(LogType.Log, string.Format(format, args));
     public static void LogWarning(object message) => Emit(LogType.Warning, message);
     public static void LogWarning(object message, Object context) => Emit(LogType.Warning, message);
-    public static void LogWarningFormat(string format, params object[] args) => Emit(LogType.Warning, string.Format(format, args));
     public static void LogError(object message) => Emit(LogType.Error, message);
     public static void LogError(object message, Object context) => Emit(LogType.Error, message);
-    public static void LogErrorFormat(string format, params object[] args) => Emit(LogType.Error, string.Format(format, args));
     public static void LogException(Exception e) => LogException(e, null);
     public static void LogException(Exception e, Object context)
     {
         if (e == null) return;
         Application.Raise($"{e.GetType().FullName}: {e.Message}", e.StackTrace ?? "", LogType.Exception);
     }
-    public static void Assert(bool condition) { if (!condition) Emit(LogType.Assert, "Assertion failed"); }
-    public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-    public static void DrawRay(Vector3 a, Vector3 d, Color c) { }
     static void Emit(LogType type, object message)
     {
         string trace = Application.GetStackTraceLogType(type) == StackTraceLogType.None ? "" : new System.Diagnostics.StackTrace(2, false).ToString();
@@ -44,8 +37,6 @@ public static class Application
 {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
-    public static event LogCallback logMessageReceivedThreaded;
-    public static event Action quitting;
     static readonly Dictionary<LogType, StackTraceLogType> traces = new()
     {
         [LogType.Error] = StackTraceLogType.ScriptOnly, [LogType.Assert] = StackTraceLogType.ScriptOnly, [LogType.Warning] = StackTraceLogType.None,
@@ -59,47 +50,31 @@ public static class Application
         raising = true;
         try
         {
-            logMessageReceivedThreaded?.Invoke(message, trace, type);
             logMessageReceived?.Invoke(message, trace, type);
         }
         catch (Exception e) { Console.Error.WriteLine("Exception in a log handler: " + e); }
         finally { raising = false; }
     }
-    internal static void Quit(bool raise) { if (raise) quitting?.Invoke(); }
 
     public static StackTraceLogType GetStackTraceLogType(LogType t) { lock (traces) return traces[t]; }
     public static void SetStackTraceLogType(LogType t, StackTraceLogType s) { lock (traces) traces[t] = s; }
     public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
     public static string unityVersion => "6000.0.75f1";
-    public static string version => "1.0";
     public static bool isFocused => true;
-    public static bool isPlaying => true;
-    public static bool isEditor => false;
-    public static bool isBatchMode => EngineLoop.GraphicsDevice == GraphicsDeviceType.Null;
-    public static bool runInBackground { get; set; } = true;
-    public static int targetFrameRate { get; set; } = -1;
     public static string persistentDataPath => Path.Combine(Path.GetTempPath(), "unity-standin-persistent");
-    public static string dataPath => AppContext.BaseDirectory;
-    public static void Quit() => Quit(true);
 }
 
 public static class Time
 {
     public static float time { get; internal set; }
-    public static double timeAsDouble => time;
     public static float unscaledTime { get; internal set; }
-    public static double unscaledTimeAsDouble => unscaledTime;
     public static float deltaTime { get; internal set; }
     public static float unscaledDeltaTime { get; internal set; }
-    public static float smoothDeltaTime => deltaTime;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; internal set; }
     public static float realtimeSinceStartup { get; internal set; }
-    public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
     internal static void Advance(float dt)
     {
-        deltaTime = dt * timeScale;
+        deltaTime = dt;
         unscaledDeltaTime = dt;
         time += deltaTime;
         unscaledTime += dt;
@@ -112,32 +87,21 @@ public static class Screen
 {
     public static int width => 1920;
     public static int height => 1080;
-    public static float dpi => 96f;
-    public static bool fullScreen => true;
 }
 
 public static class SystemInfo
 {
     public static GraphicsDeviceType graphicsDeviceType => EngineLoop.GraphicsDevice;
     public static string graphicsDeviceName => EngineLoop.GraphicsDevice == GraphicsDeviceType.Null ? "Null Device" : "Stand-in GPU";
-    public static string graphicsDeviceVersion => EngineLoop.GraphicsDevice.ToString();
-    public static int graphicsMemorySize => EngineLoop.GraphicsDevice == GraphicsDeviceType.Null ? 0 : 4096;
-    public static int maxCubemapSize => EngineLoop.GraphicsDevice == GraphicsDeviceType.Null ? 0 : 16384;
-    public static int maxTextureSize => EngineLoop.GraphicsDevice == GraphicsDeviceType.Null ? 0 : 16384;
+    public static int maxCubemapSize => 16384;
     public static string processorType => System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture + " processor";
-    public static int processorCount => Environment.ProcessorCount;
-    public static int systemMemorySize => 16384;
-    public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
-    public static bool supportsComputeShaders => EngineLoop.GraphicsDevice != GraphicsDeviceType.Null;
     public static bool SupportsRenderTextureFormat(RenderTextureFormat f) => EngineLoop.GraphicsDevice != GraphicsDeviceType.Null;
-    public static bool SupportsTextureFormat(TextureFormat f) => EngineLoop.GraphicsDevice != GraphicsDeviceType.Null;
 }
 
 public static class QualitySettings
 {
     public static ColorSpace activeColorSpace => ColorSpace.Linear;
     public static int vSyncCount { get; set; } = 1;
-    public static int antiAliasing { get; set; }
 }
 
 public enum KeyCode
@@ -166,17 +130,7 @@ public static class Input
     }
     public static bool GetKeyDown(KeyCode k) => down.Contains(k);
     public static bool GetKey(KeyCode k) => held.Contains(k);
-    public static bool GetKeyUp(KeyCode k) => false;
-    public static bool anyKey => held.Count > 0;
-    public static bool anyKeyDown => down.Count > 0;
     public static bool GetMouseButton(int button) => false;
-    public static bool GetMouseButtonDown(int button) => false;
-    public static bool GetMouseButtonUp(int button) => false;
-    public static Vector3 mousePosition => new(Screen.width / 2f, Screen.height / 2f, 0f);
-    public static Vector2 mouseScrollDelta => Vector2.zero;
-    public static string inputString => "";
-    public static float GetAxis(string axis) => 0f;
-    public static float GetAxisRaw(string axis) => 0f;
 }
 
 public static class Cursor
