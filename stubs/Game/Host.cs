@@ -280,7 +280,9 @@ public sealed class Host : IDisposable
     {
         var controls = EngineLoop.Controls;
         if (controls.Count == 0) Print("panel: nothing drawn");
-        foreach (GuiControl c in controls) Print(c.Kind + " | " + c.Label + " | " + c.Value + " | " + (c.Enabled ? "enabled" : "disabled"));
+        // Kind: label [= value] [(disabled)]
+        foreach (GuiControl c in controls)
+            Print(c.Kind + ": " + c.Label + (string.IsNullOrEmpty(c.Value) ? "" : " = " + c.Value) + (c.Enabled ? "" : " (disabled)"));
     }
 
     void InputLine()
