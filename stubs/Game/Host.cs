@@ -210,6 +210,7 @@ public sealed class Host : IDisposable
                     Print("lang: " + rest);
                     break;
                 case "moon": Moon(words); break;
+                case "rotate": Rotate(words); break;
                 case "quit":
                     Finished = true;
                     Print("quit");
@@ -341,13 +342,23 @@ public sealed class Host : IDisposable
             + " _AuroraGradientBlend=" + Shader.GetGlobalFloat("_AuroraGradientBlend").ToString("F3", Inv)
             + " _AuroraGradientCurrent=" + Name(Shader.GetGlobalTexture("_AuroraGradientCurrent"))
             + " _AuroraGradientNext=" + Name(Shader.GetGlobalTexture("_AuroraGradientNext")));
+        // The camera's after-skybox draws that carry a texture (sky discs) or use the sky shader (horizon dome).
+        var draws = new List<string>();
+        if (Camera.main)
+            foreach (CommandBuffer buffer in Camera.main.GetCommandBuffers(CameraEvent.AfterSkybox))
+                foreach (CommandBuffer.DrawCall d in buffer.draws)
+                    if (d.properties != null && d.properties.GetTexture("_MainTex"))
+                        draws.Add("disc " + Name(d.properties.GetTexture("_MainTex")) + " colour=" + Format(d.properties.GetColor("_Color")));
+                    else if (d.material.shader && d.material.shader.name == "Custom/SkyboxProcedural")
+                        draws.Add("dome " + d.mesh.name + " y offset=" + d.matrix.m13.ToString("F3", Inv) + " _AuroraStrength=" + (d.properties != null ? d.properties.GetFloat("_AuroraStrength") : 0f).ToString("F3", Inv));
+        lines.Add("sky draws: " + (draws.Count == 0 ? "none" : string.Join("; ", draws)));
         Light sun = RenderSettings.sun;
         lines.Add("sun: sky dir=" + Format((Vector3)Shader.GetGlobalVector(EnvMan.s_skyboxSunDir)) + " light dir=" + Format((Vector3)Shader.GetGlobalVector(EnvMan.s_sunDir))
             + (sun ? " light intensity=" + sun.intensity.ToString("F3", Inv) + " colour=" + Format(sun.color) : ""));
         return lines;
     }
 
-    // aim x y z | sun (the sky's sun in the last camera pass) | <object name>
+    // aim x y z | sun (the sky's sun in the last camera pass) | hr <HR> (a catalogue star where the plug-in places it) | <object name>
     void Aim(string[] words, string rest)
     {
         Camera camera = Camera.main;
@@ -355,6 +366,7 @@ public sealed class Host : IDisposable
         CameraPass pass = camera.GetComponent<CameraPass>();
         Vector3 dir;
         if (words.Length == 4) dir = Vector(words, 1);
+        else if (words.Length == 3 && words[1].Equals("hr", StringComparison.OrdinalIgnoreCase)) dir = StarDirection(int.Parse(words[2], Inv));
         else if (rest.Equals("sun", StringComparison.OrdinalIgnoreCase) && pass != null && pass.Lines != null) dir = pass.SunDir;
         else
         {
@@ -367,6 +379,30 @@ public sealed class Host : IDisposable
         camera.transform.rotation = Quaternion.LookRotation(dir);
         double altitude = Math.Asin(Math.Clamp(dir.y, -1f, 1f)) * 180 / Math.PI, azimuth = (Math.Atan2(dir.x, dir.z) * 180 / Math.PI + 360) % 360;
         Print("aim: " + Format(dir) + " altitude " + altitude.ToString("F1", Inv) + " deg, azimuth " + azimuth.ToString("F1", Inv) + " deg");
+    }
+
+    // The plug-in's observer catalogue entry through the sky's field rotation and display shift, as the observer places the star.
+    Vector3 StarDirection(int hr)
+    {
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        static object Field(object o, string name) => o?.GetType().GetField(name, Any)?.GetValue(o);
+        object observer = Field(plugin, "observer"), settings = Field(plugin, "settings"), renderer = Field(plugin, "renderer");
+        if (observer == null || renderer == null || !(Field(observer, "catalogue") is System.Collections.IDictionary catalogue) || !catalogue.Contains(hr))
+            throw new ArgumentException("no catalogue star HR " + hr);
+        object e = catalogue[hr];
+        Vector3 v = new Vector3(Convert.ToSingle(Field(e, "x")), Convert.ToSingle(Field(e, "y")), Convert.ToSingle(Field(e, "z"))).normalized;
+        var rotation = (Matrix4x4)renderer.GetType().GetProperty("FieldRotation", Any).GetValue(renderer);
+        return (Vector3)settings.GetType().GetMethod("DisplayFieldDirection", Any).Invoke(settings, new object[] { rotation.MultiplyVector(v).normalized });
+    }
+
+    // rotate <object name> x y z w: sets that raw rotation (the engine logs an error for a non-unit one)
+    void Rotate(string[] words)
+    {
+        if (words.Length != 6) throw new FormatException("rotate <object name> x y z w");
+        GameObject target = GameObject.Find(words[1]);
+        if (!target) { Print("rotate: nothing named " + words[1]); return; }
+        target.transform.rotation = new Quaternion((float)Number(words[2]), (float)Number(words[3]), (float)Number(words[4]), (float)Number(words[5]));
+        Print("rotate: " + words[1] + " now " + target.transform.rotation);
     }
 
     // moon load | moon x y z [radiusDeg]
@@ -390,7 +426,7 @@ public sealed class Host : IDisposable
 
     static double Number(string s) => double.Parse(s, NumberStyles.Float, Inv);
     static Vector3 Vector(string[] w, int i) => new Vector3((float)Number(w[i]), (float)Number(w[i + 1]), (float)Number(w[i + 2]));
-    static string Format(Vector3 v) => "(" + v.x.ToString("F3", Inv) + ", " + v.y.ToString("F3", Inv) + ", " + v.z.ToString("F3", Inv) + ")";
+    internal static string Format(Vector3 v) => "(" + v.x.ToString("F3", Inv) + ", " + v.y.ToString("F3", Inv) + ", " + v.z.ToString("F3", Inv) + ")";
     static string Format(Color c) => "(" + c.r.ToString("F3", Inv) + ", " + c.g.ToString("F3", Inv) + ", " + c.b.ToString("F3", Inv) + ", " + c.a.ToString("F3", Inv) + ")";
     static string Name(Texture t) => t ? t.name : "none";
 
@@ -414,5 +450,12 @@ public sealed class CameraPass : MonoBehaviour
         Frame = Time.frameCount;
         Lines = Host.Describe();
         SunDir = Shader.GetGlobalVector(EnvMan.s_skyboxSunDir);
+        // Where the lunar glow and ring drawn after the skybox face (their meshes' forward axis).
+        var lunar = new List<string>();
+        foreach (CommandBuffer buffer in GetComponent<Camera>().GetCommandBuffers(CameraEvent.AfterSkybox))
+            foreach (CommandBuffer.DrawCall draw in buffer.draws)
+                if (draw.mesh && draw.mesh.name.Contains("lunar"))
+                    lunar.Add(draw.mesh.name + " toward " + Host.Format(draw.matrix.MultiplyVector(Vector3.forward)));
+        Lines.Add("lunar draws: " + (lunar.Count == 0 ? "none" : string.Join(", ", lunar)));
     }
 }

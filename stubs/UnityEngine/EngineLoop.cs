@@ -84,6 +84,12 @@ public static class EngineLoop
         if (GraphicsDevice != GraphicsDeviceType.Null) RenderCameras();
 
         foreach (var k in keys) GuiPass(new Event(EventType.KeyDown) { keyCode = k }, false);
+        // Queued clicks arrive as a mouse-up event after its layout pass, as a click does between the frame's other passes.
+        if (GuiRecorder.Pending.Count > 0)
+        {
+            GuiPass(new Event(EventType.Layout), false);
+            GuiPass(new Event(EventType.MouseUp), false);
+        }
         GuiPass(new Event(EventType.Layout), false);
         GuiPass(new Event(EventType.Repaint), true);
         Event.current = new Event(EventType.Layout);

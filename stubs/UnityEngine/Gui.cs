@@ -163,8 +163,10 @@ internal static class GuiRecorder
     internal static readonly List<PendingClick> Pending = new();
     internal static List<GuiControl> Current = new();
     static readonly List<string> captions = new();
+    // The colour of the last texture drawn: a button without text over it is shown as that colour swatch.
+    internal static Color? Fill;
 
-    internal static void BeginPass() { Current = new List<GuiControl>(); captions.Clear(); }
+    internal static void BeginPass() { Current = new List<GuiControl>(); captions.Clear(); Fill = null; }
     static bool Same(string a, string b) => a != null && b != null && (a == b || a.Trim() == b.Trim());
 
     // Records the control; returns the click aimed at it, if one is pending.
@@ -180,14 +182,19 @@ internal static class GuiRecorder
         }
         else
         {
+            if (kind == "Button" && string.IsNullOrEmpty(text) && string.IsNullOrEmpty(tooltip) && Fill is Color c)
+                text = "■ #" + ((Color32)c).r.ToString("X2") + ((Color32)c).g.ToString("X2") + ((Color32)c).b.ToString("X2");
             names = new List<string> { text, tooltip };
             label = text ?? "";
         }
+        Fill = null;
         if (kind == "Label" && !string.IsNullOrWhiteSpace(text)) captions.Add(text);
         bool enabled = GUI.enabled;
         Current.Add(new GuiControl { Kind = kind, Label = label, Value = value, Enabled = enabled });
-        if (!clickable || !enabled) return null;
-        var hit = Pending.FirstOrDefault(p => names.Any(n => Same(n, p.Label)) || Same(label, p.Label) || (kind == "TextField" && Same(value, p.Label)));
+        if (!clickable || !enabled || Event.current?.rawType != EventType.MouseUp) return null;
+        // A click with a value goes to a slider or text field only: a field named by its current text may follow a button of that text.
+        var hit = Pending.FirstOrDefault(p => (p.Value == null || kind is "Slider" or "TextField")
+            && (names.Any(n => Same(n, p.Label)) || Same(label, p.Label) || (kind == "TextField" && Same(value, p.Label))));
         if (hit != null) { Pending.Remove(hit); GUI.changed = true; }
         return hit;
     }
@@ -255,7 +262,7 @@ public static class GUI
         float v = float.Parse(hit.Value, CultureInfo.InvariantCulture);
         return Mathf.Clamp(v, Mathf.Min(left, right), Mathf.Max(left, right));
     }
-    public static void DrawTexture(Rect r, Texture image) { }
+    public static void DrawTexture(Rect r, Texture image) => GuiRecorder.Fill = color;
     public static void FocusControl(string name) { if (name == null) GUIUtility.keyboardControl = 0; }
 }
 

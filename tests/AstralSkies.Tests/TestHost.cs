@@ -27,5 +27,6 @@ sealed class TestHost : IDisposable
     {
         Host?.Dispose();
         Host = null;
+        try { System.IO.Directory.Delete(Directory, true); } catch (IOException) { }
     }
 }
