@@ -74,7 +74,8 @@ public class WorldTests
         Assert.Contains("event=fimbulwinter; night=True; synchronized=True; bloodSignal=False", excluded);
         Assert.DoesNotContain("blood moon ON", excluded);
         Assert.Contains("Global nocturnal raid: blood moon ON (army_eikthyr).", host.Run("raid army_eikthyr\nframes 31"));
-        string state = host.Run("state");
+        // The blend reaches full blood over the 0.5 s transition.
+        string state = host.Run("frames 20\nstate");
         Assert.Contains("GUI labels: Blood Moon: a nocturnal raid is in progress", state);
         // The coherent Moon disc is drawn with the full blood tint (green x0.28, blue x0.09).
         float[] moon = Numbers(state, "disc AstralSkies NASA LROC LOLA colour=(");
