@@ -1,28 +1,13 @@
-using System.IO;
 using AstralSkies;
 using Xunit;
 
 // The console commands as_event, as_eclipse and as_event_global, typed into the host's game console.
 public class ConsoleTests
 {
-    // A listen host at noon with the sky ready, its .cfg set to the quickest quality and, if asked, eclipses on (off by default).
-    static TestHost ReadyHost(bool eclipses = true)
-    {
-        var host = new TestHost();
-        host.Host.Dispose();
-        string text = File.ReadAllText(host.ConfigPath).Replace("Quality = Balanced", "Quality = Performance");
-        int section = text.IndexOf("[12 - Eclipses]"), key = text.IndexOf("Enabled = false", section);
-        if (eclipses) text = text.Remove(key, "Enabled = false".Length).Insert(key, "Enabled = true");
-        File.WriteAllText(host.ConfigPath, text);
-        host.Start();
-        StartTests.RunUntil(host, "Astronomical sky ready");
-        return host;
-    }
-
     [Fact]
     public void AsEventSolarShowsAnEclipseUntilOff()
     {
-        using var host = ReadyHost();
+        using var host = TestHost.Configured("12 - Eclipses/Enabled = true");
         host.Run("devcommands");
         Assert.Contains("[Console] Preview started: Solar eclipse for 30 seconds.", host.Run("as_event solar 30"));
         string frames = host.Run("frames 5\nstate");
@@ -36,7 +21,7 @@ public class ConsoleTests
     [Fact]
     public void AsEclipsePlaysPausesResumesSeeksAndStops()
     {
-        using var host = ReadyHost();
+        using var host = TestHost.Configured("12 - Eclipses/Enabled = true");
         host.Run("devcommands");
         Assert.Contains("[Console] Eclipse preview started for 10 seconds.", host.Run("as_eclipse play 10"));
         host.Run("frames 60");
@@ -54,7 +39,7 @@ public class ConsoleTests
     [Fact]
     public void AsEventGlobalForcesABloodMoonAtNight()
     {
-        using var host = ReadyHost(eclipses: false);
+        using var host = TestHost.Configured();
         host.Run("devcommands\ntime 0\nframes 2");
         Assert.Contains("[Console] Global event started: Blood moon for 60 seconds.", host.Run("as_event_global blood 60"));
         Assert.Contains("Forced global blood moon ON.", host.Run("frames 2"));
@@ -67,7 +52,7 @@ public class ConsoleTests
     [Fact]
     public void CommandsAreRefusedWithoutCheatsAtTheWrongTimeAndWithBadArguments()
     {
-        using var host = ReadyHost();
+        using var host = TestHost.Configured("12 - Eclipses/Enabled = true");
         Assert.Equal("[Console] Cheats are not enabled: type devcommands first.\n", host.Run("as_event solar 30"));
         Assert.DoesNotContain("Visible solar eclipse", host.Run("frames 2"));
         host.Run("devcommands");
@@ -89,7 +74,7 @@ public class ConsoleTests
     [Fact]
     public void PreviewsNeedEclipsesSwitchedOn()
     {
-        using var host = ReadyHost(eclipses: false);
+        using var host = TestHost.Configured();
         host.Run("devcommands");
         Assert.Contains("[Console] Preview unavailable:", host.Run("as_event solar 30"));
         Assert.Contains("[Console] Preview unavailable:", host.Run("as_eclipse play 60"));

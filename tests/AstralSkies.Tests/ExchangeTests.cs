@@ -21,18 +21,6 @@ public class ExchangeTests
     static string Presets(TestHost host) => Path.Combine(Config(host), "AstralSkiesPresets");
     static string[] Backups(TestHost host, string kind) => Directory.GetFiles(Config(host), "*.before-" + kind + "-*.bak");
 
-    // The value of Section/Key in the saved .cfg.
-    static string Cfg(TestHost host, string section, string key)
-    {
-        string current = null;
-        foreach (string line in File.ReadAllLines(host.ConfigPath))
-        {
-            if (line.StartsWith("[")) current = line.Trim('[', ']');
-            else if (current == section && line.StartsWith(key + " = ")) return line.Substring(key.Length + 3);
-        }
-        return null;
-    }
-
     // Exports the sky, then picks the exported file in the list.
     static string ExportAndPick(TestHost host)
     {
@@ -74,7 +62,7 @@ public class ExchangeTests
         using var host = OpenExchange();
         ExportAndPick(host);
         host.Run("click ● Stars On\nclick ● Meteors On\nclick Preview import");
-        Assert.Equal("false", Cfg(host, "03 - Stars", "Enabled"));
+        Assert.Equal("false", host.Cfg("03 - Stars", "Enabled"));
         string panel = host.Run("panel");
         Assert.Contains("Label: Preset \"Custom\", version 0.6.2. Confirm to apply it.\n", panel);
         Assert.Contains("Label: Stars: 1 change(s)\nLabel: Meteors: 1 change(s)\n", panel);
@@ -82,8 +70,8 @@ public class ExchangeTests
         panel = host.Run("panel");
         Assert.Contains("Label: Changes applied.\n", panel);
         Assert.Contains("Button: Confirm import (disabled)", panel);
-        Assert.Equal("true", Cfg(host, "03 - Stars", "Enabled"));
-        Assert.Equal("true", Cfg(host, "08 - Meteors", "Enabled"));
+        Assert.Equal("true", host.Cfg("03 - Stars", "Enabled"));
+        Assert.Equal("true", host.Cfg("08 - Meteors", "Enabled"));
         Assert.Single(Backups(host, "visual-import"));
     }
 
@@ -99,7 +87,7 @@ public class ExchangeTests
         Assert.Contains("Button: Confirm import (disabled)", panel);
         Assert.DoesNotContain("Label: Preset", panel);
         Assert.DoesNotContain("change(s)", panel);
-        Assert.Equal("false", Cfg(host, "03 - Stars", "Enabled"));
+        Assert.Equal("false", host.Cfg("03 - Stars", "Enabled"));
         Assert.Empty(Backups(host, "visual-import"));
     }
 
@@ -123,14 +111,14 @@ public class ExchangeTests
         Assert.Contains("Button: Reset Meteors\nButton: Confirm reset (disabled)", host.Run("panel"));
         host.Run("click Reset Meteors");
         Assert.Contains("Button: Confirm reset\n", host.Run("panel"));
-        Assert.Equal("false", Cfg(host, "08 - Meteors", "Enabled"));
+        Assert.Equal("false", host.Cfg("08 - Meteors", "Enabled"));
         Assert.Empty(Backups(host, "module-reset"));
         host.Run("click Confirm reset");
         string panel = host.Run("panel");
         Assert.Contains("Label: Changes applied.\n", panel);
         Assert.Contains("Button: Confirm reset (disabled)", panel);
-        Assert.Equal("true", Cfg(host, "08 - Meteors", "Enabled"));
-        Assert.Equal("false", Cfg(host, "03 - Stars", "Enabled"));
+        Assert.Equal("true", host.Cfg("08 - Meteors", "Enabled"));
+        Assert.Equal("false", host.Cfg("03 - Stars", "Enabled"));
         Assert.Single(Backups(host, "module-reset"));
     }
 

@@ -13,30 +13,12 @@ public class ObservationTests
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    // Starts once to write the config, sets the given "Key = value" lines, and starts again
-    // (at Performance quality: its smaller Moon makes the sky ready sooner).
-    static TestHost Configured(params (string from, string to)[] edits)
-    {
-        var host = new TestHost();
-        host.Run("frames 1");
-        host.Host.Dispose();
-        string text = File.ReadAllText(host.ConfigPath).Replace("Quality = Balanced", "Quality = Performance");
-        foreach (var (from, to) in edits)
-        {
-            Assert.Contains(from, text);
-            text = text.Replace(from, to);
-        }
-        File.WriteAllText(host.ConfigPath, text);
-        host.Start();
-        return host;
-    }
-
     static string LastLabels(string output) => output[(output.LastIndexOf("GUI labels: ", StringComparison.Ordinal) + 12)..];
 
     [Fact]
     public void AimingAtVegaCaptionsItAndSittingLabelsTheFigures()
     {
-        using var host = Configured(("Activation = Manual", "Activation = Seated"), ("ConstellationGuide = false", "ConstellationGuide = true"));
+        using var host = TestHost.Configured(waitForSky: false, "Activation = Seated", "ConstellationGuide = true");
         host.Run("time 0");
         StartTests.RunUntil(host, "Astronomical sky ready");
         // The sky turns while the caption waits out its dwell, so the aim follows Vega (the sky's
@@ -61,7 +43,7 @@ public class ObservationTests
     [Fact]
     public void MovingThePlayerNorthRaisesTheSkyLatitude()
     {
-        using var host = Configured(("PositionModel = Fixed", "PositionModel = Valheim"));
+        using var host = TestHost.Configured(waitForSky: false, "PositionModel = Valheim");
         StartTests.RunUntil(host, "Astronomical sky ready");
         static double Latitude(string panel) => double.Parse(Regex.Matches(panel, @"Sky latitude: (\S+)°").Last().Groups[1].Value, Inv);
         double origin = Latitude(host.Run("key F8\nframes 2\npanel"));
@@ -75,7 +57,7 @@ public class ObservationTests
     [Fact]
     public void ExternalMoonIsAbsentUntilLoadedThenItsSnapshotPlacesTheMoon()
     {
-        using var host = Configured(("MoonOwner = AstralSkies", "MoonOwner = External"), ("LunarGlow = false", "LunarGlow = true"));
+        using var host = TestHost.Configured(waitForSky: false, "MoonOwner = External", "LunarGlow = true");
         host.Run("time 0");
         StartTests.RunUntil(host, "Astronomical sky ready");
         string before = host.Run("key F8\nclick Details\nclick \"Sun, Moon and eclipses  ›\"\nframes 31\npanel\nstate");

@@ -11,36 +11,15 @@ public class PanelTests
     // A host at the lightest quality (its sky builds fastest), with the F8 panel open.
     static TestHost Open(string lines = "")
     {
-        var host = Light();
+        var host = TestHost.Configured(waitForSky: false);
         host.Run("frames 2\nkey F8\n" + lines);
         return host;
-    }
-
-    static TestHost Light()
-    {
-        var host = new TestHost();
-        host.Host.Dispose();
-        File.WriteAllText(host.ConfigPath, File.ReadAllText(host.ConfigPath).Replace("Quality = Balanced", "Quality = Performance"));
-        host.Start();
-        return host;
-    }
-
-    // The value of Section/Key in the saved .cfg.
-    static string Cfg(TestHost host, string section, string key)
-    {
-        string current = null;
-        foreach (string line in File.ReadAllLines(host.ConfigPath))
-        {
-            if (line.StartsWith("[")) current = line.Trim('[', ']');
-            else if (current == section && line.StartsWith(key + " = ")) return line.Substring(key.Length + 3);
-        }
-        return null;
     }
 
     [Fact]
     public void F8OpensTheEnglishPanelWhileInputIsGuardedAndEscapeClosesIt()
     {
-        using var host = Light();
+        using var host = TestHost.Configured(waitForSky: false);
         host.Run("frames 2");
         Assert.Contains("F8 input protection installed: player, camera, cursor and closing-click guard.", host.Host.Output);
         // Not over the game menu.
@@ -88,11 +67,11 @@ public class PanelTests
         string panel = host.Run("panel");
         Assert.Contains("Button: ●  Constellation guides   On\n", panel);
         Assert.Contains("Slider: Named star size | 2.55 / 3 = 2.55\n", panel);
-        Assert.Equal("true", Cfg(host, "09 - Observation", "ConstellationGuide"));
-        Assert.Equal("2.55", Cfg(host, "09 - Observation", "NamedStarSize"));
+        Assert.Equal("true", host.Cfg("09 - Observation", "ConstellationGuide"));
+        Assert.Equal("2.55", host.Cfg("09 - Observation", "NamedStarSize"));
         // The slider's − steps down by its step.
         host.Run("click −");
-        Assert.Equal("2.5", Cfg(host, "09 - Observation", "NamedStarSize"));
+        Assert.Equal("2.5", host.Cfg("09 - Observation", "NamedStarSize"));
     }
 
     [Fact]
@@ -101,7 +80,7 @@ public class PanelTests
         using var host = new TestHost();
         host.Run("frames 2\nkey F8\nclick Details\nclick Graphics quality ›\nclick ○ Performance · 8 halo segments · 10 Hz");
         Assert.Contains("Label: Active level: loading… · selected: Performance\n", host.Run("panel"));
-        Assert.Equal("Performance", Cfg(host, "02 - Performance", "Quality"));
+        Assert.Equal("Performance", host.Cfg("02 - Performance", "Quality"));
         host.Run("click Apply quality (reload sky)");
         string output = StartTests.RunUntil(host, "Astronomical sky ready");
         Assert.Contains("Direct spherical sky initialized: Performance; Moon 512 px", output);
@@ -114,14 +93,14 @@ public class PanelTests
     {
         using var host = Open("click Sky");
         host.Run("click Realistic");
-        Assert.Equal("Realistic", Cfg(host, "14 - Favorites", "VisualPreset"));
-        Assert.Equal("NASA", Cfg(host, "05 - Sun and Moon", "SurfaceStyle"));
+        Assert.Equal("Realistic", host.Cfg("14 - Favorites", "VisualPreset"));
+        Assert.Equal("NASA", host.Cfg("05 - Sun and Moon", "SurfaceStyle"));
         host.Run("click Immersive");
-        Assert.Equal("Immersive", Cfg(host, "14 - Favorites", "VisualPreset"));
-        Assert.Equal("true", Cfg(host, "10 - Horizon", "HideYggdrasil"));
+        Assert.Equal("Immersive", host.Cfg("14 - Favorites", "VisualPreset"));
+        Assert.Equal("true", host.Cfg("10 - Horizon", "HideYggdrasil"));
         host.Run("click Observation Balanced");
-        Assert.Equal("Observation Balanced", Cfg(host, "14 - Favorites", "VisualPreset"));
-        Assert.Equal("0.9", Cfg(host, "03 - Stars", "StarSize"));
+        Assert.Equal("Observation Balanced", host.Cfg("14 - Favorites", "VisualPreset"));
+        Assert.Equal("0.9", host.Cfg("03 - Stars", "StarSize"));
     }
 
     [Fact]
@@ -132,17 +111,17 @@ public class PanelTests
         Assert.Contains("Label: Favorite 1\nButton: Load\nButton: Overwrite\n", panel);
         Assert.Contains("Label: Saved to favorite 1.\n", panel);
         host.Run("click \"Favorite 1\" Night watch\nclick Rename");
-        Assert.Equal("Night watch", Cfg(host, "14 - Favorites", "Name1"));
+        Assert.Equal("Night watch", host.Cfg("14 - Favorites", "Name1"));
         host.Run("click ○ Hide Yggdrasil Off");
-        Assert.Equal("true", Cfg(host, "10 - Horizon", "HideYggdrasil"));
+        Assert.Equal("true", host.Cfg("10 - Horizon", "HideYggdrasil"));
         host.Run("click Load");
-        Assert.Equal("false", Cfg(host, "10 - Horizon", "HideYggdrasil"));
-        Assert.Equal("Favorite 1", Cfg(host, "14 - Favorites", "VisualPreset"));
+        Assert.Equal("false", host.Cfg("10 - Horizon", "HideYggdrasil"));
+        Assert.Equal("Favorite 1", host.Cfg("14 - Favorites", "VisualPreset"));
         Assert.Contains("Label: Favorite loaded.\n", host.Run("panel"));
         // A control character is refused and the name kept.
         host.Run("click \"Favorite 1\" bad\tname\nclick Rename");
         Assert.Contains("Label: Invalid name: use up to 64 characters and no control characters.\n", host.Run("panel"));
-        Assert.Equal("Night watch", Cfg(host, "14 - Favorites", "Name1"));
+        Assert.Equal("Night watch", host.Cfg("14 - Favorites", "Name1"));
     }
 
     [Fact]
@@ -170,13 +149,13 @@ public class PanelTests
         using var host = Open("click Details\nclick Deep North (aurora) ›\nclick Colours: 1\nclick ■ #32FF80");
         Assert.Contains("Label: Aurora colour 1\n", host.Run("panel"));
         host.Run("click \"#32FF80\" #ff8800\nclick Use as colour 1");
-        Assert.Equal("#FF8800", Cfg(host, "17 - Deep North", "Color1"));
+        Assert.Equal("#FF8800", host.Cfg("17 - Deep North", "Color1"));
         Assert.Contains("Label: Colour 1\nButton: ■ #FF8800\n", host.Run("panel"));
         // A single light colour: the lunar halo.
         host.Run("click ‹ Details\nclick Day, night and horizon ›\nclick Night sky ›\nclick ○ Soft lunar glow Off\nclick ■ #CEE0FF");
         Assert.Contains("Label: Lunar atmosphere\nLabel: Pick a swatch or adjust hue, saturation and value, then press Use.\n", host.Run("panel"));
         host.Run("click \"#CEE0FF\" #FFD0A0\nclick Use this colour");
-        Assert.Equal("#FFD0A0", Cfg(host, "05 - Sun and Moon", "LunarHaloColor"));
+        Assert.Equal("#FFD0A0", host.Cfg("05 - Sun and Moon", "LunarHaloColor"));
         Assert.Contains("Label: Light colour\nButton: ■ #FFD0A0\n", host.Run("panel"));
     }
 
@@ -217,9 +196,9 @@ public class PanelTests
         string panel = host.Run("panel");
         Assert.Contains("Button: ●  Nordic Bronze\n", panel);
         Assert.Contains("Label: 125 %\n", panel);
-        Assert.Equal("Nordic Bronze", Cfg(host, "15 - Interface", "Theme"));
-        Assert.Equal("1.25", Cfg(host, "15 - Interface", "Scale"));
+        Assert.Equal("Nordic Bronze", host.Cfg("15 - Interface", "Theme"));
+        Assert.Equal("1.25", host.Cfg("15 - Interface", "Scale"));
         host.Run("click +");
-        Assert.Equal("1.3", Cfg(host, "15 - Interface", "Scale"));
+        Assert.Equal("1.3", host.Cfg("15 - Interface", "Scale"));
     }
 }

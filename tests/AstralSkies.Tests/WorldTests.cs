@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using AstralSkies;
 using UnityEngine;
@@ -9,28 +7,6 @@ using Xunit;
 
 public class WorldTests
 {
-    // A listen host at the fast quality whose config, written by a first start, has the given "[Section/]Key = value" lines set.
-    static TestHost Configured(params string[] settings)
-    {
-        var host = new TestHost();
-        host.Run("frames 1");
-        host.Host.Dispose();
-        string text = File.ReadAllText(host.ConfigPath);
-        foreach (string setting in settings.Append("Quality = Performance"))
-        {
-            int slash = setting.IndexOf('/');
-            string line = setting[(slash + 1)..];
-            Match old = new Regex("^" + line[..line.IndexOf(" = ")] + " = .*$", RegexOptions.Multiline)
-                .Match(text, slash < 0 ? 0 : text.IndexOf("[" + setting[..slash] + "]"));
-            Assert.True(old.Success, setting);
-            text = text[..old.Index] + line + text[(old.Index + old.Length)..];
-        }
-        File.WriteAllText(host.ConfigPath, text);
-        host.Start();
-        StartTests.RunUntil(host, "Astronomical sky ready");
-        return host;
-    }
-
     // The "state" reply split into what the camera pass saw and what is left after it.
     static (string During, string After) State(TestHost host)
     {
@@ -49,7 +25,7 @@ public class WorldTests
     [Fact]
     public void CameraPassShowsTheCloneAndThenTheGameSky()
     {
-        using var host = Configured();
+        using var host = TestHost.Configured();
         var (during, after) = State(host);
         Assert.Contains("skybox: AstralSkies camera sky (Custom/SkyboxProcedural)", during);
         Assert.Contains("skybox: SkyboxProcedural (Custom/SkyboxProcedural)", after);
@@ -59,7 +35,7 @@ public class WorldTests
     [Fact]
     public void HiddenHighCloudsAreOffOnlyDuringThePass()
     {
-        using var host = Configured("ShowHighClouds = false");
+        using var host = TestHost.Configured("ShowHighClouds = false");
         var (during, after) = State(host);
         Assert.Contains("hidden renderers: Clouds/offset\n", during);
         Assert.Contains("hidden renderers: none", after);
@@ -68,7 +44,7 @@ public class WorldTests
     [Fact]
     public void NocturnalRaidTurnsTheMoonToBloodAndShowsTheNotice()
     {
-        using var host = Configured("18 - Server/TransitionSeconds = 0.5");
+        using var host = TestHost.Configured("18 - Server/TransitionSeconds = 0.5");
         // An excluded event at night is no raid (the sky state is sampled once a second).
         string excluded = host.Run("time 0\nraid fimbulwinter\nframes 31");
         Assert.Contains("event=fimbulwinter; night=True; synchronized=True; bloodSignal=False", excluded);
@@ -87,7 +63,7 @@ public class WorldTests
     [Fact]
     public void WithoutCoherentDiscsTheNativeMoonColourTurnsRed()
     {
-        using var host = Configured("CoherentSunMoon = false", "18 - Server/TransitionSeconds = 0.5");
+        using var host = TestHost.Configured("CoherentSunMoon = false", "18 - Server/TransitionSeconds = 0.5");
         host.Run("time 0\nraid army_eikthyr\nframes 40");
         var (during, after) = State(host);
         Assert.Contains("_MoonColor=(1.000, 0.280, 0.095, 1.000)", during);
@@ -114,7 +90,7 @@ public class WorldTests
     [Fact]
     public void SunShaftGuardSuppressesTheShaftsAtNight()
     {
-        using var host = Configured();
+        using var host = TestHost.Configured();
         Assert.Contains("Night/eclipses native sun-shaft guard installed (image-effect scope).", host.Host.Output);
         Assert.Contains("sun shafts: intensity 1.150 now; rendered with 1.150 in the last pass", host.Run("frames 1\nstate"));
         string night = host.Run("time 0\nframes 2\nstate");
@@ -125,7 +101,7 @@ public class WorldTests
     [Fact]
     public void DeepNorthAuroraAtNightTakesTheChosenDesign()
     {
-        using var host = Configured("Preset = Curtains");
+        using var host = TestHost.Configured("Preset = Curtains");
         host.Run("biome DeepNorth\ntime 0\nframes 2");
         var (during, after) = State(host);
         Assert.Contains("_AuroraA=AstralSkies Curtains structure _AuroraD=AstralSkies Curtains striations", during);
@@ -137,7 +113,7 @@ public class WorldTests
     [Fact]
     public void AltitudeHorizonLowersTheDomeByTheHeightAboveTheSea()
     {
-        using var host = Configured("PresentationMode = Altitude");
+        using var host = TestHost.Configured("PresentationMode = Altitude");
         // Eyes at 201.8 over the sea at 30: 15 deg x 169.8 / (169.8 + 200) = 6.89 deg, tan 0.121.
         host.Run("pos 0 200 0\nframes 2");
         Assert.Contains("dome AstralSkies optional horizon unit dome y offset=-0.121", State(host).During);
