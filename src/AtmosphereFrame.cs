@@ -37,8 +37,8 @@ sealed class AtmosphereFrame
     public void Apply(float copper,Vector3? lightDirection,float eclipse=0,float raidDarkness=0,float skyFloor=.06f){
         if(eclipse>0)eclipseShaders=new EclipseShaderFrame(eclipse,skyFloor);
         // Copper tint is applied first. Eclipse and raid darkness then scale the tinted colours,
-        // not the originals. For example, full eclipse with no raid darkness leaves skyFloor (6% by
-        // default) of ambient and 1.5% of light intensity.
+        // not the originals. For example, full eclipse with no raid darkness leaves skyFloor (the
+        // eclipse sky floor setting) of ambient and 1.5% of light intensity.
         if(copper>0||eclipse>0||raidDarkness>0){tinted=true;RenderSettings.fogColor=CopperTint(fog,copper);RenderSettings.ambientSkyColor=CopperTint(sky,copper);RenderSettings.ambientEquatorColor=CopperTint(equator,copper);RenderSettings.ambientGroundColor=CopperTint(ground,copper);RenderSettings.ambientLight=CopperTint(ambient,copper);if(eclipse>0||raidDarkness>0){var eclipseFactor=Mathf.Lerp(1,skyFloor,eclipse)*(float)AstralSkies.SkyMath.RaidLightFactor(1,raidDarkness,.8);RenderSettings.fogColor=ScaleRgb(RenderSettings.fogColor,eclipseFactor);RenderSettings.ambientSkyColor=ScaleRgb(RenderSettings.ambientSkyColor,eclipseFactor);RenderSettings.ambientEquatorColor=ScaleRgb(RenderSettings.ambientEquatorColor,eclipseFactor);RenderSettings.ambientGroundColor=ScaleRgb(RenderSettings.ambientGroundColor,eclipseFactor);RenderSettings.ambientLight=ScaleRgb(RenderSettings.ambientLight,eclipseFactor);if(light){dimmed=true;appliedIntensity=lightIntensity*Mathf.Lerp(1,.015f,eclipse)*(float)AstralSkies.SkyMath.RaidLightFactor(1,raidDarkness,.7);light.intensity=appliedIntensity;}}
         // The ambient probe gets the same copper tint and ambient factor for all 9 coefficients of
         // each channel. It always starts from the captured probe, so repeated Apply calls never

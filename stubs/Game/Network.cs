@@ -334,7 +334,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => mode != NetMode.Client;
 
-    public bool IsConnected => IsServer() || (GetServerPeer()?.IsReady() ?? false);
 
     public ZNetPeer GetServerPeer() => m_peers.FirstOrDefault(p => p.m_server);
 

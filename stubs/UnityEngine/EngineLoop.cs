@@ -162,7 +162,6 @@ public static class EngineLoop
         return c.Waiting switch
         {
             null => Time.frameCount > c.YieldFrame,
-            WaitForSeconds => Time.frameCount > c.YieldFrame && Time.time >= c.ResumeTime,
             Coroutine other => other.Done,
             _ => true,
         };
@@ -199,7 +198,6 @@ public static class EngineLoop
             c.YieldFrame = Time.frameCount;
             switch (y)
             {
-                case WaitForSeconds w: c.ResumeTime = Time.time + w.Seconds; return;
                 case Coroutine other: if (other.Done) continue; return;
                 case IEnumerator nested: c.Waiting = null; c.Stack.Push(nested); continue;
                 default: return;

@@ -6,9 +6,9 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
-public enum TextAnchor { UpperLeft = 0, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-public enum FontStyle { Normal = 0, Bold, Italic, BoldAndItalic }
+public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+public enum TextAnchor { MiddleLeft = 3, MiddleCenter = 4 }
+public enum FontStyle { Bold = 1 }
 
 public sealed class Event
 {
@@ -20,7 +20,6 @@ public sealed class Event
     public Vector2 mousePosition { get; set; }
     public bool isMouse => type is EventType.MouseDown or EventType.MouseUp or EventType.MouseMove or EventType.MouseDrag;
     public bool isKey => type is EventType.KeyDown or EventType.KeyUp;
-    public Event() { }
     internal Event(EventType t) { type = rawType = t; mousePosition = new Vector2(-1000f, -1000f); }
     public void Use() { if (type is EventType.Repaint or EventType.Layout) return; type = EventType.Used; }
 }
@@ -35,7 +34,6 @@ public class GUIContent
     public static GUIContent none => new("");
     public string text { get; set; } = "";
     public string tooltip { get; set; } = "";
-    public GUIContent() { }
     public GUIContent(string text) { this.text = text ?? ""; }
     public GUIContent(string text, string tooltip) { this.text = text ?? ""; this.tooltip = tooltip ?? ""; }
 }
@@ -86,12 +84,6 @@ public sealed class GUIStyle
     float Size => fontSize > 0 ? fontSize : 13f;
     public float lineHeight => Mathf.Round(Size * 1.2f);
     float TextWidth(string s) => (s ?? "").Length * Size * 0.55f;
-    public Vector2 CalcSize(GUIContent content)
-    {
-        string[] lines = (content?.text ?? "").Split('\n');
-        float w = lines.Max(TextWidth) + padding.horizontal, h = lines.Length * lineHeight + padding.vertical;
-        return new Vector2(fixedWidth > 0 ? fixedWidth : w, fixedHeight > 0 ? fixedHeight : h);
-    }
     public float CalcHeight(GUIContent content, float width)
     {
         if (fixedHeight > 0) return fixedHeight;
@@ -201,12 +193,7 @@ internal static class GuiRecorder
     internal static void ResetCaptions() => captions.Clear();
 }
 
-public sealed class GUILayoutOption
-{
-    internal readonly string Kind;
-    internal readonly float Value;
-    internal GUILayoutOption(string kind, float value) { Kind = kind; Value = value; }
-}
+public sealed class GUILayoutOption { }
 
 public static class GUI
 {
@@ -237,16 +224,10 @@ public static class GUI
         depth = 0;
         matrix = Matrix4x4.identity;
         current = null;
-        GUILayoutUtility.Reset();
+        GuiRecorder.ResetCaptions();
     }
 
-    public static void Label(Rect r, string text) => Label(r, new GUIContent(text), skin.label);
-    public static void Label(Rect r, string text, GUIStyle style) => Label(r, new GUIContent(text), style);
-    public static void Label(Rect r, GUIContent content) => Label(r, content, skin.label);
-    public static void Label(Rect r, GUIContent content, GUIStyle style) => GuiRecorder.Record("Label", content?.text, content?.tooltip, null, false);
-    public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
-    public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
-    public static bool Button(Rect r, GUIContent content) => Button(r, content, skin.button);
+    public static void Label(Rect r, string text, GUIStyle style) => GuiRecorder.Record("Label", text, null, null, false);
     public static bool Button(Rect r, GUIContent content, GUIStyle style) => GuiRecorder.Record("Button", content?.text, content?.tooltip, null, true) != null;
     internal static string EditText(string text, int maxLength)
     {
@@ -268,116 +249,34 @@ public static class GUI
 
 public static class GUILayout
 {
-    public static GUILayoutOption Width(float w) => new("Width", w);
-    public static GUILayoutOption Height(float h) => new("Height", h);
-    public static GUILayoutOption MinWidth(float w) => new("MinWidth", w);
-    public static GUILayoutOption ExpandWidth(bool e) => new("ExpandWidth", e ? 1 : 0);
+    public static GUILayoutOption Width(float w) => new();
+    public static GUILayoutOption Height(float h) => new();
+    public static GUILayoutOption MinWidth(float w) => new();
+    public static GUILayoutOption ExpandWidth(bool e) => new();
 
     public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
     public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
-    public static void Label(GUIContent content, params GUILayoutOption[] options) => Label(content, GUI.skin.label, options);
-    public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-    {
-        GUILayoutUtility.GetRect(content, style, options);
-        GuiRecorder.Record("Label", content?.text, content?.tooltip, null, false);
-    }
+    public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("Label", content?.text, content?.tooltip, null, false);
     public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
     public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(new GUIContent(text), style, options);
-    public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
-    public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-    {
-        GUILayoutUtility.GetRect(content, style, options);
-        return GuiRecorder.Record("Button", content?.text, content?.tooltip, null, true) != null;
-    }
-    public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
-    {
-        GUILayoutUtility.GetRect(new GUIContent(text), GUI.skin.toggle, options);
-        return GuiRecorder.Record("Toggle", text, null, value ? "true" : "false", true) != null ? !value : value;
-    }
-    public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
-    public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
-    {
-        GUILayoutUtility.GetRect(new GUIContent(text), style, options);
-        return GUI.EditText(text, maxLength);
-    }
-    public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] options)
-    {
-        GUILayoutUtility.GetRect(100f, 20f, options);
-        return GUI.Slide(value, left, right);
-    }
-    public static void Space(float pixels) => GUILayoutUtility.Advance(pixels);
+    public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("Button", content?.text, content?.tooltip, null, true) != null;
+    public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.EditText(text, maxLength);
+    public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) => GUI.EditText(text, maxLength);
+    public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] options) => GUI.Slide(value, left, right);
+    public static void Space(float pixels) { }
     public static void FlexibleSpace() { }
-    public static void BeginHorizontal(params GUILayoutOption[] options) => GUILayoutUtility.Begin(true);
-    public static void EndHorizontal() => GUILayoutUtility.End();
-    public static void BeginArea(Rect r) => GUILayoutUtility.BeginArea(r);
-    public static void BeginArea(Rect r, GUIStyle style) => GUILayoutUtility.BeginArea(r);
-    public static void EndArea() => GUILayoutUtility.EndArea();
-    public static Vector2 BeginScrollView(Vector2 scroll, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { GUILayoutUtility.Begin(false); return scroll; }
-    public static void EndScrollView() => GUILayoutUtility.End();
+    public static void BeginHorizontal(params GUILayoutOption[] options) { }
+    public static void EndHorizontal() { }
+    public static void BeginArea(Rect r, GUIStyle style) { }
+    public static void EndArea() { }
+    public static Vector2 BeginScrollView(Vector2 scroll, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scroll;
+    public static void EndScrollView() { }
 }
 
 public static class GUILayoutUtility
 {
-    sealed class Group { public Vector2 origin, cursor; public bool horizontal; public float width, lineHeight; }
-    static readonly Stack<Group> groups = new();
-    static Rect last;
-    internal static void Reset() { groups.Clear(); GuiRecorder.ResetCaptions(); }
-    static Group Top { get { if (groups.Count == 0) groups.Push(new Group { width = Screen.width }); return groups.Peek(); } }
-    internal static void BeginArea(Rect r) => groups.Push(new Group { origin = r.position, cursor = r.position, width = r.width });
-    internal static void EndArea() { if (groups.Count > 0) groups.Pop(); }
-    internal static void Begin(bool horizontal)
-    {
-        var t = Top;
-        groups.Push(new Group { origin = t.cursor, cursor = t.cursor, horizontal = horizontal, width = t.width - (t.cursor.x - t.origin.x) });
-    }
-    internal static void End()
-    {
-        if (groups.Count < 2) return;
-        var g = groups.Pop();
-        float h = g.horizontal ? g.lineHeight : g.cursor.y - g.origin.y;
-        float w = g.horizontal ? g.cursor.x - g.origin.x : g.width;
-        Place(w, h);
-    }
-    internal static void Advance(float pixels)
-    {
-        var t = Top;
-        if (t.horizontal) t.cursor.x += pixels; else t.cursor.y += pixels;
-    }
-    static Rect Place(float w, float h)
-    {
-        var t = Top;
-        var r = new Rect(t.cursor.x, t.cursor.y, w, h);
-        if (t.horizontal) { t.cursor.x += w + 4f; t.lineHeight = Mathf.Max(t.lineHeight, h); }
-        else t.cursor.y += h + 4f;
-        return last = r;
-    }
-    static void Apply(GUILayoutOption[] options, ref float w, ref float h)
-    {
-        foreach (var o in options ?? Array.Empty<GUILayoutOption>())
-            switch (o.Kind)
-            {
-                case "Width": w = o.Value; break;
-                case "Height": h = o.Value; break;
-                case "MinWidth": w = Mathf.Max(w, o.Value); break;
-                case "MaxWidth": w = Mathf.Min(w, o.Value); break;
-                case "MinHeight": h = Mathf.Max(h, o.Value); break;
-                case "MaxHeight": h = Mathf.Min(h, o.Value); break;
-            }
-    }
-    public static Rect GetRect(float width, float height, params GUILayoutOption[] options)
-    {
-        Apply(options, ref width, ref height);
-        return Place(width, height);
-    }
-    public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-    {
-        style ??= GUIStyle.none;
-        var size = style.CalcSize(content);
-        float w = Top.horizontal ? size.x : Mathf.Max(size.x, Top.width), h = size.y;
-        if (style.wordWrap && !Top.horizontal) h = style.CalcHeight(content, w);
-        Apply(options, ref w, ref h);
-        return Place(w, h);
-    }
+    public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new(0f, 0f, width, height);
+    public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => default;
 }
 
 public static class GUIUtility

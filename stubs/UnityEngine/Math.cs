@@ -8,17 +8,12 @@ public static class Mathf
 {
     public const float PI = (float)Math.PI;
     public const float Deg2Rad = PI / 180f;
-    public const float Rad2Deg = 180f / PI;
     public const float Epsilon = float.Epsilon;
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int f) => Math.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -33,11 +28,9 @@ public static class Mathf
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
     public static float MoveTowards(float current, float target, float maxDelta) => Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
     public static float GammaToLinearSpace(float c) => c <= 0.04045f ? c / 12.92f : Pow((c + 0.055f) / 1.055f, 2.4f);
-    public static float LinearToGammaSpace(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * Pow(c, 1f / 2.4f) - 0.055f;
 }
 
 public struct Vector2 : IEquatable<Vector2>
@@ -45,20 +38,10 @@ public struct Vector2 : IEquatable<Vector2>
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new(0, 0);
-    public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => Mathf.Sqrt(sqrMagnitude);
-    public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
     public bool Equals(Vector2 o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
@@ -72,14 +55,8 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 zero => new(0, 0, 0);
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
-    public static Vector3 down => new(0, -1, 0);
     public static Vector3 right => new(1, 0, 0);
     public static Vector3 forward => new(0, 0, 1);
-    public float this[int i]
-    {
-        get => i switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
-        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException("Invalid Vector3 index!"); } }
-    }
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public Vector3 normalized => Normalize(this);
@@ -103,10 +80,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
     public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
     public override bool Equals(object o) => o is Vector3 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
@@ -118,22 +92,10 @@ public struct Vector4 : IEquatable<Vector4>
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Vector4 zero => new(0, 0, 0, 0);
-    public float this[int i]
-    {
-        get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Vector4 index!") };
-        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException("Invalid Vector4 index!"); } }
-    }
     public float sqrMagnitude => x * x + y * y + z * z + w * w;
-    public float magnitude => Mathf.Sqrt(sqrMagnitude);
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator -(Vector4 a) => new(-a.x, -a.y, -a.z, -a.w);
-    public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
-    public static Vector4 operator *(float d, Vector4 a) => a * d;
-    public static Vector4 operator /(Vector4 a, float d) => new(a.x / d, a.y / d, a.z / d, a.w / d);
     public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
     public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
     public bool Equals(Vector4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
     public override bool Equals(object o) => o is Vector4 v && Equals(v);
@@ -146,12 +108,6 @@ public struct Quaternion : IEquatable<Quaternion>
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new(0, 0, 0, 1);
-    public float this[int i]
-    {
-        get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Quaternion index!") };
-        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException("Invalid Quaternion index!"); } }
-    }
-    public void Normalize() => this = Normalize(this);
     public static Quaternion Normalize(Quaternion q)
     {
         float m = Mathf.Sqrt(Dot(q, q));
@@ -167,9 +123,6 @@ public struct Quaternion : IEquatable<Quaternion>
         float s = (float)Math.Sin(h);
         return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
     }
-    // Rotation about Z, then X, then Y (degrees).
-    public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
@@ -273,13 +226,6 @@ public struct Quaternion : IEquatable<Quaternion>
 public struct Matrix4x4 : IEquatable<Matrix4x4>
 {
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-    public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3)
-    {
-        m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w;
-        m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
-        m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w;
-        m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
-    }
     public static Matrix4x4 zero => default;
     public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
     public float this[int row, int col] { get => this[row + col * 4]; set => this[row + col * 4] = value; }
@@ -307,15 +253,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
     public Vector4 GetRow(int r) => new(this[r, 0], this[r, 1], this[r, 2], this[r, 3]);
     public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
     public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
-    public Matrix4x4 transpose
-    {
-        get
-        {
-            var r = new Matrix4x4();
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i];
-            return r;
-        }
-    }
     public Matrix4x4 inverse => Inverse(this);
     // Row-major copy in doubles: a[r*4+c].
     static double[] Arr(Matrix4x4 m) { var a = new double[16]; for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) a[r * 4 + c] = m[r, c]; return a; }
@@ -400,8 +337,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
         m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
         m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-    public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-    public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
     public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false; return true; }
     public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
     public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
@@ -422,22 +357,10 @@ public struct Color : IEquatable<Color>
     public static Color black => new(0, 0, 0, 1);
     public static Color clear => new(0, 0, 0, 0);
     public static Color red => new(1, 0, 0, 1);
-    public static Color green => new(0, 1, 0, 1);
-    public static Color blue => new(0, 0, 1, 1);
-    public float this[int i]
-    {
-        get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index!") };
-        set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException("Invalid Color index!"); } }
-    }
     public Color linear => new(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
-    public Color gamma => new(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
     public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t); }
     public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
-    public static Color operator *(float d, Color x) => x * d;
-    public static Color operator /(Color x, float d) => new(x.r / d, x.g / d, x.b / d, x.a / d);
     public static bool operator ==(Color x, Color y) => ((Vector4)x) == ((Vector4)y);
     public static bool operator !=(Color x, Color y) => !(x == y);
     public static implicit operator Vector4(Color c) => new(c.r, c.g, c.b, c.a);
@@ -486,12 +409,8 @@ public struct Rect : IEquatable<Rect>
     public float xMax { get => x + width; set => width = value - x; }
     public float yMax { get => y + height; set => height = value - y; }
     public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
-    public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
-    public Vector2 center { get => new(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
     public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
     public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
     public override bool Equals(object o) => o is Rect r && Equals(r);
     public override int GetHashCode() => HashCode.Combine(x, y, width, height);
@@ -512,12 +431,6 @@ public struct Bounds : IEquatable<Bounds>
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-    public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
-    public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds o) => center.Equals(o.center) && extents.Equals(o.extents);
     public override bool Equals(object o) => o is Bounds b && Equals(b);
     public override int GetHashCode() => HashCode.Combine(center, extents);

@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { HideAndDontSave = 61 }
 
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class DefaultExecutionOrder : Attribute
@@ -37,7 +37,6 @@ public class Object
         set { if (this is Component c && c.go is not null) c.go.name = value; else objName = value ?? ""; }
     }
     public HideFlags hideFlags { get; set; }
-    public int GetInstanceID() => id;
     public override string ToString() => $"{name} ({GetType().FullName})";
     public override int GetHashCode() => id;
     public override bool Equals(object other) => ReferenceEquals(this, other) || other == null && destroyed;
@@ -91,11 +90,6 @@ public class Object
     {
         lock (live) return live.Where(o => !o.destroyed).OfType<T>().Where(o => keep == null || keep(o)).ToList();
     }
-    public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-    public static T[] FindObjectsOfType<T>() where T : Object => All<T>(o => InScene(o) && Active(o)).ToArray();
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => All<T>(o => InScene(o) && (includeInactive || Active(o))).ToArray();
-    static bool InScene(Object o) => o is GameObject || o is Component;
-    static bool Active(Object o) => o switch { GameObject g => g.activeInHierarchy, Component c => c.gameObject.activeInHierarchy, _ => true };
 }
 
 public class GameObject : Object
@@ -103,25 +97,14 @@ public class GameObject : Object
     internal readonly List<Component> components = new();
     bool active = true;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) { this.name = name; components.Add(new Transform { go = this }); }
     public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
 
     public Transform transform => (Transform)components[0];
     public string tag { get; set; } = "Untagged";
-    public bool activeSelf => active;
     public bool activeInHierarchy => !destroyed && ActiveTree;
     internal bool ActiveTree => active && (transform.parent is null || transform.parent.gameObject.ActiveTree);
 
-    public void SetActive(bool value)
-    {
-        if (active == value) return;
-        var before = AllBehaviours();
-        var was = before.ToDictionary(b => b, b => b.isActiveAndEnabled);
-        active = value;
-        foreach (var b in before) b.ActivationChanged(was[b]);
-    }
-    List<Behaviour> AllBehaviours() => transform.SelfAndDescendants().SelectMany(t => t.go.components.OfType<Behaviour>()).ToList();
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type type)
@@ -138,8 +121,6 @@ public class GameObject : Object
     public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
     public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
     public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-    public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) =>
         transform.SelfAndDescendants().Where(t => includeInactive || t.go.activeInHierarchy).SelectMany(t => t.go.GetComponents<T>()).ToArray();
 
@@ -185,8 +166,6 @@ public class Component : Object
     public Transform transform => go?.transform;
     public T GetComponent<T>() => go.GetComponent<T>();
     public T[] GetComponents<T>() => go.GetComponents<T>();
-    public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
-    public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
     internal override void OnDestroyInternal() => go?.components.RemoveAll(c => ReferenceEquals(c, this));
     internal virtual Object CloneComponent()
@@ -209,8 +188,6 @@ public class Transform : Component
     public Quaternion localRotation { get => localRot; set => localRot = Quaternion.CheckUnit(value); }
     public Vector3 localScale { get => localScl; set => localScl = value; }
     public Transform parent { get => parentT; set => SetParent(value); }
-    public int childCount => children.Count;
-    public Transform GetChild(int i) => children[i];
 
     public Vector3 position
     {
@@ -223,9 +200,6 @@ public class Transform : Component
         set { value = Quaternion.CheckUnit(value); localRot = parentT is null ? value : Quaternion.Normalize(Quaternion.Inverse(parentT.rotation) * value); }
     }
     public Vector3 lossyScale { get { var s = localScl; for (var p = parentT; p is not null; p = p.parentT) s = Vector3.Scale(s, p.localScl); return s; } }
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
     public Matrix4x4 localToWorldMatrix => parentT is null ? Matrix4x4.TRS(localPos, localRot, localScl) : parentT.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl);
     public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
@@ -357,7 +331,6 @@ public class MonoBehaviour : Behaviour
         return c;
     }
     public void StopCoroutine(Coroutine c) { if (c is null) return; c.Stop(); routines.Remove(c); }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in routines.Where(c => c.Root == routine).ToArray()) StopCoroutine(c); }
     public void StopAllCoroutines() { foreach (var c in routines.ToArray()) c.Stop(); routines.Clear(); }
 }
 
@@ -370,15 +343,9 @@ public sealed class Coroutine : YieldInstruction
     internal readonly Stack<IEnumerator> Stack = new();
     internal object Waiting;
     internal int YieldFrame;
-    internal float ResumeTime;
     internal bool Done;
     internal Coroutine(MonoBehaviour owner, IEnumerator root) { Owner = owner; Root = root; Stack.Push(root); }
     internal void Stop() { Done = true; Stack.Clear(); }
 }
 
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float Seconds;
-    public WaitForSeconds(float seconds) { Seconds = seconds; }
-}
 public sealed class WaitForEndOfFrame : YieldInstruction { }

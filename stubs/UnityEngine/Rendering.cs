@@ -9,14 +9,14 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum CameraEvent { BeforeDepthTexture = 0, AfterDepthTexture, BeforeDepthNormalsTexture, AfterDepthNormalsTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass, AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum CameraEvent { AfterSkybox = 15 }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off = 0 }
+    public enum CompareFunction { LessEqual = 4, Always = 8 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
-    public enum VertexAttribute { Position = 0, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
-    public enum VertexAttributeFormat { Float32 = 0, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontRecalculateBounds = 8 }
+    public enum VertexAttribute { Position = 0, Normal = 1, Color = 3 }
+    public enum VertexAttributeFormat { Float32 = 0, Float16 = 1, UNorm8 = 2, SNorm8 = 3, UNorm16 = 4, UInt8 = 6, SInt8 = 7, UInt32 = 10, SInt32 = 11 }
 
     public struct VertexAttributeDescriptor
     {
@@ -52,9 +52,6 @@ namespace UnityEngine.Rendering
             get { if ((uint)rgb > 2 || (uint)coefficient > 8) throw new IndexOutOfRangeException("Invalid index!"); return c[rgb * 9 + coefficient]; }
             set { if ((uint)rgb > 2 || (uint)coefficient > 8) throw new IndexOutOfRangeException("Invalid index!"); c[rgb * 9 + coefficient] = value; }
         }
-        public void Clear() => c = default;
-        public static bool operator ==(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) => a.Equals(b);
-        public static bool operator !=(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) => !a.Equals(b);
         public bool Equals(SphericalHarmonicsL2 o) { for (int i = 0; i < 27; i++) if (c[i] != o.c[i]) return false; return true; }
         public override bool Equals(object o) => o is SphericalHarmonicsL2 h && Equals(h);
         public override int GetHashCode() { int h = 0; for (int i = 0; i < 27; i++) h = h * 31 + c[i].GetHashCode(); return h; }
@@ -86,16 +83,16 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, Default = 7, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, RGB111110Float = 22, DefaultHDR = 9 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum CubemapFace { Unknown = -1, PositiveX = 0, NegativeX = 1, PositiveY = 2, NegativeY = 3, PositiveZ = 4, NegativeZ = 5 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
+    public enum CameraType { Game = 1, VR = 8, Reflection = 16 }
+    [Flags] public enum DepthTextureMode { Depth = 1 }
+    public enum MeshTopology { Triangles = 0 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, BGRA32 = 14, RGBAFloat = 20, R8 = 63 }
+    public enum RenderTextureFormat { ARGBHalf = 2, RGB111110Float = 22, DefaultHDR = 9 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum CubemapFace { }
+    public enum LightType { Directional = 1, Point = 2 }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
@@ -205,14 +202,7 @@ namespace UnityEngine
         public override int mipmapCount => MipCount(width, height, mips);
 
         void CheckReadable() { if (!readable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings."); }
-        int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % width) + width) % width; y = ((y % height) + height) % height; }
-            else { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); }
-            return y * width + x;
-        }
         public void SetPixel(int x, int y, Color c) { CheckReadable(); if (x < 0 || y < 0 || x >= width || y >= height) return; pixels[y * width + x] = Store(format, c); }
-        public Color GetPixel(int x, int y) { CheckReadable(); return pixels[Index(x, y)]; }
         public Color[] GetPixels() { CheckReadable(); return (Color[])pixels.Clone(); }
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
         public void SetPixels(Color[] colors, int mip)
@@ -231,31 +221,7 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(format, colors[i]);
         }
-        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
-        {
-            CheckReadable();
-            if (mipLevel != 0) return;
-            var bytes = MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex));
-            LoadBytes(bytes);
-        }
-        void LoadBytes(ReadOnlySpan<byte> bytes)
-        {
-            int n = pixels.Length;
-            switch (format)
-            {
-                case TextureFormat.RGBA32: for (int i = 0; i < n && i * 4 + 3 < bytes.Length; i++) pixels[i] = new Color32(bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]); break;
-                case TextureFormat.ARGB32: for (int i = 0; i < n && i * 4 + 3 < bytes.Length; i++) pixels[i] = new Color32(bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3], bytes[i * 4]); break;
-                case TextureFormat.BGRA32: for (int i = 0; i < n && i * 4 + 3 < bytes.Length; i++) pixels[i] = new Color32(bytes[i * 4 + 2], bytes[i * 4 + 1], bytes[i * 4], bytes[i * 4 + 3]); break;
-                case TextureFormat.RGB24: for (int i = 0; i < n && i * 3 + 2 < bytes.Length; i++) pixels[i] = new Color32(bytes[i * 3], bytes[i * 3 + 1], bytes[i * 3 + 2], 255); break;
-                case TextureFormat.RGBAFloat:
-                    var f = MemoryMarshal.Cast<byte, float>(bytes);
-                    for (int i = 0; i < n && i * 4 + 3 < f.Length; i++) pixels[i] = new Color(f[i * 4], f[i * 4 + 1], f[i * 4 + 2], f[i * 4 + 3]);
-                    break;
-                default: throw new NotSupportedException($"SetPixelData for {format} is not supported by the stand-in.");
-            }
-        }
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
@@ -296,17 +262,6 @@ namespace UnityEngine
         public override int mipmapCount => MipCount(width, width, mips);
         void CheckReadable() { if (!readable) throw new UnityException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts."); }
         public void SetPixel(CubemapFace face, int x, int y, Color c) { CheckReadable(); if (x < 0 || y < 0 || x >= width || y >= width) return; faces[(int)face][y * width + x] = Store(format, c); }
-        public Color GetPixel(CubemapFace face, int x, int y) { CheckReadable(); return faces[(int)face][Mathf.Clamp(y, 0, width - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
-        public Color[] GetPixels(CubemapFace face) { CheckReadable(); return (Color[])faces[(int)face].Clone(); }
-        public void SetPixels(Color[] colors, CubemapFace face) => SetPixels(colors, face, 0);
-        public void SetPixels(Color[] colors, CubemapFace face, int mip)
-        {
-            CheckReadable();
-            if (mip != 0) return;
-            var f = faces[(int)face];
-            if (colors.Length != f.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < f.Length; i++) f[i] = Store(format, colors[i]);
-        }
         public void SetPixelData<T>(T[] data, int mipLevel, CubemapFace face, int sourceDataStartIndex = 0) where T : struct
         {
             CheckReadable();
@@ -317,8 +272,6 @@ namespace UnityEngine
             var b = MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex));
             for (int i = 0; i < f.Length && i * 4 + 3 < b.Length; i++) f[i] = Store(format, new Color32(b[i * 4], b[i * 4 + 1], b[i * 4 + 2], b[i * 4 + 3]));
         }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { CheckReadable(); updateCount++; if (makeNoLongerReadable) readable = false; }
     }
 
@@ -326,9 +279,7 @@ namespace UnityEngine
     {
         static readonly List<RenderTexture> pool = new();
         internal bool temporary, inUse;
-        bool created;
         public static RenderTexture active { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
@@ -339,10 +290,6 @@ namespace UnityEngine
         }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool Create() { created = true; return true; }
-        public void Release() => created = false;
-        public bool IsCreated() => created;
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             lock (pool)
@@ -355,7 +302,6 @@ namespace UnityEngine
                     pool.Add(rt);
                 }
                 rt.inUse = true;
-                rt.created = true;
                 return rt;
             }
         }
@@ -367,7 +313,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new();
         static readonly Dictionary<string, Shader> registry = new();
         static readonly Dictionary<int, object> globals = new();
-        static readonly HashSet<string> globalKeywords = new();
         internal readonly HashSet<string> properties = new();
 
         static Shader()
@@ -403,24 +348,13 @@ namespace UnityEngine
         static T Get<T>(int id, T fallback) { lock (globals) return globals.TryGetValue(id, out var v) && v is T t ? t : fallback; }
         static void Set(int id, object v) { lock (globals) globals[id] = v; }
         public static void SetGlobalFloat(string n, float v) => Set(PropertyToID(n), v);
-        public static void SetGlobalFloat(int id, float v) => Set(id, v);
         public static float GetGlobalFloat(string n) => Get(PropertyToID(n), 0f);
-        public static float GetGlobalFloat(int id) => Get(id, 0f);
-        public static void SetGlobalColor(string n, Color v) => Set(PropertyToID(n), (Vector4)v);
         public static void SetGlobalColor(int id, Color v) => Set(id, (Vector4)v);
-        public static Color GetGlobalColor(string n) => Get(PropertyToID(n), Vector4.zero);
         public static Color GetGlobalColor(int id) => Get(id, Vector4.zero);
-        public static void SetGlobalVector(string n, Vector4 v) => Set(PropertyToID(n), v);
         public static void SetGlobalVector(int id, Vector4 v) => Set(id, v);
-        public static Vector4 GetGlobalVector(string n) => Get(PropertyToID(n), Vector4.zero);
         public static Vector4 GetGlobalVector(int id) => Get(id, Vector4.zero);
         public static void SetGlobalTexture(string n, Texture v) => Set(PropertyToID(n), v);
-        public static void SetGlobalTexture(int id, Texture v) => Set(id, v);
         public static Texture GetGlobalTexture(string n) => Get<Texture>(PropertyToID(n), null);
-        public static Texture GetGlobalTexture(int id) => Get<Texture>(id, null);
-        public static void EnableKeyword(string k) { lock (globalKeywords) globalKeywords.Add(k); }
-        public static void DisableKeyword(string k) { lock (globalKeywords) globalKeywords.Remove(k); }
-        public static bool IsKeywordEnabled(string k) { lock (globalKeywords) return globalKeywords.Contains(k); }
     }
 
     public class Material : Object
@@ -455,29 +389,19 @@ namespace UnityEngine
             queue = m.queue;
         }
         public bool HasProperty(string n) => sh && sh.properties.Contains(n) || values.ContainsKey(Shader.PropertyToID(n));
-        public bool HasProperty(int id) => values.ContainsKey(id) || sh && sh.properties.Any(p => Shader.PropertyToID(p) == id);
         T Get<T>(int id, T fallback) => values.TryGetValue(id, out var v) && v is T t ? t : fallback;
 
         public void SetFloat(string n, float v) => values[Shader.PropertyToID(n)] = v;
-        public void SetFloat(int id, float v) => values[id] = v;
         public float GetFloat(string n) => Get(Shader.PropertyToID(n), 0f);
-        public float GetFloat(int id) => Get(id, 0f);
         public void SetInt(string n, int v) => values[Shader.PropertyToID(n)] = (float)v;
-        public void SetInt(int id, int v) => values[id] = (float)v;
-        public int GetInt(string n) => (int)Get(Shader.PropertyToID(n), 0f);
-        public int GetInt(int id) => (int)Get(id, 0f);
         public void SetColor(string n, Color v) => values[Shader.PropertyToID(n)] = (Vector4)v;
         public void SetColor(int id, Color v) => values[id] = (Vector4)v;
         public Color GetColor(string n) => Get(Shader.PropertyToID(n), Vector4.zero);
-        public Color GetColor(int id) => Get(id, Vector4.zero);
         public void SetVector(string n, Vector4 v) => values[Shader.PropertyToID(n)] = v;
         public void SetVector(int id, Vector4 v) => values[id] = v;
-        public Vector4 GetVector(string n) => Get(Shader.PropertyToID(n), Vector4.zero);
-        public Vector4 GetVector(int id) => Get(id, Vector4.zero);
         public void SetTexture(string n, Texture v) => values[Shader.PropertyToID(n)] = v;
-        public void SetTexture(int id, Texture v) => values[id] = v;
         public Texture GetTexture(string n) => Get<Texture>(Shader.PropertyToID(n), null);
-        public Texture GetTexture(int id) => Get<Texture>(id, null);
+        public void SetTexture(int id, Texture v) => values[id] = v;
 
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
@@ -489,26 +413,15 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<int, object> values = new();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         internal void CopyFrom(MaterialPropertyBlock b) { values.Clear(); foreach (var kv in b.values) values[kv.Key] = kv.Value; }
         T Get<T>(int id, T fallback) => values.TryGetValue(id, out var v) && v is T t ? t : fallback;
         public void SetFloat(string n, float v) => values[Shader.PropertyToID(n)] = v;
-        public void SetFloat(int id, float v) => values[id] = v;
         public float GetFloat(string n) => Get(Shader.PropertyToID(n), 0f);
-        public float GetFloat(int id) => Get(id, 0f);
         public void SetColor(string n, Color v) => values[Shader.PropertyToID(n)] = (Vector4)v;
-        public void SetColor(int id, Color v) => values[id] = (Vector4)v;
         public Color GetColor(string n) => Get(Shader.PropertyToID(n), Vector4.zero);
-        public Color GetColor(int id) => Get(id, Vector4.zero);
-        public void SetVector(string n, Vector4 v) => values[Shader.PropertyToID(n)] = v;
-        public void SetVector(int id, Vector4 v) => values[id] = v;
-        public Vector4 GetVector(string n) => Get(Shader.PropertyToID(n), Vector4.zero);
-        public Vector4 GetVector(int id) => Get(id, Vector4.zero);
         public void SetTexture(string n, Texture v) => values[Shader.PropertyToID(n)] = v;
-        public void SetTexture(int id, Texture v) => values[id] = v;
         public Texture GetTexture(string n) => Get<Texture>(Shader.PropertyToID(n), null);
-        public Texture GetTexture(int id) => Get<Texture>(id, null);
     }
 
     public sealed class Mesh : Object
@@ -543,17 +456,9 @@ namespace UnityEngine
             get => subs.Where(s => s.topology == MeshTopology.Triangles).SelectMany(s => s.indices).ToArray();
             set => SetTriangles(value, 0);
         }
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetVertices(Vector3[] v) => vertices = v;
-        public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetColors(Color[] c) => colors = c;
 
         public void SetTriangles(int[] t, int submesh) => SetTriangles(t, submesh, true);
         public void SetTriangles(int[] t, int submesh, bool calculateBounds) => SetIndices(t, MeshTopology.Triangles, submesh, calculateBounds);
-        public void SetTriangles(List<int> t, int submesh) => SetIndices(t.ToArray(), MeshTopology.Triangles, submesh, true);
-        public void SetTriangles(List<int> t, int submesh, bool calculateBounds) => SetIndices(t.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
             Decode();
@@ -567,8 +472,6 @@ namespace UnityEngine
             subs[submesh].indices = (int[])indices.Clone();
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetIndices(int submesh) => (int[])subs[submesh].indices.Clone();
-        public int[] GetTriangles(int submesh) => subs[submesh].topology == MeshTopology.Triangles ? GetIndices(submesh) : Array.Empty<int>();
 
         public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
         {
@@ -684,28 +587,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = Array.Empty<Material>();
-        bool instanced;
-        public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
-        public Material material
-        {
-            get { Instance(); return sharedMaterial; }
-            set { mats = new[] { value }; instanced = true; }
-        }
-        public Material[] materials
-        {
-            get { Instance(); return sharedMaterials; }
-            set { sharedMaterials = value; instanced = true; }
-        }
-        void Instance()
-        {
-            if (instanced) return;
-            instanced = true;
-            for (int i = 0; i < mats.Length; i++)
-                if (mats[i]) { var n = new Material(mats[i]); n.name = mats[i].name + " (Instance)"; mats[i] = n; }
-        }
     }
     public class MeshRenderer : Renderer { }
 
@@ -720,9 +603,7 @@ namespace UnityEngine
     {
         public static Material skybox { get; set; }
         public static Light sun { get; set; }
-        public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new(0.5f, 0.5f, 0.5f, 1f);
-        public static float fogDensity { get; set; } = 0.01f;
         public static Color ambientSkyColor { get; set; } = new(0.212f, 0.227f, 0.259f, 1f);
         public static Color ambientEquatorColor { get; set; } = new(0.114f, 0.125f, 0.133f, 1f);
         public static Color ambientGroundColor { get; set; } = new(0.047f, 0.043f, 0.035f, 1f);
@@ -733,7 +614,6 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
     }
 
@@ -756,7 +636,6 @@ namespace UnityEngine
 
     public sealed class AssetBundle : Object
     {
-        AssetBundle() { }
         public static AssetBundle LoadFromMemory(byte[] binary) => null;
         public T LoadAsset<T>(string name) where T : Object => null;
         public void Unload(bool unloadAllLoadedObjects) => Destroy(this);
@@ -774,7 +653,7 @@ namespace UnityEngine
         }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
     public static class Physics
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => false;

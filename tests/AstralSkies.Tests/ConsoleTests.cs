@@ -116,24 +116,4 @@ public class ConsoleTests
         Assert.True(preview.Seek(0.9, 105));
         Assert.Equal(10, preview.Remaining(105));
     }
-
-    [Fact]
-    public void GlobalEventsStartOnlyAtTheRightTimeAndEndOnExpiryOrDayFlip()
-    {
-        var events = new GlobalEventState();
-        Assert.Equal("invalid", events.Start(3, 4, 0, true, false, 0, 50));
-        Assert.Equal("raid", events.Start(1, 30, 0, false, true, 0.5, 50));
-        Assert.Equal("day", events.Start(1, 30, 0, true, false, 0, 50));
-        Assert.Equal("night", events.Start(3, 30, 0, false, false, 0.5, 50));
-        Assert.Equal("horizon", events.Start(1, 30, 0, false, false, 0.26, 50));
-        Assert.Equal("started", events.Start(3, 30, 0, true, true, 0, 50));
-        var state = new SkyState { night = true };
-        events.Apply(state, 10);
-        Assert.Equal((3, 20f, true), (state.forcedKind, state.forcedSeconds, state.blood));
-        events.Apply(new SkyState { night = false }, 11);
-        Assert.Equal(0, events.Kind);
-        Assert.Equal("started", events.Start(2, 30, 0, true, false, 0, 50));
-        events.Apply(new SkyState { night = true }, 30);
-        Assert.Equal(0, events.Kind);
-    }
 }

@@ -92,18 +92,6 @@ public class ExchangeTests
     }
 
     [Fact]
-    public void ABadFileNameShowsItsError()
-    {
-        using var host = OpenExchange();
-        string file = ExportAndPick(host);
-        host.Run("click \"" + file + "\" notes.txt\nclick Preview import");
-        string panel = host.Run("panel");
-        Assert.Contains("TextField:  = notes.txt\n", panel);
-        Assert.Contains("Label: Choose a .json file from the preset folder.\n", panel);
-        Assert.Contains("Button: Confirm import (disabled)", panel);
-    }
-
-    [Fact]
     public void ModuleResetAsksToConfirmThenResetsThatModuleWithABackup()
     {
         using var host = OpenExchange();

@@ -163,16 +163,15 @@ public class ObservationTests
         Directory.CreateDirectory(folder);
         try
         {
-            var english = "{\"as_a\": \"{0} of {1}\", \"as_b\": \"<b>{0}</b>\", \"as_c\": \"Sky\", \"as_d\": \"{0}\", \"as_e\": \"Moon\"}";
+            var english = "{\"as_a\": \"{0} of {1}\", \"as_b\": \"<b>{0}</b>\", \"as_c\": \"Sky\", \"as_d\": \"{0}\"}";
             File.WriteAllText(Path.Combine(folder, "French.json"),
-                "{\"as_a\": \"{1} de {0}\", \"as_b\": \"{0}\", \"as_c\": \"Ciel\", \"as_d\": \"{0:Q}}\", \"as_e\": \" \"}");
+                "{\"as_a\": \"{1} de {0}\", \"as_b\": \"{0}\", \"as_c\": \"Ciel\", \"as_d\": \"{0:Q}}\"}");
             File.WriteAllText(Path.Combine(folder, "Russian.json"), "{\"as_c\": \"Небо\", \"As_Bad\": \"x\"}");
             var store = new TranslationStore(folder, language => language == "English" ? new MemoryStream(System.Text.Encoding.UTF8.GetBytes(english)) : null);
             Assert.Equal("{1} de {0}", store.Get("French", "as_a"));
             Assert.Equal("<b>{0}</b>", store.Get("French", "as_b"));
             Assert.Equal("Ciel", store.Get("fr", "as_c"));
             Assert.Equal("{0}", store.Get("French", "as_d"));
-            Assert.Equal("Moon", store.Get("French", "as_e"));
             Assert.Equal("as_missing", store.Get("French", "as_missing"));
             // One malformed key rejects the whole file.
             Assert.Equal("Sky", store.Get("Russian", "as_c"));

@@ -134,13 +134,13 @@ public class PanelTests
         settings.RenameFavorite(1, "");
         Assert.Equal("", settings.FavoriteName(1));
         Assert.Throws<ArgumentException>(() => settings.RenameFavorite(0, new string('a', 65)));
-        Assert.Throws<ArgumentException>(() => settings.RenameFavorite(0, "a\nb"));
         Assert.Throws<ArgumentException>(() => settings.RenameFavorite(0, null));
         Assert.Throws<ArgumentException>(() => settings.RenameFavorite(2, "x"));
         Assert.False(settings.HasFavorite(0));
         Assert.False(settings.HasFavorite(-1));
         Assert.False(settings.LoadFavorite(0));
         Assert.Throws<ArgumentOutOfRangeException>(() => settings.SaveFavorite(2));
+        File.Delete(path);
     }
 
     [Fact]

@@ -52,14 +52,16 @@ public class SyncTests
 
         public void Dispose()
         {
-            try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
+            try { if (!process.HasExited) { process.Kill(true); process.WaitForExit(); } } catch (InvalidOperationException) { }
             process.Dispose();
+            try { System.IO.Directory.Delete(Directory, true); } catch (IOException) { }
         }
     }
 
     static Host StartClient(ServerProcess server, string name)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "astral-" + Guid.NewGuid().ToString("N"));
+        // In the server's folder, which goes with it.
+        string dir = Path.Combine(server.Directory, name);
         Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "com.ellavex.astralskies.cfg"), "[11 - Experience]\nQuality = Performance\n");
         return Host.Start(["--client", "--port", server.Port.ToString(), "--name", name, "--dir", dir]);
@@ -170,6 +172,7 @@ public class SyncTests
         Assert.Equal("day", ev.Start(1, 60, 0, true, false, 0, 60));
         Assert.Equal("night", ev.Start(3, 60, 0, false, false, 0.5, 60));
         Assert.Equal("horizon", ev.Start(3, 60, 0, true, false, double.NaN, 60));
+        Assert.Equal("horizon", ev.Start(1, 60, 0, false, false, 0.26, 60));
         Assert.Equal((0, 0L), (ev.Kind, ev.Revision));
         Assert.Equal("started", ev.Start(1, 60, 0, false, false, 0.5, 60));
         Assert.Equal("started", ev.Start(3, 60, 0, true, true, 0, 60));

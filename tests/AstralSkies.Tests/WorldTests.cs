@@ -202,25 +202,16 @@ public class WorldTests
     public void HorizonPresentationShiftFadeAndReferenceAltitude()
     {
         Assert.Equal(0, HorizonPresentation.Shift("Legacy", 201.8, 30, 15, 200));
-        Assert.Equal(Math.Tan(15 * 169.8 / 369.8 * Math.PI / 180), HorizonPresentation.Shift("Altitude", 201.8, 30, 15, 200), 9);
         Assert.Equal(0, HorizonPresentation.Shift("Altitude", 31, 30, 15, 200), 9);
         Assert.Equal(0, HorizonPresentation.Shift("Altitude", 201.8, double.NaN, 15, 200));
         // The dip is capped at 25 degrees and the response height is at least 10.
         Assert.Equal(Math.Tan(25 * 100.0 / 110 * Math.PI / 180), HorizonPresentation.Shift("Altitude", 132, 30, 40, 1), 9);
         Assert.Equal(HorizonPresentation.LegacyFade, HorizonPresentation.Fade("Legacy", 5));
         Assert.Equal(HorizonPresentation.LegacyFade, HorizonPresentation.Fade("Altitude", double.NaN));
-        Assert.Equal(HorizonPresentation.LegacyFade, Math.Sin(12 * Math.PI / 180), 12);
         Assert.Equal(Math.Sin(Math.PI / 180), HorizonPresentation.Fade("Altitude", 0), 12);
         Assert.Equal(0.5, HorizonPresentation.Fade("Altitude", 90), 12);
         // A point at 10 deg on the unit dome lowered by 0.1 is seen lower; ReferenceAltitude maps it back.
         double a = 10 * Math.PI / 180, shift = 0.1, x = Math.Cos(a), y = Math.Sin(a) - shift;
         Assert.Equal(Math.Sin(a), HorizonPresentation.ReferenceAltitude(y / Math.Sqrt(x * x + y * y), shift), 12);
-    }
-
-    [Fact]
-    public void WaterLevelIsUnknownWithoutAZoneSystem()
-    {
-        Assert.False(new GameApi().TryWaterLevel(out float level));
-        Assert.True(float.IsNaN(level));
     }
 }

@@ -15,8 +15,6 @@ public static class TomlTypeConverter
         if (valueType == typeof(bool)) return bool.Parse(value);
         if (valueType == typeof(int)) return int.Parse(value, NumberStyles.Integer, CultureInfo.InvariantCulture);
         if (valueType == typeof(float)) return float.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
-        if (valueType == typeof(double)) return double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
-        if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
         throw new ArgumentException("Unsupported setting type " + valueType.Name, nameof(valueType));
     }
 
@@ -26,8 +24,6 @@ public static class TomlTypeConverter
         if (valueType == typeof(bool)) return (bool)value ? "true" : "false";
         if (valueType == typeof(int)) return ((int)value).ToString(CultureInfo.InvariantCulture);
         if (valueType == typeof(float)) return ((float)value).ToString(NumberFormatInfo.InvariantInfo);
-        if (valueType == typeof(double)) return ((double)value).ToString(NumberFormatInfo.InvariantInfo);
-        if (valueType.IsEnum) return value.ToString();
         throw new ArgumentException("Unsupported setting type " + valueType.Name, nameof(valueType));
     }
 
