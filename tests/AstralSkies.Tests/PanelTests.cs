@@ -127,8 +127,8 @@ public class PanelTests
     [Fact]
     public void FavoriteRulesRejectBadNamesAndSlotsAndKeepEmptySlotsUnloaded()
     {
-        string path = Path.Combine(Path.GetTempPath(), "astral-" + Guid.NewGuid().ToString("N") + ".cfg");
-        var settings = new Settings(new ConfigFile(path, true));
+        string folder = Path.Combine(Path.GetTempPath(), "astral-" + Guid.NewGuid().ToString("N"));
+        var settings = new Settings(new ConfigFile(Path.Combine(folder, "astral.cfg"), true));
         settings.RenameFavorite(1, new string('a', 64));
         Assert.Equal(64, settings.FavoriteName(1).Length);
         settings.RenameFavorite(1, "");
@@ -140,7 +140,7 @@ public class PanelTests
         Assert.False(settings.HasFavorite(-1));
         Assert.False(settings.LoadFavorite(0));
         Assert.Throws<ArgumentOutOfRangeException>(() => settings.SaveFavorite(2));
-        File.Delete(path);
+        Directory.Delete(folder, true);
     }
 
     [Fact]
