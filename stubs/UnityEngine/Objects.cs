@@ -95,15 +95,13 @@ public class Object
 public class GameObject : Object
 {
     internal readonly List<Component> components = new();
-    bool active = true;
 
     public GameObject(string name) { this.name = name; components.Add(new Transform { go = this }); }
     public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
 
     public Transform transform => (Transform)components[0];
     public string tag { get; set; } = "Untagged";
-    public bool activeInHierarchy => !destroyed && ActiveTree;
-    internal bool ActiveTree => active && (transform.parent is null || transform.parent.gameObject.ActiveTree);
+    public bool activeInHierarchy => !destroyed;
 
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -140,7 +138,6 @@ public class GameObject : Object
     internal override Object CloneObject()
     {
         var copy = new GameObject(name) { tag = tag, hideFlags = hideFlags };
-        copy.active = active;
         var t = transform;
         copy.transform.localPosition = t.localPosition; copy.transform.localRotation = t.localRotation; copy.transform.localScale = t.localScale;
         foreach (var c in components.Skip(1))
@@ -212,7 +209,6 @@ public class Transform : Component
         if (ReferenceEquals(p, parentT)) return;
         for (var a = p; a is not null; a = a.parentT) if (ReferenceEquals(a, this)) return;
         Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
-        var wasActive = go.GetComponentsInChildren<Behaviour>(true).ToDictionary(b => b, b => b.isActiveAndEnabled);
         parentT?.children.RemoveAll(c => ReferenceEquals(c, this));
         parentT = p;
         p?.children.Add(this);
@@ -223,7 +219,6 @@ public class Transform : Component
             var ps = p is null ? Vector3.one : p.lossyScale;
             localScl = new Vector3(ps.x != 0 ? ws.x / ps.x : ws.x, ps.y != 0 ? ws.y / ps.y : ws.y, ps.z != 0 ? ws.z / ps.z : ws.z);
         }
-        foreach (var kv in wasActive) kv.Key.ActivationChanged(kv.Value);
     }
     public Transform Find(string path)
     {
@@ -293,7 +288,7 @@ public class Behaviour : Component
     {
         if (awoken)
         {
-            if (isEnabled && go is not null && go.ActiveTree) EngineLoop.Send(this, "OnDisable");
+            if (isEnabled && go is not null) EngineLoop.Send(this, "OnDisable");
             EngineLoop.Send(this, "OnDestroy");
         }
         if (this is MonoBehaviour mb) mb.StopAllCoroutines();
