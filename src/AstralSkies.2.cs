@@ -425,7 +425,7 @@ namespace AstralSkies
             d.colorDirty = d.dirty || buffersChanged;
             if (d.dynamic) for (int i = 0; i < d.vertexCount; i++) ColorVertex(d, i, axis);
             else Colors(d, d.colorRoot, axis, d.dirty || buffersChanged);
-            bool changed = d.dirty || !d.prepared;
+            bool changed = d.dirty || !d.prepared || d.dynamic;
             if (!d.dynamic) changed |= TopologyChanged(d, d.triangleRoot, axis, d.dirty);
             if (changed)
             {

@@ -48,9 +48,10 @@ public static class Astronomy
     public static Vector Geocentric(int body,double days)=>Equatorial(Heliocentric(body,days)-Heliocentric(2,days));
     /// <summary>
     /// Beyond 365250 days, a fixed linear rate is used instead. This avoids calling Heliocentric,
-    /// which throws past that bound.
+    /// which throws past that bound. Days count from midnight (day fraction 0.5 is noon), and the
+    /// rate's .78 turns hold at noon, so it is taken half a day later.
     /// </summary>
-    public static double SiderealAngle(double days){if(days>365250)return Math.PI*2*SkyMath.Fraction(days*1.0027379+.78);var sun=Heliocentric(2,days);var e=Equatorial(new Vector(-sun.x,-sun.y,-sun.z));return Math.Atan2(e.y,e.x)+2*Math.PI*(SkyMath.Fraction(days)-.5);}
+    public static double SiderealAngle(double days){if(days>365250)return Math.PI*2*SkyMath.Fraction((days-.5)*1.0027379+.78);var sun=Heliocentric(2,days);var e=Equatorial(new Vector(-sun.x,-sun.y,-sun.z));return Math.Atan2(e.y,e.x)+2*Math.PI*(SkyMath.Fraction(days)-.5);}
     public static Vector Horizontal(Vector v,double latitude,double sidereal){double co=Math.Cos(sidereal),s=Math.Sin(sidereal),p=Math.Sin(latitude*Rad),l=Math.Cos(latitude*Rad),x1=co*v.x+s*v.y;return new Vector(-s*v.x+co*v.y,l*x1+p*v.z,-p*x1+l*v.z);}
     /// <summary>
     /// Phase angle between the Sun-planet and Earth-planet vectors. The cosine is clamped so

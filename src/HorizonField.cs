@@ -564,7 +564,7 @@ internal sealed class HorizonField
         else if (!vertexFade) Colors(d, d.colorRoot, axis, d.dirty || resized || materialChanged);
         // TopologyChanged must run even when topology is already true, because Indices reads the
         // node states it writes and the leaf masks must stay current for the next frame.
-        bool topology = d.dirty || !d.prepared;
+        bool topology = d.dirty || !d.prepared || d.dynamic;
         if (!d.dynamic) topology |= TopologyChanged(d, d.triangleRoot, axis, d.dirty);
         if (topology)
         {
@@ -885,9 +885,11 @@ internal sealed class HorizonField
                 foreach (Data d in kernel.meshes.Values)
                 {
                     // A result for an older generation, fade or softness is dropped, but Calculate
-                    // already advanced each record's cached axis, masks and node states, so every
-                    // record is forced into a full rebuild and its unsent upload is discarded.
+                    // already advanced each record's cached axis, masks, node states and buffer
+                    // capacity, so every record is forced into a full rebuild, a buffer it grew is
+                    // laid out again, and its unsent upload is discarded.
                     d.dirty = true;
+                    if (d.pendingReset) d.vertexCapacity = 0;
                     d.pending = false;
                 }
             phase = 0;

@@ -37,7 +37,7 @@ internal static class SolarLunar {
  public static int GalaxyColumns(string quality){return quality=="Performance"?160:quality=="High"?480:UltraDetail(quality)?640:320;}public static int GalaxyRows(string quality){return quality=="Performance"?16:quality=="High"?32:UltraDetail(quality)?48:24;}
  public static int CubeSize(string quality){return quality=="Performance"?512:quality=="High"?2048:UltraDetail(quality)?4096:1024;}
  public static int Refresh(string quality){return quality=="Performance"?10:quality=="High"?20:quality=="Ultra"?30:quality=="Ultra45"?45:quality=="Ultra60"?60:quality=="Ultra90"?90:15;}
- public static int MoonPixels(string quality){return quality=="Performance"?512:quality=="Balanced"?1024:2048;}
+ public static int MoonPixels(string quality){return quality=="Performance"?512:quality=="High"||UltraDetail(quality)?2048:1024;}
  /// <summary>
  /// Six faces at 8 bytes per pixel; 1024 gives 48 MiB.
  /// </summary>

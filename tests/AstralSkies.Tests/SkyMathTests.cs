@@ -63,4 +63,11 @@ public class SkyMathTests
         Assert.True(SkyMath.Excluded("Army_Eikthyr", " foo , army_eikthyr"));
         Assert.False(SkyMath.Excluded("Army_Eikthyr", null));
     }
+
+    [Fact]
+    public void SiderealAngleTurnsOnWithoutAJumpWhereTheLinearRateTakesOver()
+    {
+        double step = Astronomy.SiderealAngle(365250.001) - Astronomy.SiderealAngle(365250);
+        Assert.InRange(Math.IEEERemainder(step, 2 * Math.PI), -0.5, 0.5);
+    }
 }

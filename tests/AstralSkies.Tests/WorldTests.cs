@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using AstralSkies;
 using UnityEngine;
@@ -213,5 +214,45 @@ public class WorldTests
         // A point at 10 deg on the unit dome lowered by 0.1 is seen lower; ReferenceAltitude maps it back.
         double a = 10 * Math.PI / 180, shift = 0.1, x = Math.Cos(a), y = Math.Sin(a) - shift;
         Assert.Equal(Math.Sin(a), HorizonPresentation.ReferenceAltitude(y / Math.Sqrt(x * x + y * y), shift), 12);
+    }
+
+    [Fact]
+    public void HorizonClipsAMovingMeshAgainAndLaysOutABufferARejectedJobGrew()
+    {
+        // Two corners above the horizon and one below; turned upside down, only the lower one is left.
+        var horizon = new HorizonField();
+        Mesh moving = new();
+        horizon.Capture(moving, new() { new(1, 0.5f, 0), new(-1, 0.5f, 0), new(0, -0.5f, 1) }, new() { Color.white, Color.white, Color.white }, new() { 0, 1, 2 }, true);
+        horizon.Update(Matrix4x4.identity, Matrix4x4.identity, moving);
+        Assert.Equal(6, moving.triangles.Length);
+        Matrix4x4 flip = Matrix4x4.identity;
+        flip.m00 = flip.m11 = -1;
+        horizon.Update(Matrix4x4.identity, flip, moving);
+        Assert.Equal(3, moving.triangles.Length);
+
+        // A bigger capture grows the buffer in a background job that a new fade then drops.
+        var background = new HorizonField();
+        background.EnableBackground(null);
+        Mesh sky = new();
+        void Capture(int corners)
+        {
+            var points = new List<Vector3>();
+            var colours = new List<Color>();
+            var indices = new List<int>();
+            for (int i = 0; i < corners; i++) { points.Add(new(Mathf.Cos(i), Mathf.Sin(i * 0.7f), Mathf.Sin(i))); colours.Add(Color.white); indices.Add(i); }
+            background.Capture(sky, points, colours, indices);
+        }
+        Capture(3);
+        background.RequestStatic(Matrix4x4.identity, 0, 0.2f, false, out _, out _);
+        Capture(300);
+        background.RequestStatic(Matrix4x4.identity, 0, 0.2f, false, out _, out _);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!background.PollStatic(0.3f, false, out _, out _) && clock.ElapsedMilliseconds < 5000)
+        {
+            background.RequestStatic(Matrix4x4.identity, 0, 0.3f, false, out _, out _);
+            System.Threading.Thread.Sleep(1);
+        }
+        background.Clear();
+        Assert.Equal(512, sky.vertexCount);
     }
 }
