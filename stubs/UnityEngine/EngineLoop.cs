@@ -52,8 +52,7 @@ public static class EngineLoop
     {
         try
         {
-            var r = m.Invoke(b, args);
-            if (r is IEnumerator e && b is MonoBehaviour mb && mb.go is not null && mb.go.activeInHierarchy) mb.StartCoroutine(e);
+            if (m.Invoke(b, args) is IEnumerator e && b is MonoBehaviour mb && mb.go is not null && mb.go.activeInHierarchy) mb.StartCoroutine(e);
         }
         catch (TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
         catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }

@@ -240,8 +240,7 @@ public static class GUI
     {
         var hit = GuiRecorder.Record("Slider", null, null, value.ToString("R", CultureInfo.InvariantCulture), true);
         if (hit == null) return value;
-        float v = float.Parse(hit.Value, CultureInfo.InvariantCulture);
-        return Mathf.Clamp(v, Mathf.Min(left, right), Mathf.Max(left, right));
+        return Mathf.Clamp(float.Parse(hit.Value, CultureInfo.InvariantCulture), Mathf.Min(left, right), Mathf.Max(left, right));
     }
     public static void DrawTexture(Rect r, Texture image) => GuiRecorder.Fill = color;
     public static void FocusControl(string name) { if (name == null) GUIUtility.keyboardControl = 0; }

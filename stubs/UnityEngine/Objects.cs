@@ -149,8 +149,7 @@ public class GameObject : Object
         }
         foreach (Transform child in t.children.ToArray())
         {
-            var cc = (GameObject)child.go.CloneObject();
-            cc.transform.SetParent(copy.transform, false);
+            ((GameObject)child.go.CloneObject()).transform.SetParent(copy.transform, false);
         }
         return copy;
     }
