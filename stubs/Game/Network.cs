@@ -305,8 +305,7 @@ public class ZNet : MonoBehaviour
 
     public static ZNet Create(NetMode mode, int port, string[] admins, string hostName)
     {
-        var go = new GameObject("_NetScene");
-        var net = go.AddComponent<ZNet>();
+        var net = new GameObject("_NetScene").AddComponent<ZNet>();
         net.mode = mode;
         net.port = port;
         net.hostName = hostName ?? "";
