@@ -63,10 +63,10 @@ internal sealed class NativeAurora : IDisposable {
             return null;
         }
         if (config.EnvironmentDiagnostics.Value && native && native.shader) {
-            string shader = native.shader.name + " deepNorth=" + deep + " preset=" + config.AuroraPreset.Value + " allowed=" + config.AuroraEnabled.Value.ToString();
+            string key = native.shader.name + " deepNorth=" + deep + " preset=" + config.AuroraPreset.Value + " allowed=" + config.AuroraEnabled.Value.ToString();
             // Each distinct diagnostic line is logged once, up to 16 lines.
-            if (diagnosticSeen.Count < 16 && diagnosticSeen.Add(shader))
-                log("Aurora adapter: " + shader + " current native strength=" + Shader.GetGlobalFloat(Strength));
+            if (diagnosticSeen.Count < 16 && diagnosticSeen.Add(key))
+                log("Aurora adapter: " + key + " current native strength=" + Shader.GetGlobalFloat(Strength));
         }
         // A null result means no globals were changed and nothing needs restoring.
         if (!deep || (config.AuroraEnabled.Value && config.AuroraPreset.Value == "Vanilla")) return null;
@@ -148,18 +148,18 @@ internal sealed class NativeAurora : IDisposable {
             EnvironmentMath.AuroraBrightness(config.AuroraBrightness.Value, ref c.r, ref c.g, ref c.b);
             colours[i] = c;
         }
-        Texture2D target2 = palette.textures[slot];
+        Texture2D output = palette.textures[slot];
         // The output texture is reallocated only when the source size changes.
-        if (!target2 || target2.width != source.width || target2.height != source.height) {
-            if (target2) UnityEngine.Object.Destroy(target2);
-            target2 = new Texture2D(source.width, source.height, TextureFormat.RGBAFloat, false, true) { name = "AstralSkies scoped native aurora gradient", hideFlags = HideFlags.HideAndDontSave };
-            palette.textures[slot] = target2;
+        if (!output || output.width != source.width || output.height != source.height) {
+            if (output) UnityEngine.Object.Destroy(output);
+            output = new Texture2D(source.width, source.height, TextureFormat.RGBAFloat, false, true) { name = "AstralSkies scoped native aurora gradient", hideFlags = HideFlags.HideAndDontSave };
+            palette.textures[slot] = output;
         }
-        target2.wrapMode = source.wrapMode; target2.filterMode = source.filterMode;
-        target2.SetPixels(colours); target2.Apply(false, false);
+        output.wrapMode = source.wrapMode; output.filterMode = source.filterMode;
+        output.SetPixels(colours); output.Apply(false, false);
         palette.sources[slot] = source; palette.updates[slot] = source.updateCount; palette.hue[slot] = config.AuroraHue.Value; palette.saturation[slot] = config.AuroraSaturation.Value; palette.intensity[slot] = config.AuroraIntensity.Value; palette.brightness[slot] = config.AuroraBrightness.Value;
         palette.designs[slot] = config.AuroraPreset.Value; palette.colors[slot] = config.AuroraColorCount.Value; palette.color1[slot] = config.AuroraColor1.Value; palette.color2[slot] = config.AuroraColor2.Value; palette.color3[slot] = config.AuroraColor3.Value;
-        return target2;
+        return output;
     }
 
     /// <summary>
