@@ -33,15 +33,15 @@ public static class Astronomy
     /// t=days/36525, that range is t from -50 to 10 centuries.
     /// </summary>
     public static Vector Heliocentric(int body,double days){if(body<0||body>5||double.IsNaN(days)||days<-1826250||days>365250)throw new ArgumentOutOfRangeException();double t=days/36525;
-        // The fourth column minus the ascending-node term gives the mean anomaly in degrees. asc
+        // The fourth column minus the perihelion term gives the mean anomaly in degrees. perihelion
         // is divided back out of radians for that subtraction.
-        double semi=elements[body,0]+t*elements[body,6],ecc=elements[body,1]+t*elements[body,7],incl=(elements[body,2]+t*elements[body,8])*Rad,asc=(elements[body,4]+t*elements[body,10])*Rad,peri=(elements[body,5]+t*elements[body,11])*Rad,mean=elements[body,3]+t*elements[body,9]-asc/Rad;
+        double semi=elements[body,0]+t*elements[body,6],ecc=elements[body,1]+t*elements[body,7],incl=(elements[body,2]+t*elements[body,8])*Rad,perihelion=(elements[body,4]+t*elements[body,10])*Rad,node=(elements[body,5]+t*elements[body,11])*Rad,mean=elements[body,3]+t*elements[body,9]-perihelion/Rad;
         // Extra periodic terms apply only to bodies 4 and 5. Both use the same
         // 38.35125-degree-per-century argument.
         if(body==4)mean+= -.00012452*t*t+.0606406*Math.Cos(38.35125*t*Rad)-.35635438*Math.Sin(38.35125*t*Rad);
         if(body==5)mean+=.00025899*t*t-.13434469*Math.Cos(38.35125*t*Rad)+.87320147*Math.Sin(38.35125*t*Rad);
         var eccentric=EccentricAnomaly(mean*Rad,ecc);var planeX=semi*(Math.Cos(eccentric)-ecc);var planeY=semi*Math.Sqrt(1-ecc*ecc)*Math.Sin(eccentric);
-        var argument=asc-peri;double cx=Math.Cos(argument),sx=Math.Sin(argument),co=Math.Cos(peri),so=Math.Sin(peri),ci=Math.Cos(incl),si=Math.Sin(incl);
+        var argument=perihelion-node;double cx=Math.Cos(argument),sx=Math.Sin(argument),co=Math.Cos(node),so=Math.Sin(node),ci=Math.Cos(incl),si=Math.Sin(incl);
         return new Vector((cx*co-sx*so*ci)*planeX+(-sx*co-cx*so*ci)*planeY,(cx*so+sx*co*ci)*planeX+(-sx*so+cx*co*ci)*planeY,sx*si*planeX+cx*si*planeY);}
     const double Eps=0.4090926102968565;
     public static Vector Equatorial(Vector ecliptic){double c=Math.Cos(Eps),s=Math.Sin(Eps);return new Vector(ecliptic.x,c*ecliptic.y-s*ecliptic.z,s*ecliptic.y+c*ecliptic.z);}
