@@ -22,11 +22,11 @@ public static class Astronomy
     static readonly double[,] elements={{.38709843,.20563661,7.00559432,252.25166724,77.45771895,48.33961819,0,2.123e-05,-.00590158,149472.67486623,.15940013,-.12214182},{.72332102,.00676399,3.39777545,181.9797085,131.76755713,76.67261496,-2.6e-07,-5.107e-05,.00043494,58517.8156026,.05679648,-.27274174},{1.00000018,.01673163,-.00054346,100.46691572,102.93005885,-5.11260389,-3e-08,-3.661e-05,-.01337178,35999.37306329,.3179526,-.24123856},{1.52371243,.09336511,1.85181869,-4.56813164,-23.91744784,49.71320984,9.7e-07,9.149e-05,-.00724757,19140.29934243,.45223625,-.26852431},{5.20248019,.0485359,1.29861416,34.33479152,14.27495244,100.29282654,-2.864e-05,-.00018026,-.00322699,3034.90371757,.18199196,.13024619},{9.54149883,.05550825,2.49424102,50.07571329,92.86136063,113.63998702,-3.065e-05,-.00032044,.00451969,1222.11494724,.54179478,-.25015002}};
     public const double Rad=Math.PI/180;
     public static double EccentricAnomaly(double mean,double e){
-        mean=Math.IEEERemainder(mean,2*Math.PI); var value=mean;
+        mean=Math.IEEERemainder(mean,2*Math.PI); var estimate=mean;
         // Newton iteration on Kepler's equation. It stops after 16 steps or once a step falls
         // below 1e-12, and returns the last estimate even without convergence.
-        for(int i=0;i<16;i++){double correction=(value-e*Math.Sin(value)-mean)/(1-e*Math.Cos(value));value-=correction;if(Math.Abs(correction)<1e-12)break;}
-        return value;
+        for(int i=0;i<16;i++){double correction=(estimate-e*Math.Sin(estimate)-mean)/(1-e*Math.Cos(estimate));estimate-=correction;if(Math.Abs(correction)<1e-12)break;}
+        return estimate;
     }
     /// <summary>
     /// Throws for unknown bodies, NaN, and days outside the range -1826250..365250. With
