@@ -27,8 +27,7 @@ namespace AstralSkies
             this.log = log;
             try
             {
-                var type = api.Type("EnvMan");
-                setTarget = type?.GetMethod("SetTargetWind", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+                setTarget = api.Type("EnvMan")?.GetMethod("SetTargetWind", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
                     new[] { typeof(UnityEngine.Vector3), typeof(float) }, null);
                 if (setTarget == null || setTarget.ReturnType != typeof(void)) throw new MissingMethodException("EnvMan.SetTargetWind(Vector3, Single)");
                 // Set before patching so the static prefix can find this instance. It is cleared
