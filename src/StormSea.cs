@@ -84,20 +84,20 @@ namespace AstralSkies
             try
             {
                 Bind(api.Instance("EnvMan"));
-                bool condition = environment != null && api.InWorld && sky != null
+                bool want = environment != null && api.InWorld && sky != null
                     && sky.stormSea && sky.blood && sky.night && !DebugWind;
-                if (condition && !state.Active)
+                if (want && !state.Active)
                 {
-                    var value = api.Call(environment, "GetWindDir");
-                    var intensity = value is UnityEngine.Vector3 ? api.Call(environment, "GetWindIntensity") : null;
-                    if (!(value is UnityEngine.Vector3) || !(intensity is float)) throw new MissingMethodException("Native wind sampling unavailable");
-                    var wind = (UnityEngine.Vector3)value;
+                    var direction = api.Call(environment, "GetWindDir");
+                    var intensity = direction is UnityEngine.Vector3 ? api.Call(environment, "GetWindIntensity") : null;
+                    if (!(direction is UnityEngine.Vector3) || !(intensity is float)) throw new MissingMethodException("Native wind sampling unavailable");
+                    var wind = (UnityEngine.Vector3)direction;
                     // The sampled wind is used only if no target has been recorded yet.
                     state.Enter(new Astronomy.Vector(wind.x, wind.y, wind.z), (float)intensity);
                     Apply(1);
                     log("Blood-moon storm sea ON: native wind target 1; normal direction and native transitions retained. Sailing wind is affected.");
                 }
-                else if (!condition && state.Active)
+                else if (!want && state.Active)
                 {
                     Restore();
                     log("Blood-moon storm sea OFF: latest natural wind target restored.");
