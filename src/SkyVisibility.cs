@@ -95,8 +95,7 @@ namespace AstralSkies
                     bool layerEnabled = target.kind == 1 ? config.ShowHighClouds.Value
                         : target.kind == 2 ? config.ShowHorizonClouds.Value
                         : target.kind == 4 ? config.ShowLowClouds.Value : !config.HideTree.Value;
-                    bool hide = !layerEnabled;
-                    if (!renderer || !hide) continue;
+                    if (!renderer || layerEnabled) continue;
                     // The prior flag is saved so After restores it and does not just turn
                     // rendering back on.
                     frame.saved.Add(new Saved { renderer = renderer, previous = renderer.forceRenderingOff });
