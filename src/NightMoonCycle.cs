@@ -41,7 +41,7 @@ internal static class NightMoonCycle {
   }
 
   private static Astronomy.Vector OrbitNormal(double latitude) {
-    double tilt = SkyMath.Clamp(latitude, -90d, 90d) * (Math.PI / 180d);
+    double tilt = SkyMath.Clamp(latitude, -90d, 90d) * SkyMath.Deg;
     // y is always non-negative; the z sign follows the hemisphere of latitude.
     return new Astronomy.Vector(0d, Math.Abs(Math.Sin(tilt)), Math.Cos(tilt) * (latitude < 0d ? -1 : 1));
   }
