@@ -19,14 +19,14 @@ internal static class NightMoonCycle {
     Astronomy.Vector direction = SolarLunar.Direction(fraction, 0.5, SkyMath.Clamp(latitude, -75d, 75d));
     // Lowest allowed height: sine of 6° plus the moon radius, so the whole disk clears the
     // horizon.
-    double visibility = Math.Sin(Math.PI / 30d + radius);
-    if (direction.y >= visibility) return direction;
+    double minimumHeight = Math.Sin(Math.PI / 30d + radius);
+    if (direction.y >= minimumHeight) return direction;
 
     // Below that height, keep the azimuth and lift to the minimum height. A vertical direction has
     // no azimuth and takes +x.
     double horizontal = Math.Sqrt(direction.x * direction.x + direction.z * direction.z);
-    double factor = Math.Sqrt(1d - visibility * visibility) / Math.Max(horizontal, 1e-12);
-    return horizontal > 1e-12 ? new Astronomy.Vector(direction.x * factor, visibility, direction.z * factor) : new Astronomy.Vector(Math.Sqrt(1d - visibility * visibility), visibility, 0d);
+    double factor = Math.Sqrt(1d - minimumHeight * minimumHeight) / Math.Max(horizontal, 1e-12);
+    return horizontal > 1e-12 ? new Astronomy.Vector(direction.x * factor, minimumHeight, direction.z * factor) : new Astronomy.Vector(Math.Sqrt(1d - minimumHeight * minimumHeight), minimumHeight, 0d);
   }
 
   private static Astronomy.Vector Blend(Astronomy.Vector from, Astronomy.Vector to, double weight, double latitude) {
