@@ -108,18 +108,18 @@ namespace AstralSkies {
 			internal Color Evaluate(double position) {
 				// Positions outside 0..1 are clamped to the ends.
 				float p = (float)Math.Max(0, Math.Min(1, position));
-				Color result = first;
-				if (count == 1) return result;
+				Color start = first;
+				if (count == 1) return start;
 				Color next = second;
 				if (count == 3) {
 					// With three colours, the first half blends first to second and the second
 					// half blends second to third. For example, 0.75 is the midpoint of second and
 					// third.
-					if (p > .5f) { result = next; next = third; p = (p - .5f) * 2f; }
+					if (p > .5f) { start = next; next = third; p = (p - .5f) * 2f; }
 					else p *= 2f;
 				}
-				return new Color(result.r + (next.r - result.r) * p, result.g + (next.g - result.g) * p,
-					result.b + (next.b - result.b) * p, 1f);
+				return new Color(start.r + (next.r - start.r) * p, start.g + (next.g - start.g) * p,
+					start.b + (next.b - start.b) * p, 1f);
 			}
 		}
 		static Color Read(string hex) {
