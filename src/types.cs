@@ -49,11 +49,10 @@ namespace AstralSkies
 
         private bool Allowed(object context)
         {
-            bool cheats;
             // Requires IsCheatsEnabled to return a bool true; a null or non-bool result denies
             // access.
             return !disposed&&api.InWorld&&api.HasPlayer&&context!=null&&
-                api.Call(context,"IsCheatsEnabled") is bool value&&(cheats=value);
+                api.Call(context,"IsCheatsEnabled") is bool value&&value;
         }
 
         internal void Tick()
