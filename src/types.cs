@@ -142,7 +142,7 @@ namespace AstralSkies
                 object context=api.Get(args,"Context");
                 Action<string> say=text=>api.Call(context,"AddString",text);
                 if(!Allowed(context)){say(Translations.Get("as_preview_devcommands"));return;}
-                if(!SkyPreview.Parse(api.Get(args,"Args") as string[],out int kind,out int intensity)){say(Translations.Get("as_preview_help"));return;}
+                if(!SkyPreview.Parse(api.Get(args,"Args") as string[],out int kind,out int seconds)){say(Translations.Get("as_preview_help"));return;}
                 // Stopping is handled before the state checks so a preview can always be turned
                 // off.
                 if(kind==0){preview.Stop();say(Translations.Get("as_preview_stopped"));return;}
@@ -158,8 +158,8 @@ namespace AstralSkies
                 // is treated as too close to the horizon.
                 if(!api.TryDayFraction(out double day)||SolarLunar.Direction(day,kind==1?0:.5,current.latitude).y<.08)
                 { say(Translations.Get("as_preview_horizon")); return; }
-                preview.Start(kind,intensity,Time.unscaledTime,api.Instance("ZNet"));
-                say(Translations.Format("as_preview_started",Translations.Get(SkyPreview.NameKey(kind)),intensity));
+                preview.Start(kind,seconds,Time.unscaledTime,api.Instance("ZNet"));
+                say(Translations.Format("as_preview_started",Translations.Get(SkyPreview.NameKey(kind)),seconds));
             }
             catch(Exception error){preview.Stop();log("AstralSkies preview stopped after error: "+error.GetBaseException().Message);}
         }
