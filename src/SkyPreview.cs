@@ -86,12 +86,12 @@ namespace AstralSkies
             // clock went back. Solar needs day, lunar and blood need night, and a blood sky from
             // the game only suits the blood preview.
             if (!permitted || source == null || source.forcedKind != 0 || world != currentWorld || now >= until || now < until - 600 || double.IsNaN(now) || double.IsInfinity(now) || (Kind == 1 ? source.night : !source.night) || (Kind != 3 && source.blood)) { Stop(); return source; }
-            SkyState S = source.LocalCopy();
-            S.previewKind = Kind;
-            S.previewProgress = Progressive ? Progress(now) : -1;
-            S.blood = Kind == 3;
-            S.stormSea = false;
-            return S;
+            SkyState preview = source.LocalCopy();
+            preview.previewKind = Kind;
+            preview.previewProgress = Progressive ? Progress(now) : -1;
+            preview.blood = Kind == 3;
+            preview.stormSea = false;
+            return preview;
         }
         internal int Remaining(double now)
         {
