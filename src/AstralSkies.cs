@@ -26,9 +26,9 @@ namespace AstralSkies
         private readonly Harmony harmony = new Harmony("com.ellavex.astralskies.bloodshafts");
         private readonly LunarBeamFilter lunarBeams = new LunarBeamFilter();
 
-        internal SunShaftsPatch(Func<Camera, SunRayPolicy> blend, Action<string> logger)
+        internal SunShaftsPatch(Func<Camera, SunRayPolicy> shaftPolicy, Action<string> logger)
         {
-            policy = blend; log = logger;
+            policy = shaftPolicy; log = logger;
             try
             {
                 // Uses the first loaded assembly that defines the type; a missing type leaves the
