@@ -201,16 +201,16 @@ namespace AstralSkies
         public static Vector ClosestOnArc(Vector aim, Vector start, Vector end)
         {
             start = Unit(start); end = Unit(end); aim = Unit(aim);
-            // normal is perpendicular to the plane of the great circle. loss is its squared
+            // normal is perpendicular to the plane of the great circle. lengthSquared is its squared
             // length, which is the squared sine of the angle between start and end.
             Vector normal = Cross(start, end);
-            double loss = Dot(normal, normal);
+            double lengthSquared = Dot(normal, normal);
             // Start and end coincide or are opposite (sine under 1e-6), so no single great circle
             // joins them, and the endpoint closer to aim wins.
-            if (loss < 1e-12) return Dot(aim, start) >= Dot(aim, end) ? start : end;
-            // Removing aim's component along normal projects aim onto that plane. Dividing by loss
+            if (lengthSquared < 1e-12) return Dot(aim, start) >= Dot(aim, end) ? start : end;
+            // Removing aim's component along normal projects aim onto that plane. Dividing by lengthSquared
             // allows for normal not having unit length.
-            double multiplier = Dot(aim, normal) / loss;
+            double multiplier = Dot(aim, normal) / lengthSquared;
             Vector projected = Unit(new Vector(aim.x - normal.x * multiplier, aim.y - normal.y * multiplier, aim.z - normal.z * multiplier));
             // A unit result has length 1, so a shorter one means aim lay along the normal. Both
             // cross products agree in sign with normal only when projected lies between start and
