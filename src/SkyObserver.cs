@@ -26,17 +26,17 @@ namespace AstralSkies {
 		string colourSource, colourTheme; bool customColour; Color nameInk;
 		static int observationLayers;
 		static bool observationLayersReady;
-		readonly Vector3[] seatedDirections = new Vector3[20];
-		readonly Vector3[] seatedScreen = new Vector3[20];
-		readonly string[] seatedCaptions = new string[20];
+		readonly Vector3[] seatedDirections = new Vector3[ObservationOverlay.Capacity];
+		readonly Vector3[] seatedScreen = new Vector3[ObservationOverlay.Capacity];
+		readonly string[] seatedCaptions = new string[ObservationOverlay.Capacity];
 		readonly string[] figureNames = new string[GuideCatalog.Figures.Length];
 		int seatedCount;
 		float seatedAfter;
 		long seatedRevision = -1;
 		string seatedLanguage;
 		string[] planetNames;
-		readonly bool[] seatedVisible = new bool[20];
-		readonly Rect[] seatedRects = new Rect[20];
+		readonly bool[] seatedVisible = new bool[ObservationOverlay.Capacity];
+		readonly Rect[] seatedRects = new Rect[ObservationOverlay.Capacity];
 
 		public SkyObserver( Settings c, GameApi a ) {
 			config = c;
@@ -184,7 +184,7 @@ namespace AstralSkies {
 				if( selected.Length == 0 && config.GuideNames.Value ) selectedDirection = guideDirection;
 				// Figures 0 and 14 use the asterism wording, and every other figure uses the
 				// constellation wording.
-				if( guide.Length > 0 ) guide = Translations.Format( selectedGuide == 0 || selectedGuide == 14 ? "as_observation_asterism" : "as_observation_constellation", guide );
+				if( guide.Length > 0 ) guide = Translations.Format( selectedGuide == 0 || selectedGuide == GuideCatalog.SummerTriangle ? "as_observation_asterism" : "as_observation_constellation", guide );
 				selected = ObservationLabel.Choose( selected, guide, config.GuideNames.Value );
 			}
 			// A star picked by aim sets the highlighted figure to its own, or -1 when the star
@@ -291,7 +291,7 @@ namespace AstralSkies {
 			void Add( string text, Vector3 direction ) {
 				// At most 20 labels fit the fixed arrays. Later ones are dropped, so figures take
 				// precedence over planets.
-				if( seatedCount >= 20 || !SeatedOnScreen( camera, direction, out Vector3 _ ) || !Clear( camera, direction ) ) return;
+				if( seatedCount >= ObservationOverlay.Capacity || !SeatedOnScreen( camera, direction, out Vector3 _ ) || !Clear( camera, direction ) ) return;
 				seatedCaptions[ seatedCount ] = text;
 				seatedDirections[ seatedCount++ ] = direction;
 			}
@@ -307,7 +307,7 @@ namespace AstralSkies {
 			if( Time.unscaledTime >= seatedAfter || languageChanged || seatedRevision != config.ConfigurationRevision ) {
 				// Rebuild at most every 0.2 s, or at once after a language or configuration
 				// change.
-				seatedAfter = Time.unscaledTime + 0.2f;
+				seatedAfter = Time.unscaledTime + ObservationOverlay.RefreshSeconds;
 				seatedRevision = config.ConfigurationRevision;
 				seatedCount = 0;
 				if( field && config.GuideGain.Value > 0 && config.SkyGain.Value * config.StarBrightness.Value > 0 ) for( int g = 0; g < GuideCatalog.Members.Length; g++ ) {
