@@ -815,10 +815,10 @@ namespace AstralSkies {
       if(HasFavorite(slot)&&!favorites[slot].Value.StartsWith("AS4;",StringComparison.Ordinal)) PreserveAuroraConfig(file);
       // The search looks for ";" plus the encoded key plus ":", which matches only a whole key
       // token.
-      if(HasFavorite(slot)&&!favorites[slot].Value.Contains(";"+Encode(EntryKey(CoherentCycleVersion))+":")) BackupNightCycleConfig(file.ConfigFilePath,"before-night-cycle-favourite");
-      if(HasFavorite(slot)&&!favorites[slot].Value.Contains(";"+Encode(EntryKey(HorizonMode))+":")) BackupNightCycleConfig(file.ConfigFilePath,"before-horizon-favourite");
-      if(HasFavorite(slot)&&!favorites[slot].Value.Contains(";"+Encode(EntryKey(ShowLowClouds))+":")) BackupNightCycleConfig(file.ConfigFilePath,"before-low-cloud-favourite");
-      if(HasFavorite(slot)&&!favorites[slot].Value.Contains(";"+Encode(EntryKey(NamedStarSize))+":")) BackupNightCycleConfig(file.ConfigFilePath,"before-named-star-favourite");
+      if(HasFavorite(slot)&&!favorites[slot].Value.Contains(";"+Encode(EntryKey(CoherentCycleVersion))+":")) BackupConfig(file.ConfigFilePath,"before-night-cycle-favourite");
+      if(HasFavorite(slot)&&!favorites[slot].Value.Contains(";"+Encode(EntryKey(HorizonMode))+":")) BackupConfig(file.ConfigFilePath,"before-horizon-favourite");
+      if(HasFavorite(slot)&&!favorites[slot].Value.Contains(";"+Encode(EntryKey(ShowLowClouds))+":")) BackupConfig(file.ConfigFilePath,"before-low-cloud-favourite");
+      if(HasFavorite(slot)&&!favorites[slot].Value.Contains(";"+Encode(EntryKey(NamedStarSize))+":")) BackupConfig(file.ConfigFilePath,"before-named-star-favourite");
       favorites[slot].Value = CreateVisualSnapshot();
       file.Save();
     }
@@ -1042,10 +1042,10 @@ namespace AstralSkies {
         // Only a CoherentCycleVersion key under "05 - Sun and Moon" counts, and the scan stops at
         // the first match.
         int separator=line.IndexOf('='); if(section=="05 - Sun and Moon"&&separator>0&&line.Substring(0,separator).Trim()=="CoherentCycleVersion") return; }
-      BackupNightCycleConfig(path,"pre-night-cycle-v2");
+      BackupConfig(path,"pre-night-cycle-v2");
     }
     // One unique personal backup for each new migration predating the change; never restored automatically.
-    static void BackupNightCycleConfig(string path,string purpose) {
+    static void BackupConfig(string path,string purpose) {
       if(!File.Exists(path)) return; string backup=path+"."+purpose+".bak";
       if(File.Exists(backup)) backup=path+"."+purpose+"."+Guid.NewGuid().ToString("N")+".bak"; File.Copy(path,backup); }
     /// <summary>
@@ -1067,7 +1067,7 @@ namespace AstralSkies {
       if(!File.Exists(path)) return; string section="";
       foreach(string raw in File.ReadAllLines(path)) { string line=raw.Trim(); if(line.StartsWith("[")&&line.EndsWith("]")) section=line.Substring(1,line.Length-2);
         int q=line.IndexOf('='); if(section=="09 - Observation"&&q>0&&line.Substring(0,q).Trim()=="NamedStarSize") return; }
-      BackupNightCycleConfig(path,"pre-observation-test9");
+      BackupConfig(path,"pre-observation-test9");
     }
     void InitializeObservation(ConfigFile config) {
       NamedStarSize=Float(config,"09 - Observation","NamedStarSize",1f,0.1f,3f,"[Local] Named BSC5P star size multiplier, including guide markers; independent of unnamed stars and planets. 1 preserves earlier sizes. Rebuilds after an adjustment delay. Included in visual presets and favourites.");
