@@ -922,14 +922,14 @@ namespace AstralSkies {
         object profileToken;
         if(updates.TryGetValue(AuroraProfiles, out profileToken)) {
           if(!AuroraMemory.TryParse((string)profileToken,out importedProfiles)) return false;
-          // v1 is true for every profile token except AP1, and geometryOnly is true only for AP3.
+          // hasShape is true for every profile token except AP1, and hasBrightness is true only for AP3.
           // AP1 tokens lack shape and colour fields. AP1 and AP2 tokens both lack brightness.
-          bool v1=!((string)profileToken).StartsWith("AP1;",StringComparison.Ordinal), geometryOnly=((string)profileToken).StartsWith("AP3;",StringComparison.Ordinal);
+          bool hasShape=!((string)profileToken).StartsWith("AP1;",StringComparison.Ordinal), hasBrightness=((string)profileToken).StartsWith("AP3;",StringComparison.Ordinal);
           // For each design, the fields the imported format lacks are copied from this player's
           // current memory of that design before the imported table replaces the local one.
           foreach(string design in AuroraMemory.Designs) { var imported=importedProfiles[design]; var local=auroraProfiles[design];
-            if(!v1) { imported.width=local.width; imported.height=local.height; imported.density=local.density; imported.colors=local.colors; imported.color1=local.color1; imported.color2=local.color2; imported.color3=local.color3; }
-            if(!geometryOnly) imported.brightness=local.brightness; importedProfiles[design]=imported; }
+            if(!hasShape) { imported.width=local.width; imported.height=local.height; imported.density=local.density; imported.colors=local.colors; imported.color1=local.color1; imported.color2=local.color2; imported.color3=local.color3; }
+            if(!hasBrightness) imported.brightness=local.brightness; importedProfiles[design]=imported; }
           object presetToken, enabledToken, intensityToken, hueToken, saturationToken;
           // A snapshot with profiles must also carry the active preset, enabled state, intensity,
           // hue and saturation. Without them the consistency check below cannot run, and the
@@ -941,10 +941,10 @@ namespace AstralSkies {
           var active=importedProfiles[(string)presetToken]; if(active.enabled!=(bool)enabledToken||!AuroraSnapshotNumber(active.intensity,(float)intensityToken)||!AuroraSnapshotNumber(active.hue,(float)hueToken)||!AuroraSnapshotNumber(active.saturation,(float)saturationToken)) return false;
           // Only AP1 tokens reach this fill. Their shape and colour fields came from local memory
           // above, and the matching entries may be missing from the snapshot.
-          if(!v1) RetainMissingAuroraAppearance(updates, active);
+          if(!hasShape) RetainMissingAuroraAppearance(updates, active);
           // For AP1 and AP2 a missing AuroraBrightness is taken from the active design, which
           // already holds the local brightness.
-          if(!geometryOnly&&!updates.ContainsKey(AuroraBrightness)) updates.Add(AuroraBrightness, active.brightness);
+          if(!hasBrightness&&!updates.ContainsKey(AuroraBrightness)) updates.Add(AuroraBrightness, active.brightness);
           // After filling, all eight appearance entries must be present and equal to the active
           // design's memory.
           if(!AuroraAppearanceMatches(updates,active)) return false;
