@@ -894,12 +894,12 @@ namespace AstralSkies {
       var updates = new Dictionary<ConfigEntryBase, object>(); Dictionary<string, AuroraMemory.Value> importedProfiles=null;
       try {
         string[] tokens = snapshot.Split(';'); if (tokens[0]!="AS1"&&tokens[0]!="AS2"&&tokens[0]!="AS3"&&tokens[0]!="AS4") return false;
-        bool? legacyPanorama = null;
+        bool? legacyHideClouds = null;
         for (int i = 1; i < tokens.Length; i++) {
           string[] pair = tokens[i].Split(':'); if (pair.Length != 2) return false;
           // The retired HideClouds key is held aside rather than bound, and may appear only once.
           // Every other key is mapped to its canonical section/key before lookup.
-          string key = Decode(pair[0]); if (key=="8 - Panorama/HideClouds") { if(legacyPanorama!=null) return false; legacyPanorama=(bool)TomlTypeConverter.ConvertToValue(Decode(pair[1]),typeof(bool)); continue; } key=ConfigurationLayout.Canonical(key);
+          string key = Decode(pair[0]); if (key=="8 - Panorama/HideClouds") { if(legacyHideClouds!=null) return false; legacyHideClouds=(bool)TomlTypeConverter.ConvertToValue(Decode(pair[1]),typeof(bool)); continue; } key=ConfigurationLayout.Canonical(key);
           // Keys that are not current visual entries are skipped here, although
           // ValidateVisualImport rejects them before an import reaches this point.
           ConfigEntryBase entry; if (!allowed.TryGetValue(key, out entry)) continue;
@@ -948,7 +948,7 @@ namespace AstralSkies {
           // After filling, all eight appearance entries must be present and equal to the active
           // design's memory.
           if(!AuroraAppearanceMatches(updates,active)) return false;
-        } else if(tokens[0]=="AS3"||tokens[0]=="AS4"||(updates.Count==0&&legacyPanorama==null)) return false;
+        } else if(tokens[0]=="AS3"||tokens[0]=="AS4"||(updates.Count==0&&legacyHideClouds==null)) return false;
         else { object activeToken; string activeDesign=updates.TryGetValue(AuroraPreset,out activeToken)?(string)activeToken:AuroraPreset.Value; RetainMissingAuroraAppearance(updates,auroraProfiles[activeDesign]); }
         // A snapshot that sets CoherentCycle but predates CoherentCycleVersion loads as V1, the
         // same version existing profiles keep.
@@ -956,13 +956,13 @@ namespace AstralSkies {
         // Keys added after a snapshot format get neutral values: Legacy horizon, low clouds shown,
         // named star size 1. Without this, loading an older snapshot would keep the current values
         // of these newer keys. They are added only when the snapshot applies something else.
-        if((updates.Count>0||legacyPanorama!=null)&&!updates.ContainsKey(HorizonMode)) updates.Add(HorizonMode,"Legacy");
-        if((updates.Count>0||legacyPanorama!=null)&&!updates.ContainsKey(ShowLowClouds)) updates.Add(ShowLowClouds,true);
-        if((updates.Count>0||legacyPanorama!=null)&&!updates.ContainsKey(NamedStarSize)) updates.Add(NamedStarSize,1f);
+        if((updates.Count>0||legacyHideClouds!=null)&&!updates.ContainsKey(HorizonMode)) updates.Add(HorizonMode,"Legacy");
+        if((updates.Count>0||legacyHideClouds!=null)&&!updates.ContainsKey(ShowLowClouds)) updates.Add(ShowLowClouds,true);
+        if((updates.Count>0||legacyHideClouds!=null)&&!updates.ContainsKey(NamedStarSize)) updates.Add(NamedStarSize,1f);
         // The legacy HideClouds token sets both cloud layers to its inverse unless the snapshot
         // names that Show key itself. Example: HideClouds=true with no Show keys loads
         // ShowHighClouds=false and ShowHorizonClouds=false.
-        if(legacyPanorama!=null) { if(!updates.ContainsKey(ShowHighClouds)) updates.Add(ShowHighClouds,!legacyPanorama.Value); if(!updates.ContainsKey(ShowHorizonClouds)) updates.Add(ShowHorizonClouds,!legacyPanorama.Value); }
+        if(legacyHideClouds!=null) { if(!updates.ContainsKey(ShowHighClouds)) updates.Add(ShowHighClouds,!legacyHideClouds.Value); if(!updates.ContainsKey(ShowHorizonClouds)) updates.Add(ShowHorizonClouds,!legacyHideClouds.Value); }
       } catch (FormatException) {
         return false;
       } catch (ArgumentException) {
