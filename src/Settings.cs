@@ -576,8 +576,8 @@ namespace AstralSkies {
         // other line with '=' after its first character records "section/key" and the trimmed
         // value. A repeated key keeps its last value, and keys before any header are recorded as
         // "/key".
-        string t=raw.Trim(); if(t.StartsWith("#")||t.StartsWith(";")) continue; if(t.StartsWith("[")&&t.EndsWith("]")) section=t.Substring(1,t.Length-2);
-        else { int q=t.IndexOf('='); if(q>0) { string key=section+"/"+t.Substring(0,q).Trim(); originalKeys.Add(key); originalValues[key]=t.Substring(q+1).Trim(); } }
+        string line=raw.Trim(); if(line.StartsWith("#")||line.StartsWith(";")) continue; if(line.StartsWith("[")&&line.EndsWith("]")) section=line.Substring(1,line.Length-2);
+        else { int separator=line.IndexOf('='); if(separator>0) { string key=section+"/"+line.Substring(0,separator).Trim(); originalKeys.Add(key); originalValues[key]=line.Substring(separator+1).Trim(); } }
       }
       ConfigurationLayout.AddLegacyViews(originalValues, originalKeys);
       // Files without a horizon mode get a one-time backup before the horizon entries are bound.
@@ -1066,7 +1066,7 @@ namespace AstralSkies {
       string path = config.ConfigFilePath;
       if(!File.Exists(path)) return; string section="";
       foreach(string raw in File.ReadAllLines(path)) { string line=raw.Trim(); if(line.StartsWith("[")&&line.EndsWith("]")) section=line.Substring(1,line.Length-2);
-        int q=line.IndexOf('='); if(section=="09 - Observation"&&q>0&&line.Substring(0,q).Trim()=="NamedStarSize") return; }
+        int separator=line.IndexOf('='); if(section=="09 - Observation"&&separator>0&&line.Substring(0,separator).Trim()=="NamedStarSize") return; }
       BackupConfig(path,"pre-observation-test9");
     }
     void InitializeObservation(ConfigFile config) {
