@@ -861,7 +861,7 @@ namespace AstralSkies {
     public bool ApplyVisualImport(string snapshot, string label) {
       if (!ValidateVisualImport(snapshot)) return false;
       // A new GUID-named backup is made for every import, and only after validation passes.
-      string path = file.ConfigFilePath + ".before-visual-import-" + Guid.NewGuid().ToString("N") + ".bak"; File.Copy(file.ConfigFilePath, path);
+      File.Copy(file.ConfigFilePath, file.ConfigFilePath + ".before-visual-import-" + Guid.NewGuid().ToString("N") + ".bak");
       return LoadVisualSnapshot(snapshot, label);
     }
     // Counts, per section, the keys whose validated tokens differ from current values.
