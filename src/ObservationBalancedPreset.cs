@@ -174,7 +174,7 @@ internal static class ObservationBalancedPreset {
     // the pair {"a","b"} adds ";YQ==:Yg==". An empty Values gives just "AS4".
     var builder = new StringBuilder("AS4");
     // Every entry must have at least two elements; any beyond the second are ignored.
-    foreach (string[] value in Values) builder.Append(';').Append(Encode(value[0])).Append(':').Append(Encode(value[1]));
+    foreach (string[] entry in Values) builder.Append(';').Append(Encode(entry[0])).Append(':').Append(Encode(entry[1]));
     return builder.ToString();
   }
 
