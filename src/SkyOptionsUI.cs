@@ -1119,10 +1119,10 @@ namespace AstralSkies
             double day = state.worldSeconds / state.dayLength;
             double angle = Astronomy.SiderealAngle(day);
             if (!double.IsNaN(settings.StellarAngle)) angle = settings.StellarAngle;
-            Astronomy.Vector latitude = new Astronomy.Vector(Math.Cos(1.5579536124404825)
+            Astronomy.Vector polaris = new Astronomy.Vector(Math.Cos(1.5579536124404825)
                 * Math.Cos(0.6624033566265423), Math.Cos(1.5579536124404825)
                 * Math.Sin(0.6624033566265423), Math.Sin(1.5579536124404825));
-            Position(T("as_ui_polaris"), Astronomy.Horizontal(latitude, state.latitude, angle));
+            Position(T("as_ui_polaris"), Astronomy.Horizontal(polaris, state.latitude, angle));
             string[] planets = Translations.PlanetNames();
             for (int i = 0; i < 6; i++)
                 if (i != 2)
