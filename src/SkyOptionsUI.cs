@@ -1389,8 +1389,8 @@ namespace AstralSkies
         private void DiscsPage()
         {
             MoonOwnershipControls();
-            bool moonControllable = GUI.enabled;
-            GUI.enabled = moonControllable && !settings.ExternalMoon;
+            bool enabled = GUI.enabled;
+            GUI.enabled = enabled && !settings.ExternalMoon;
             GUILayout.Label(T("as_ui_sun_and_atmosphere"), section);
             if (Event.current.type == EventType.Layout)
                 layoutEclipses = settings.Eclipses.Value;
@@ -1434,7 +1434,7 @@ namespace AstralSkies
             GUILayout.Label(T("as_ui_only_sets_copper_atmosphere_on_strength_65_darkening_20_keeps_moon_size_palettes_and"), small);
             GUILayout.Label(T("as_ui_raid_timing_is_shared_its_appearance_is_personal_and_saved_in_this_profile_full_moon"), small);
             EclipseAppearanceControls();
-            GUI.enabled = moonControllable;
+            GUI.enabled = enabled;
             EclipsePreviewControls();
         }
 
