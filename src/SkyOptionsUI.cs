@@ -1180,8 +1180,8 @@ namespace AstralSkies
 
         private void Position(string name, Astronomy.Vector v)
         {
-            double altitude = Math.Asin(v.y / v.Length) / (Math.PI / 180.0);
-            double azimuth = SkyMath.Fraction((Math.Atan2(v.x, v.z) / (Math.PI / 180.0)
+            double altitude = Math.Asin(v.y / v.Length) / SkyMath.Deg;
+            double azimuth = SkyMath.Fraction((Math.Atan2(v.x, v.z) / SkyMath.Deg
                 + settings.NorthYaw.Value) / 360.0) * 360.0;
             GUILayout.BeginHorizontal();
             GUILayout.Label(name, GUILayout.Width(110f)); GUILayout.FlexibleSpace();
