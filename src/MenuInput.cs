@@ -15,7 +15,7 @@ internal sealed class MenuInput : IDisposable {
     private readonly Action<string> log;
     private readonly Harmony harmony = new Harmony("com.ellavex.astralskies.menu");
     private readonly MenuInputState state = new MenuInputState();
-    private bool savedCursor, visible;
+    private bool savedCursor, cursorVisible;
     private CursorLockMode cursorLock;
 
     public bool Ready { get; private set; }
@@ -95,7 +95,7 @@ internal sealed class MenuInput : IDisposable {
         if (Input.GetKeyDown(KeyCode.F8)) {
             if (Open) Close();
             else if (!state.Blocked && !OtherMenu()) {
-                visible = Cursor.visible; cursorLock = Cursor.lockState; savedCursor = true;
+                cursorVisible = Cursor.visible; cursorLock = Cursor.lockState; savedCursor = true;
                 state.Show(Time.frameCount);
             }
         } else if (Open && Input.GetKeyDown(KeyCode.Escape)) Close();
@@ -120,7 +120,7 @@ internal sealed class MenuInput : IDisposable {
         // The saved cursor is restored once. If another menu is open by then, its cursor state is
         // left alone.
         if (!savedCursor) return; savedCursor = false; if (OtherMenu()) return;
-        Cursor.lockState = cursorLock; Cursor.visible = visible;
+        Cursor.lockState = cursorLock; Cursor.visible = cursorVisible;
     }
 
     public void Reset() { state.Reset(); RestoreCursor(); }
