@@ -598,8 +598,7 @@ namespace AstralSkies
                     AuroraColorPicker.Sample(row, column, out hue, out saturation, out value);
                     double red, green, blue;
                     AuroraColorPicker.Rgb(hue, saturation, value, out red, out green, out blue);
-                    Rect rect = GUILayoutUtility.GetRect(26f, 28f, GUILayout.ExpandWidth(true));
-                    if (ColourSwatch(rect, new Color((float)red, (float)green, (float)blue)))
+                    if (ColourSwatch(GUILayoutUtility.GetRect(26f, 28f, GUILayout.ExpandWidth(true)), new Color((float)red, (float)green, (float)blue)))
                     {
                         auroraPicker.SetHsv(hue, saturation, value);
                         pickerHexDraft = auroraPicker.Hex;
@@ -1016,8 +1015,7 @@ namespace AstralSkies
             }
             GUILayout.BeginHorizontal();
             GUILayout.Label(Translations.Format("as_ui_aurora_color_number", index + 1), small, GUILayout.Width(84f));
-            Rect swatch = GUILayoutUtility.GetRect(30f, 28f, GUILayout.Width(30f));
-            if (ColourSwatch(swatch, Hex(entry.Value)))
+            if (ColourSwatch(GUILayoutUtility.GetRect(30f, 28f, GUILayout.Width(30f)), Hex(entry.Value)))
                 OpenAuroraPicker(index);
             auroraDrafts[index] = GUILayout.TextField(auroraDrafts[index], 7, GUILayout.MinWidth(90f));
             bool enabled = GUI.enabled;
