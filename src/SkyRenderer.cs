@@ -266,13 +266,13 @@ namespace AstralSkies
             NativeHorizon.Frame priorHorizon = frames.Count > 0 ? frames.Peek().horizon : null;
             // previous is the skybox to put back, source is the untouched original, and applied is
             // our clone.
-            var moonState = new Frame { camera = camera, previous = source, source = original, applied = material, atmosphere = atmosphere };
-            frames.Push(moonState);
-            moonState.aurora = aurora.Begin(camera, original, priorAurora, material);
+            var frame = new Frame { camera = camera, previous = source, source = original, applied = material, atmosphere = atmosphere };
+            frames.Push(frame);
+            frame.aurora = aurora.Begin(camera, original, priorAurora, material);
             float copper = config.CopperAtmosphere.Value ? BloodBlend * config.CopperStrength.Value : 0f;
             bool dayFrame = api.TryDayFraction(out double day);
             bool coherentDiscRendered = false;
-            Vector3? visibleMoon = null;
+            Vector3? discDirection = null;
             // Each camera gets one buffer, attached once after the skybox. It is cleared and
             // refilled every frame.
             if (!buffers.TryGetValue(camera, out CommandBuffer pass)) { pass = new CommandBuffer { name = "AstralSkies spherical sky and discs" }; buffers[camera] = pass; camera.AddCommandBuffer(CameraEvent.AfterSkybox, pass); }
@@ -290,8 +290,8 @@ namespace AstralSkies
             if (config.HorizonShift > 0f && config.HorizonNativeSupported)
             {
                 nativeHorizon ??= new NativeHorizon();
-                moonState.horizon = new NativeHorizon.Frame(priorHorizon);
-                if (moonState.horizon.valid) nativeHorizon.Draw(pass, material, config.HorizonShift, moonState.horizon);
+                frame.horizon = new NativeHorizon.Frame(priorHorizon);
+                if (frame.horizon.valid) nativeHorizon.Draw(pass, material, config.HorizonShift, frame.horizon);
                 else config.HorizonNativeSupported = false;
             }
             if (config.Stars.Value) gpu?.Draw(pass, camera);
@@ -317,9 +317,9 @@ namespace AstralSkies
                     Vector3 sky = CelestialDiscs.Calibrated(state.night ? celestial.Moon : celestial.Sun, config.NorthYaw.Value);
                     // During the day this holds the sun direction. It stays null below the
                     // horizon.
-                    if (sky.y > 0f) visibleMoon = sky;
-                    moonState.directions = new SkyDirectionFrame(
-                        CelestialDiscs.Calibrated(celestial.Sun, config.NorthYaw.Value), visibleMoon);
+                    if (sky.y > 0f) discDirection = sky;
+                    frame.directions = new SkyDirectionFrame(
+                        CelestialDiscs.Calibrated(celestial.Sun, config.NorthYaw.Value), discDirection);
                 }
                 else if (!warnedDiscs) { warnedDiscs = true; log("Coherent discs unavailable; native Sun/Moon retained."); }
             }
@@ -355,7 +355,7 @@ namespace AstralSkies
             float raidDim = BloodBlend * config.BloodDarkening.Value;
             if (raidDim > 0 && material.HasProperty("_Exposure")) material.SetFloat("_Exposure",
                 material.GetFloat("_Exposure") * (float)SkyMath.RaidLightFactor(1, raidDim, 0.45));
-            atmosphere.Apply(copper, visibleMoon, eclipseDim, raidDim, config.EclipseSkyFloor.Value);
+            atmosphere.Apply(copper, discDirection, eclipseDim, raidDim, config.EclipseSkyFloor.Value);
             // The skybox is swapped last, after the frame is pushed, so AfterCamera or
             // RestoreFrames can always undo it.
             RenderSettings.skybox = material;
