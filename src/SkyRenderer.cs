@@ -270,7 +270,7 @@ namespace AstralSkies
             frames.Push(frame);
             frame.aurora = aurora.Begin(camera, original, priorAurora, material);
             float copper = config.CopperAtmosphere.Value ? BloodBlend * config.CopperStrength.Value : 0f;
-            bool dayFrame = api.TryDayFraction(out double day);
+            bool hourKnown = api.TryDayFraction(out double dayFraction);
             bool coherentDiscRendered = false;
             Vector3? discDirection = null;
             // Each camera gets one buffer, attached once after the skybox. It is cleared and
@@ -296,9 +296,9 @@ namespace AstralSkies
             }
             if (config.Stars.Value) gpu?.Draw(pass, camera);
             DrawLunarAtmosphere(pass, camera);
-            if (dayFrame && CoherentActive)
+            if (hourKnown && CoherentActive)
             {
-                if (discs.Draw(pass, camera, textures, state, BloodBlend, day, celestial))
+                if (discs.Draw(pass, camera, textures, state, BloodBlend, dayFraction, celestial))
                 {
                     coherentDiscRendered = true;
                     // A clear moon colour hides the native moon while the coherent discs draw it.
@@ -325,11 +325,11 @@ namespace AstralSkies
             }
             // Later effects use the camera's own view matrix again.
             pass.SetViewProjectionMatrices(camera.worldToCameraMatrix, projection);
-            if (dayFrame && config.DaySky.Value)
+            if (hourKnown && config.DaySky.Value)
             {
                 if (!warnedDayControls && (!material.HasProperty("_Exposure") || !material.HasProperty("_SkyTint")))
                 { warnedDayControls = true; log($"Day sky controls limited by shader {original.shader.name}: exposure={material.HasProperty("_Exposure")}, tint={material.HasProperty("_SkyTint")}. Other sky rendering remains active."); }
-                float sun = CelestialDiscs.Direction(day, 0, state.latitude, config.NorthYaw.Value).y;
+                float sun = CelestialDiscs.Direction(dayFraction, 0, state.latitude, config.NorthYaw.Value).y;
                 // Sun height maps to a 0–1 day weight. For example, y = -0.12 gives 0, y = 0 gives
                 // 0.36, and y ≥ 0.213 gives 1.
                 float day01 = Mathf.Clamp01((sun + 0.12f) * 3f);
