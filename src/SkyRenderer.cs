@@ -89,13 +89,13 @@ namespace AstralSkies
             if (!config.ExternalMoon && (BloodBlend > 0.001f || celestial.LunarCoverage > 0.001 || celestial.SolarCoverage > 0.0)) return policy;
             if (!TryVisibleMoon(out var moon, out var radius) || moon.y <= 0.02f) return policy;
             if (config.ExternalMoon && externalMoon.Eclipsed) return policy;
-            float scaled = camera.fieldOfView * Mathf.Deg2Rad;
+            float fovRadians = camera.fieldOfView * Mathf.Deg2Rad;
             // This turns the angular radius, read by Tan as radians, into a fraction of screen
             // height, divided by the aspect when it is wider than 1. For example, radius 0.0045 at
             // 60° FOV and aspect 1.78 gives 0.0045 / 1.155 / 1.78 * 0.92 ≈ 0.002. The 0.1 floor
             // stops very narrow fields of view from blowing the result up.
             float localRadius = Mathf.Clamp(
-                Mathf.Tan(radius) / Mathf.Max(0.1f, 2.0f * Mathf.Tan(scaled * 0.5f)) /
+                Mathf.Tan(radius) / Mathf.Max(0.1f, 2.0f * Mathf.Tan(fovRadians * 0.5f)) /
                 Mathf.Max(1f, camera.aspect) * 0.92f, 0.00005f, 0.18f);
             // A moon smaller than 0.75 px gets no shafts. At 1080 px, 0.002 is about 2.2 px, so
             // shafts are drawn.
@@ -257,7 +257,7 @@ namespace AstralSkies
             {
                 // Reddening keeps red and scales green by 0.28 and blue by 0.095. White becomes
                 // (1, 0.28, 0.095), blended in by BloodBlend × RedStrength.
-                if (material.HasProperty("_MoonColor")) { Color source2 = original.GetColor("_MoonColor"); Color red = new Color(source2.r, source2.g * 0.28f, source2.b * 0.095f, source2.a); material.SetColor("_MoonColor", Color.Lerp(source2, red, BloodBlend * config.RedStrength.Value)); }
+                if (material.HasProperty("_MoonColor")) { Color moonColor = original.GetColor("_MoonColor"); Color red = new Color(moonColor.r, moonColor.g * 0.28f, moonColor.b * 0.095f, moonColor.a); material.SetColor("_MoonColor", Color.Lerp(moonColor, red, BloodBlend * config.RedStrength.Value)); }
                 if (material.HasProperty("_MoonSize")) material.SetFloat("_MoonSize", original.GetFloat("_MoonSize") * (float)NativeMoonMath.RaidScale(config.EffectiveMoonDiameter, config.LocalBloodSize.Value, BloodBlend));
             }
             AtmosphereFrame atmosphere = new AtmosphereFrame();
@@ -336,7 +336,7 @@ namespace AstralSkies
                 // Tint shifts toward blue (r × 0.88, b × 1.08). Saturation then scales each
                 // channel around Rec. 709 luminance and is floored at 0 so no channel goes
                 // negative.
-                if (material.HasProperty("_SkyTint")) { Color original2 = original.GetColor("_SkyTint"); Color tuned = new Color(original2.r * 0.88f, original2.g * 0.98f, original2.b * 1.08f, original2.a); Color color = Color.Lerp(original2, tuned, day01 * config.DayRichness.Value); float gray = 0.2126f * color.r + 0.7152f * color.g + 0.0722f * color.b; float saturation = Mathf.Lerp(1f, config.DaySaturation.Value, day01); material.SetColor("_SkyTint", new Color(Mathf.Max(0, gray+(color.r-gray)*saturation), Mathf.Max(0, gray+(color.g-gray)*saturation), Mathf.Max(0, gray+(color.b-gray)*saturation), color.a)); }
+                if (material.HasProperty("_SkyTint")) { Color skyTint = original.GetColor("_SkyTint"); Color tuned = new Color(skyTint.r * 0.88f, skyTint.g * 0.98f, skyTint.b * 1.08f, skyTint.a); Color color = Color.Lerp(skyTint, tuned, day01 * config.DayRichness.Value); float gray = 0.2126f * color.r + 0.7152f * color.g + 0.0722f * color.b; float saturation = Mathf.Lerp(1f, config.DaySaturation.Value, day01); material.SetColor("_SkyTint", new Color(Mathf.Max(0, gray+(color.r-gray)*saturation), Mathf.Max(0, gray+(color.g-gray)*saturation), Mathf.Max(0, gray+(color.b-gray)*saturation), color.a)); }
                 if (material.HasProperty("_Exposure")) material.SetFloat("_Exposure", original.GetFloat("_Exposure") * Mathf.Lerp(1f, config.DayBrightness.Value, day01));
                 if (material.HasProperty("_AtmosphereThickness")) material.SetFloat("_AtmosphereThickness", original.GetFloat("_AtmosphereThickness") * (1f + 0.10f * config.DayRichness.Value * day01));
                 // The sun size setting applies only when the coherent discs have not replaced the
@@ -344,9 +344,9 @@ namespace AstralSkies
                 if (!config.ExternalMoon && !coherentDiscRendered && material.HasProperty("_SunSize")) material.SetFloat("_SunSize", original.GetFloat("_SunSize") * config.SunSize.Value);
             }
             if (copper > 0)
-                foreach (string property2 in new[] { "_SkyTint", "_GroundColor" })
-                    if (material.HasProperty(property2))
-                        material.SetColor(property2, AtmosphereFrame.CopperTint(material.GetColor(property2), copper));
+                foreach (string property in new[] { "_SkyTint", "_GroundColor" })
+                    if (material.HasProperty(property))
+                        material.SetColor(property, AtmosphereFrame.CopperTint(material.GetColor(property), copper));
             // Eclipse and blood-moon dimming multiply into whatever exposure the day tuning left,
             // so the order of these steps changes the result.
             float eclipseDim = coherentDiscRendered ? (float)celestial.Dimming : 0;
@@ -381,7 +381,7 @@ namespace AstralSkies
             while (frames.Count > 0) { Frame frame = frames.Pop(); frame.horizon?.Restore(); frame.aurora?.Restore(); frame.atmosphere?.Restore(); frame.directions?.Restore(); if (RenderSettings.skybox == frame.applied) RenderSettings.skybox = frame.previous; }
         }
         private void ClearPasses() {
-            foreach (KeyValuePair<Camera, CommandBuffer> pass in buffers) pass.Value.Clear();
+            foreach (KeyValuePair<Camera, CommandBuffer> entry in buffers) entry.Value.Clear();
             // Buffers of destroyed cameras are released and dropped. ToArray allows removal while
             // looping.
             foreach (Camera camera in buffers.Keys.Where(c => !c).ToArray()) { buffers[camera].Release(); buffers.Remove(camera); }
@@ -397,7 +397,7 @@ namespace AstralSkies
             foreach (Material material in materials.Values) if (material) UnityEngine.Object.Destroy(material);
             // Buffers are detached only from cameras that still exist, but every buffer is
             // released.
-            foreach (KeyValuePair<Camera, CommandBuffer> pass in buffers) { if (pass.Key) pass.Key.RemoveCommandBuffer(CameraEvent.AfterSkybox, pass.Value); pass.Value.Release(); }
+            foreach (KeyValuePair<Camera, CommandBuffer> entry in buffers) { if (entry.Key) entry.Key.RemoveCommandBuffer(CameraEvent.AfterSkybox, entry.Value); entry.Value.Release(); }
             buffers.Clear(); materials.Clear(); aurora.Dispose();
             nativeHorizon?.Dispose();
             discs?.Dispose(); lunarAtmosphere?.Dispose();
