@@ -248,7 +248,7 @@ namespace AstralSkies
                 // Black out the static star cubemap when stars are invisible or the GPU sky draws them.
                 if (!darkSky) { darkSky = new Cubemap(1, TextureFormat.RGBA32, false) { name = "AstralSkies daylight blackout", hideFlags = HideFlags.HideAndDontSave }; for (int f = 0; f < 6; f++) darkSky.SetPixel((CubemapFace)f, 0, 0, Color.black); darkSky.Apply(false, true); }
                 // The static stars show only when they are visible and no GPU sky is drawing them.
-                material.SetTexture("_StarFieldTex", starVisibility > 0f && gpu == null ? textures.Stars : (Texture)darkSky);
+                material.SetTexture("_StarFieldTex", starVisibility > 0f && gpu == null ? textures.Stars : darkSky);
                 material.SetVector("_StarFieldTex_HDR", new Vector4(1f, 1f, 0f, 0f));
                 if (material.HasProperty("_StarExposure")) material.SetFloat("_StarExposure", original.GetFloat("_StarExposure") * config.StarBrightness.Value);
             }
