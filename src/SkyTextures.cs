@@ -78,10 +78,10 @@ namespace AstralSkies
             double lat = latitude * Math.PI / 180.0;
             double azimuth = 3.366032919684153;
             double tilt = 0.4734772828041517;
-            double ballX = Math.Cos(tilt) * Math.Sin(azimuth);
-            double ballY = Math.Sin(lat) * Math.Sin(tilt)
+            double poleX = Math.Cos(tilt) * Math.Sin(azimuth);
+            double poleY = Math.Sin(lat) * Math.Sin(tilt)
                 + Math.Cos(lat) * Math.Cos(tilt) * Math.Cos(azimuth);
-            double ballZ = Math.Cos(lat) * Math.Sin(tilt)
+            double poleZ = Math.Cos(lat) * Math.Sin(tilt)
                 - Math.Sin(lat) * Math.Cos(tilt) * Math.Cos(azimuth);
 
             for (int face = 0; face < 6; face++)
@@ -99,7 +99,7 @@ namespace AstralSkies
                                 out double directionX, out double directionY, out double directionZ);
                             // The band is brightest where a direction is perpendicular to that
                             // vector.
-                            double plane = Math.Abs(directionX * ballX + directionY * ballY + directionZ * ballZ);
+                            double plane = Math.Abs(directionX * poleX + directionY * poleY + directionZ * poleZ);
                             // Worked numbers: plane 0 gives 0.04 * milkyWay; plane 0.1 gives
                             // exp(-0.65) ≈ 0.52 of that.
                             milk = (float)(Math.Exp(-plane * plane * 65.0) * 0.04 * milkyWay);
@@ -133,7 +133,7 @@ namespace AstralSkies
                     // celestial pole is overhead.
                     double x = Math.Cos(dec) * Math.Sin(ra);
                     double y = Math.Sin(lat) * Math.Sin(dec) + Math.Cos(lat) * Math.Cos(dec) * Math.Cos(ra);
-                    double dz = Math.Cos(lat) * Math.Sin(dec) - Math.Sin(lat) * Math.Cos(dec) * Math.Cos(ra);
+                    double z = Math.Cos(lat) * Math.Sin(dec) - Math.Sin(lat) * Math.Cos(dec) * Math.Cos(ra);
                     // Magnitude -1.46 gives 1. Magnitude 1.04, ten times fainter, gives 0.1^0.38 ≈
                     // 0.42; the 0.38 power compresses the range.
                     float lum = (float)Math.Pow(Math.Pow(10, -0.4 * (magnitude + 1.46)), 0.38);
@@ -148,7 +148,7 @@ namespace AstralSkies
                     if (GuideCatalog.StarNames.ContainsKey(int.Parse(f[0], CultureInfo.InvariantCulture)))
                         radius *= namedStarSize;
                     // Passes mark false, so catalogue stars never set dirty flags.
-                    Stamp(baseline, x, y, dz, color * lum, radius, false);
+                    Stamp(baseline, x, y, z, color * lum, radius, false);
                 }
             }
 
