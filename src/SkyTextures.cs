@@ -346,12 +346,11 @@ namespace AstralSkies
             // drifts reuse the last image.
             int p = (int)Math.Floor(phase * 512);
             int b = Mathf.RoundToInt(blood * 32);
-            EclipseMath.Frame previousEclipse = lastEclipse;
             bool eclipseChanged = Math.Abs(eclipse.LunarCoverage - lastEclipse.LunarCoverage) > 0.005
                 || Math.Abs(eclipse.ShadowX - lastEclipse.ShadowX) > 0.015
                 || Math.Abs(eclipse.ShadowY - lastEclipse.ShadowY) > 0.015
                 || (eclipse.LunarCoverage > 0) != (lastEclipse.LunarCoverage > 0);
-            eclipseChanged |= Math.Abs(eclipse.NightMoonVisibility - previousEclipse.NightMoonVisibility) > 0.002;
+            eclipseChanged |= Math.Abs(eclipse.NightMoonVisibility - lastEclipse.NightMoonVisibility) > 0.002;
             if (p == phaseStep && b == bloodStep && !eclipseChanged
                 && lastMoonStyle == style && lastMoonDetail == detail)
                 return;
@@ -412,10 +411,9 @@ namespace AstralSkies
                 // Blood blends the light direction toward the viewer axis; at blood 1 the face is
                 // lit evenly from the front.
                 float direct = Math.Max(0, (s.x * sunX + s.z * sunZ) * (1 - blood) + s.z * blood);
-                double night = nightLight;
                 // When direct equals s.z the term is 1. With direct 0.25 and s.z 0.5 it is 0.5 /
                 // 0.75 ≈ 0.67. Full blood dims the result by 22%.
-                double light = (night + (1 - night) * Math.Min(1, 2 * direct / (direct + Math.Max(.02f, s.z)))) * (1 - .22 * blood);
+                double light = (nightLight + (1 - nightLight) * Math.Min(1, 2 * direct / (direct + Math.Max(.02f, s.z)))) * (1 - .22 * blood);
                 double umbra = EclipseMath.LunarShadow(s.x, s.y, eclipse) * (1 - blood);
                 Color32 px = source[i];
                 double r = px.r, g = px.g, b = px.b;
