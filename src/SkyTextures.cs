@@ -534,7 +534,7 @@ namespace AstralSkies
                     }
                     float weight = (float)Math.Exp(-((xx - cx) * (xx - cx) + (yy - cy) * (yy - cy)) / (radius * radius));
                     // The sum is saturated when it converts back to Color32.
-                    Color dst = (Color)faces[targetFace][py * size + px] + color * weight;
+                    Color dst = faces[targetFace][py * size + px] + color * weight;
                     dst.a = 1;
                     faces[targetFace][py * size + px] = dst;
                     if (mark)
