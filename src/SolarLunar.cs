@@ -39,8 +39,7 @@ namespace AstralSkies
 
         public static double ShowerEnvelope(double start)
         {
-            double offset;
-            if (!CelestialDetail.Shower(start, out offset)) return 0;
+            if (!CelestialDetail.Shower(start, out _)) return 0;
             var progress = start % 120;
             // The position inside a 120-unit cycle fades in over 0–8 and fades out between 30 and
             // 40, so it is 0 from 40 on. A negative start keeps its sign under %, which also gives
