@@ -40,11 +40,11 @@ namespace AstralSkies
         public static double ShowerEnvelope(double start)
         {
             if (!CelestialDetail.Shower(start, out _)) return 0;
-            var progress = start % 120;
+            var progress = start % CelestialDetail.ShowerPeriod;
             // The position inside a 120-unit cycle fades in over 0–8 and fades out between 30 and
             // 40, so it is 0 from 40 on. A negative start keeps its sign under %, which also gives
             // 0. For example, progress 4 gives 0.5 × 1 = 0.5.
-            return Smooth(progress / 8) * Smooth((40 - progress) / 10);
+            return Smooth(progress / 8) * Smooth((CelestialDetail.ShowerDuration - progress) / 10);
         }
 
         public static double MoonDiameter(double sun, double independent, double ratio, bool linked)
