@@ -101,7 +101,7 @@ try{
 GL.LoadOrtho();if(!cutout.SetPass(0))throw new InvalidOperationException("Moon beam exclusion pass unavailable");
 // The cleared disc is the source radius over 0.92 plus two pixels, with four more pixels of fade.
 // Y is scaled by aspect so the disc stays round on screen.
-float length=sourceRadius/.92f+2f/((Texture)target).width,margin=4f/((Texture)target).width;
+float length=sourceRadius/.92f+2f/target.width,margin=4f/target.width;
 GL.Begin(GL.TRIANGLES);
 try{
 GL.Color(new Color(0,0,0,1));
