@@ -63,9 +63,9 @@ internal sealed class CelestialDiscs:IDisposable
             // The halo subtracts exp(-6) so its alpha reaches exactly zero at r = 1 without a hard
             // step. The disc alpha falls from 1 to 0 over the last 1/128 of the radius, one texel,
             // giving an antialiased edge.
-            float limb=glow?Mathf.Max(0,Mathf.Exp(-r*r*6)-Mathf.Exp(-6)):Mathf.Clamp01((1-r)*size/2);
+            float alpha=glow?Mathf.Max(0,Mathf.Exp(-r*r*6)-Mathf.Exp(-6)):Mathf.Clamp01((1-r)*size/2);
             float shade=glow?1:.8f+.2f*Mathf.Sqrt(Mathf.Max(0,1-r*r));
-            values[y*size+x]=new(shade,shade,shade,limb);
+            values[y*size+x]=new(shade,shade,shade,alpha);
         }
         var texture=new Texture2D(size,size,TextureFormat.RGBA32,false,true){name="AstralSkies analytic solar "+(glow?"halo":"disc"),wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear,hideFlags=HideFlags.HideAndDontSave};
         texture.SetPixels(values);texture.Apply(false,true);return texture;
@@ -104,9 +104,9 @@ internal sealed class CelestialDiscs:IDisposable
             new(sunColor.r*sunLight,sunColor.g*sunLight,sunColor.b*sunLight,horizon));
         if(config.SunStyle.Value!="Current"&&config.SunRim.Value>0)
         {
-            float tiny=(float)EclipseMath.SolarGlare(frame.SolarCoverage);
+            float glare=(float)EclipseMath.SolarGlare(frame.SolarCoverage);
             DrawDisc(cb,camera,sunDir,Vector3.up,rim,(float)frame.SunRadius*1.18f,
-                new(1,.35f,.12f,horizon*config.SunGlare.Value*config.SunRim.Value*.12f*tiny));
+                new(1,.35f,.12f,horizon*config.SunGlare.Value*config.SunRim.Value*.12f*glare));
         }
         // Scales with the sun radius relative to 0.00465 and grows 4% per SunHalo step above 2. At
         // radius 0.00465 and SunHalo 2 this gives 0.035, and it never exceeds 0.5.
