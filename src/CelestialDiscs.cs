@@ -44,7 +44,7 @@ internal sealed class CelestialDiscs:IDisposable
     private static Texture2D Limb(float height){var values=new Color[512*512];
         // Samples at texel centres, mapping them into -1..1 so the disc edge falls at distance 1.
         for(int y=0;y<512;y++)for(int x=0;x<512;x++){double nx=(x+.5)/512d*2-1,ny=(y+.5)/512d*2-1;
-            double value=Lighting061Math.Chromosphere(Math.Sqrt(nx*nx+ny*ny),height);values[y*512+x]=new(1,1,1,(float)value);}
+            values[y*512+x]=new(1,1,1,(float)Lighting061Math.Chromosphere(Math.Sqrt(nx*nx+ny*ny),height));}
         var texture=new Texture2D(512,512,TextureFormat.RGBA32,true,true){name="AstralSkies chromosphere limb",wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Trilinear,hideFlags=HideFlags.HideAndDontSave};
         // Builds the mips, then makes the texture unreadable so the CPU copy is released.
         texture.SetPixels(values);texture.Apply(true,true);return texture;
