@@ -416,7 +416,7 @@ namespace AstralSkies {
                 worldToHorizonCentered.SetColumn(1, new Vector4(north.x, north.y, north.z, 0));
                 worldToHorizonCentered.SetColumn(2, new Vector4(up.x, up.y, up.z, 0));
                 // Degrees to radians.
-                float calibrationYaw = config.NorthYaw.Value * 0.0174532924f;
+                float calibrationYaw = config.NorthYaw.Value * Mathf.Deg2Rad;
                 calibration = Matrix4x4.identity;
                 // Yaw about the y axis, applied after the horizon basis.
                 calibration.m00 = calibration.m22 = Mathf.Cos(calibrationYaw);
@@ -722,7 +722,7 @@ namespace AstralSkies {
             public void Ellipse(Vector3 direction, float major, float minor, float angle, Color color) {
                 Vector3 spatial = (Vector3.forward - direction * Vector3.Dot(Vector3.forward, direction)).normalized;
                 Vector3 a = Vector3.Cross(Vector3.forward, direction).normalized;
-                Vector3 m = spatial * Mathf.Cos(angle * 0.0174532924f) + a * Mathf.Sin(angle * 0.0174532924f);
+                Vector3 m = spatial * Mathf.Cos(angle * Mathf.Deg2Rad) + a * Mathf.Sin(angle * Mathf.Deg2Rad);
                 Vector3 n = Vector3.Cross(direction, m).normalized;
                 // At least 4 rings; the default 48 segments give 8.
                 int rings = Math.Max(4, EllipseSegments / 6);
