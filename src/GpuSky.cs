@@ -219,7 +219,7 @@ namespace AstralSkies {
                     individualAnchors.Spot(directions[hr], 0.0034f * builtAnchor * builtNamed, new Color(0.09f, 0.14f, 0.16f), 1f);
                     // Figure 14 stays out of the shared anchor and reveal meshes. It is drawn on
                     // its own through focusLines[14] when SummerTriangle is on.
-                    if (figureIndex != 14) triangleMembers.Add(hr);
+                    if (figureIndex != GuideCatalog.SummerTriangle) triangleMembers.Add(hr);
                 }
                 foreach (int[] polyline in GuideCatalog.Figures[figureIndex]) {
                     for (int i = 1; i < polyline.Length; i++) {
@@ -232,7 +232,7 @@ namespace AstralSkies {
                             // Maps progress along the whole polyline to one of 12 reveal meshes,
                             // clamped to 11. For example, with 3 points (2 segments), segment i =
                             // 2 and sample s = 6 give (1 + 0.5) / 2 * 12 = 9.
-                            if (figureIndex != 14) reveal[Math.Min(samples - 1, (int)((i - 1 + s / (float)samples) / (polyline.Length - 1) * samples))].Line(a, b, 0.00065f, new Color(0.025f, 0.045f, 0.055f));
+                            if (figureIndex != GuideCatalog.SummerTriangle) reveal[Math.Min(samples - 1, (int)((i - 1 + s / (float)samples) / (polyline.Length - 1) * samples))].Line(a, b, 0.00065f, new Color(0.025f, 0.045f, 0.055f));
                         }
                     }
                 }
@@ -539,7 +539,7 @@ namespace AstralSkies {
                     // The triangle uses the same start time but a single SmoothStep over the whole
                     // 3 s rather than the 12-step cascade.
                     Gain(triangleProperties, brightness * config.EffectiveGuideIdle * (config.SeatedObservation ? 1f : Mathf.SmoothStep(0f, 1f, guideStarted < 0f ? 0f : (Time.unscaledTime - guideStarted) / 3f)));
-                    DrawMesh(commands, focusLines[14], local, material, 0, 0, triangleProperties);
+                    DrawMesh(commands, focusLines[GuideCatalog.SummerTriangle], local, material, 0, 0, triangleProperties);
                 }
                 if (config.EffectiveGuideHighlight && GuideCatalog.Visible(focusedGuide, config.SummerTriangle.Value) && focusStrength > 0f) {
                     // Focus gain rises as the idle level falls: 1.5 at idle 0, 0.5 at idle 1.
