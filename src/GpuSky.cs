@@ -153,7 +153,7 @@ namespace AstralSkies {
             BuildDiffuseSky();
             InitializeDayField();
         }
-        private readonly List<DayStar> dayStars = new List<DayStar>(64);
+        private readonly List<DayStar> dayStars = new List<DayStar>(DaySkySelection.Capacity);
         private readonly MaterialPropertyBlock dayProperties = new MaterialPropertyBlock();
 
         private void BuildCatalogue() {
@@ -631,7 +631,7 @@ namespace AstralSkies {
         private void CacheDayStar(int hr, double magnitude, Vector3 direction, Color tint, float radius) {
             // At most 64 are cached, chosen with the flag set to true. UpdateDayField filters
             // again with the DayBigDipper setting.
-            if (dayStars.Count < 64 && DaySkySelection.Star(hr, magnitude, true))
+            if (dayStars.Count < DaySkySelection.Capacity && DaySkySelection.Star(hr, magnitude, true))
                 dayStars.Add(new DayStar { Hr = hr, Magnitude = magnitude, Direction = direction, Tint = tint, Radius = radius });
         }
 
