@@ -205,8 +205,8 @@ namespace AstralSkies {
                 builders[i].Apply(stars[i]);
             }
 
-            Builder triangle = new Builder(horizon) { Segments = segments };
-            HashSet<int> triangleMembers = new HashSet<int>();
+            Builder anchors = new Builder(horizon) { Segments = segments };
+            HashSet<int> anchorMembers = new HashSet<int>();
             Builder[] reveal = new Builder[12];
             for (int i = 0; i < 12; i++) {
                 reveal[i] = new Builder(horizon);
@@ -219,7 +219,7 @@ namespace AstralSkies {
                     individualAnchors.Spot(directions[hr], 0.0034f * builtAnchor * builtNamed, new Color(0.09f, 0.14f, 0.16f), 1f);
                     // Figure 14 stays out of the shared anchor and reveal meshes. It is drawn on
                     // its own through focusLines[14] when SummerTriangle is on.
-                    if (figureIndex != GuideCatalog.SummerTriangle) triangleMembers.Add(hr);
+                    if (figureIndex != GuideCatalog.SummerTriangle) anchorMembers.Add(hr);
                 }
                 foreach (int[] polyline in GuideCatalog.Figures[figureIndex]) {
                     for (int i = 1; i < polyline.Length; i++) {
@@ -241,10 +241,10 @@ namespace AstralSkies {
                 if (!focusAnchors[figureIndex]) focusAnchors[figureIndex] = NewMesh("Guide focus anchors " + figureIndex);
                 individualAnchors.Apply(focusAnchors[figureIndex]);
             }
-            foreach (int hr in triangleMembers)
-                triangle.Spot(directions[hr], 0.0034f * builtAnchor * builtNamed, new Color(0.09f, 0.14f, 0.16f), 1f);
+            foreach (int hr in anchorMembers)
+                anchors.Spot(directions[hr], 0.0034f * builtAnchor * builtNamed, new Color(0.09f, 0.14f, 0.16f), 1f);
             if (!constellations) constellations = NewMesh("Constellation anchors");
-            triangle.Apply(constellations);
+            anchors.Apply(constellations);
             for (int i = 0; i < 12; i++) {
                 if (!guideLines[i]) guideLines[i] = NewMesh("Guide reveal " + i);
                 reveal[i].Apply(guideLines[i]);
