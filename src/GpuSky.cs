@@ -450,9 +450,9 @@ namespace AstralSkies {
             particleBuilder.Clear();
             if (config.GalaxyParticles.Value) {
                 int count = quality == "Performance" ? 24 : SolarLunar.UltraDetail(quality) ? 120 : 64;
-                double suppressionM = daytimeSparkles ? DaySparkles.Density(visibility, config.DayParticleDensity.Value) : 1.0;
+                double density = daytimeSparkles ? DaySparkles.Density(visibility, config.DayParticleDensity.Value) : 1.0;
                 for (uint i = 0; i < count; i++) {
-                    float visibleFraction = (float)DaySparkles.MemberFade((int)i, count, suppressionM);
+                    float visibleFraction = (float)DaySparkles.MemberFade((int)i, count, density);
                     // Stops at the first member with no visible fraction; later members are not
                     // evaluated this pass.
                     if (visibleFraction <= 0f) break;
