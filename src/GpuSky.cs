@@ -491,8 +491,8 @@ namespace AstralSkies {
                     if (i == 2) continue;
                     Vector3 dir = V(Astronomy.Horizontal(Astronomy.Geocentric(i, days), state.latitude, gmst)).normalized;
                     float magnitude = (float)Astronomy.PlanetMagnitude(i, days);
-                    Astronomy.Vector tvec = CelestialDetail.PlanetTint(i, config.PlanetTintEmphasis(i));
-                    Color tint = new Color((float)tvec.x, (float)tvec.y, (float)tvec.z);
+                    Astronomy.Vector tintVector = CelestialDetail.PlanetTint(i, config.PlanetTintEmphasis(i));
+                    Color tint = new Color((float)tintVector.x, (float)tintVector.y, (float)tintVector.z);
                     float energy = (float)Astronomy.StellarFlux(magnitude) * config.PlanetBrightness.Value * config.PlanetGain.Value * config.PlanetLightMultiplier(i);
                     // Brighter planets get larger discs. Magnitude -2 gives (1.3 + 3 * 0.16) =
                     // 1.78 * PlanetSize / 1024; anything at magnitude 1 or fainter gets 1.3.
