@@ -555,12 +555,12 @@ namespace AstralSkies {
             if (horizon.HasGeometry(dynamicMesh)) DrawMesh(commands, dynamicMesh, calibration, material, 0, 0, fadeProperties);
         }
 
-        private void DrawMesh(CommandBuffer commands, Mesh mesh, Matrix4x4 matrix, Material shader, int submesh, int pass, MaterialPropertyBlock properties) {
+        private void DrawMesh(CommandBuffer commands, Mesh mesh, Matrix4x4 matrix, Material material, int submesh, int pass, MaterialPropertyBlock properties) {
             if (!horizon.TryPrepare(mesh)) return;
-            if (staticMaterial && horizon.VertexFadeMesh(mesh)) shader = staticMaterial;
+            if (staticMaterial && horizon.VertexFadeMesh(mesh)) material = staticMaterial;
             // Lowers every mesh by HorizonShift in world y.
             matrix.m13 -= config.HorizonShift;
-            commands.DrawMesh(mesh, matrix, shader, submesh, pass, properties);
+            commands.DrawMesh(mesh, matrix, material, submesh, pass, properties);
         }
 
         private void AddMeteor(SkyState s, int offset, double rateScale) {
