@@ -328,8 +328,7 @@ namespace AstralSkies {
 
         private static Mesh NewMesh(string name) {
             // 32-bit indices let one mesh exceed 65535 vertices.
-            Mesh mesh = new Mesh { name = "AstralSkies " + name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32, hideFlags = HideFlags.HideAndDontSave };
-            return mesh;
+            return new Mesh { name = "AstralSkies " + name, indexFormat = UnityEngine.Rendering.IndexFormat.UInt32, hideFlags = HideFlags.HideAndDontSave };
         }
 
         private struct DayStar {
