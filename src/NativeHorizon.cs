@@ -29,10 +29,10 @@ internal sealed class NativeHorizon : IDisposable {
     int output = 0;
     for (int row = 0; row < 128; row++)
       for (int column = 0; column < 256; column++) {
-        // below is the same column one row up, right the next column, diagonal both.
-        int a = row * 257 + column, below = a + 257, right = a + 1, diagonal = below + 1;
-        indices[output++] = a; indices[output++] = below; indices[output++] = right;
-        indices[output++] = right; indices[output++] = below; indices[output++] = diagonal;
+        // above is the same column one row up, right the next column, diagonal both.
+        int a = row * 257 + column, above = a + 257, right = a + 1, diagonal = above + 1;
+        indices[output++] = a; indices[output++] = above; indices[output++] = right;
+        indices[output++] = right; indices[output++] = above; indices[output++] = diagonal;
       }
     dome.vertices = vertices;
     dome.triangles = indices;
