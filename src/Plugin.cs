@@ -128,9 +128,9 @@ namespace AstralSkies {
   void Report(Exception e){if(Time.unscaledTime<errorAfter)return;errorAfter=Time.unscaledTime+30f;Logger.LogError(e.GetBaseException().ToString());}
   void OnGUI(){
    if(headless||settings==null||!api.HasPlayer)return;
-   Event conversion=Event.current;
+   Event guiEvent=Event.current;
    // The closing key is consumed so it does not also reach the game underneath the menu.
-   if(menuInput!=null&&menuInput.Open&&conversion!=null&&conversion.rawType==EventType.KeyDown&&((int)conversion.keyCode==289||conversion.keyCode==KeyCode.Escape)&&menuInput.CloseKey()){options?.StopInteractions();options?.ReleasePendingRepeat();conversion.Use();return;}
+   if(menuInput!=null&&menuInput.Open&&guiEvent!=null&&guiEvent.rawType==EventType.KeyDown&&((int)guiEvent.keyCode==289||guiEvent.keyCode==KeyCode.Escape)&&menuInput.CloseKey()){options?.StopInteractions();options?.ReleasePendingRepeat();guiEvent.Use();return;}
    options?.ReleasePendingRepeat();
    if(menuInput!=null&&menuInput.Open){
     try{options.Draw(displayState,menuInput.Close,RenderStatus(),sync.Synced);}
