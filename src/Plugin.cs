@@ -130,7 +130,7 @@ namespace AstralSkies {
    if(headless||settings==null||!api.HasPlayer)return;
    Event guiEvent=Event.current;
    // The closing key is consumed so it does not also reach the game underneath the menu.
-   if(menuInput!=null&&menuInput.Open&&guiEvent!=null&&guiEvent.rawType==EventType.KeyDown&&((int)guiEvent.keyCode==289||guiEvent.keyCode==KeyCode.Escape)&&menuInput.CloseKey()){options?.StopInteractions();options?.ReleasePendingRepeat();guiEvent.Use();return;}
+   if(menuInput!=null&&menuInput.Open&&guiEvent!=null&&guiEvent.rawType==EventType.KeyDown&&(guiEvent.keyCode==KeyCode.F8||guiEvent.keyCode==KeyCode.Escape)&&menuInput.CloseKey()){options?.StopInteractions();options?.ReleasePendingRepeat();guiEvent.Use();return;}
    options?.ReleasePendingRepeat();
    if(menuInput!=null&&menuInput.Open){
     try{options.Draw(displayState,menuInput.Close,RenderStatus(),sync.Synced);}
