@@ -69,7 +69,7 @@ namespace AstralSkies {
     settings.PositionAvailable=renderer.GpuActive && renderer.CoherentActive;
     if(!settings.PositionAvailable)positionAstronomy.Reset();
     // A missing player passes NaN, which disables the position model for this frame.
-    state=positionAstronomy.Apply(state,player!=null?(double)player.transform.position.z:double.NaN,
+    state=positionAstronomy.Apply(state,player!=null?player.transform.position.z:double.NaN,
       settings.PositionModel.Value=="Valheim" && allowPosition && settings.PositionAvailable,
       settings.PositionNorth.Value,settings.PositionSouth.Value,Time.unscaledDeltaTime,
       settings.PositionSmoothing.Value,settings.PositionTwilight.Value);
