@@ -62,8 +62,8 @@ namespace AstralSkies
             var bp = SolarLunar.BloodPhase(phase, blood);
             var azimuth = bp * 2 * Math.PI;
             // orbitCycles below 2 is replaced by 6.
-            var threeDay = -2 * Math.PI * days / (cycle * (orbitCycles >= 2 ? orbitCycles : 6));
-            var inclination = enabled ? 0.08979719001510825 * Math.Sin(azimuth - threeDay) * (1 - SolarLunar.Smooth(blood)) : 0;
+            var nodeLongitude = -2 * Math.PI * days / (cycle * (orbitCycles >= 2 ? orbitCycles : 6));
+            var inclination = enabled ? 0.08979719001510825 * Math.Sin(azimuth - nodeLongitude) * (1 - SolarLunar.Smooth(blood)) : 0;
             var sun = SolarLunar.Direction(fraction, 0, latitude);
             var celestial = new Astronomy.Vector(Math.Cos(azimuth) * Math.Cos(inclination), Math.Sin(azimuth) * Math.Cos(inclination), Math.Sin(inclination));
             var moon = Astronomy.Horizontal(celestial, latitude, 2 * Math.PI * (SkyMath.Fraction(fraction) - 0.5));
