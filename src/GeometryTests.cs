@@ -83,7 +83,7 @@ namespace AstralSkies
             if (moon.y > 0) f.LunarCoverage = Coverage(mr, umbra, opposite) * SolarLunar.Smooth(moon.y / 0.04);
             // Shadow centre and radius are in units of the moon's radius on its disc plane; the
             // denominator guard skips this when the projection degenerates.
-            if (f.LunarCoverage > 0) { MoonBasis(sun, moon, phase, out var right, out var up); var toSun = Scale(sun, -1); var denom = Dot(toSun, moon) * Math.Tan(mr); if (denom > 1e-9) { f.ShadowX = Dot(toSun, right) / denom; f.ShadowY = Dot(toSun, up) / denom; f.ShadowRadius = Math.Tan(umbra) / Math.Tan(mr); } }
+            if (f.LunarCoverage > 0) { MoonBasis(sun, moon, phase, out var right, out var up); var antiSun = Scale(sun, -1); var denom = Dot(antiSun, moon) * Math.Tan(mr); if (denom > 1e-9) { f.ShadowX = Dot(antiSun, right) / denom; f.ShadowY = Dot(antiSun, up) / denom; f.ShadowRadius = Math.Tan(umbra) / Math.Tan(mr); } }
             return f;
         }
         public static void MoonBasis(Astronomy.Vector sun, Astronomy.Vector moon, double phase, out Astronomy.Vector right, out Astronomy.Vector up)
