@@ -203,7 +203,7 @@ namespace AstralSkies
     }
     internal sealed class ExternalMoon
     {
-        const System.Reflection.BindingFlags F = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        const System.Reflection.BindingFlags Flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
         readonly Settings settings;
         BepInEx.BaseUnityPlugin plugin;
         Func<bool> active;
@@ -220,7 +220,7 @@ namespace AstralSkies
         public ExternalMoon(Settings value) { settings = value; }
         static Func<object, T> Field<T>(Type type, string name)
         {
-            var field = type.GetField(name, F);
+            var field = type.GetField(name, Flags);
             // A missing or differently typed field throws, which Tick catches as unsupported.
             if (field?.FieldType != typeof(T)) throw new MissingFieldException(type.FullName, name);
             var input = System.Linq.Expressions.Expression.Parameter(typeof(object));
@@ -235,13 +235,13 @@ namespace AstralSkies
             // Only this exact add-on version has its snapshot layout bound.
             if (version.ToString() != "1.0.1") return;
             var type = plugin.GetType(); var owner = System.Linq.Expressions.Expression.Constant(plugin, type);
-            var activeProperty = type.GetProperty("Active", F); var getSnapshot = type.GetMethod("GetSnapshot", F, null, new[] { typeof(bool) }, null);
+            var activeProperty = type.GetProperty("Active", Flags); var getSnapshot = type.GetMethod("GetSnapshot", Flags, null, new[] { typeof(bool) }, null);
             if (activeProperty?.PropertyType != typeof(bool) || getSnapshot == null) return;
             active = System.Linq.Expressions.Expression.Lambda<Func<bool>>(System.Linq.Expressions.Expression.Property(owner, activeProperty)).Compile();
             snapshot = System.Linq.Expressions.Expression.Lambda<Func<object>>(System.Linq.Expressions.Expression.Convert(System.Linq.Expressions.Expression.Call(owner, getSnapshot, System.Linq.Expressions.Expression.Constant(false)), typeof(object))).Compile();
             var geometryType = getSnapshot.ReturnType;
             valid = Field<bool>(geometryType, "Valid"); moon = Field<UnityEngine.Vector3>(geometryType, "MoonDir"); radius = Field<float>(geometryType, "MoonRadiusDisplayDeg"); light = Field<float>(geometryType, "Moonlight01"); solarEclipse = Field<double>(geometryType, "VisualSolarObscuration01");
-            var stateField = geometryType.GetField("State", F); var coverageField = stateField?.FieldType.GetField("UmbralCoverage01", F);
+            var stateField = geometryType.GetField("State", Flags); var coverageField = stateField?.FieldType.GetField("UmbralCoverage01", Flags);
             if (coverageField?.FieldType != typeof(double)) return;
             var input = System.Linq.Expressions.Expression.Parameter(typeof(object));
             lunarEclipse = System.Linq.Expressions.Expression.Lambda<Func<object, double>>(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Field(System.Linq.Expressions.Expression.Convert(input, geometryType), stateField), coverageField), input).Compile();
