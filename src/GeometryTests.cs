@@ -59,8 +59,7 @@ namespace AstralSkies
         }
         public static Frame Evaluate(double days, double fraction, double phase, double cycle, double latitude, double orbitCycles, double scale, double normalSun, double normalMoon, double raid, double blood, bool enabled)
         {
-            var bp = SolarLunar.BloodPhase(phase, blood);
-            var azimuth = bp * 2 * Math.PI;
+            var azimuth = SolarLunar.BloodPhase(phase, blood) * 2 * Math.PI;
             // orbitCycles below 2 is replaced by 6.
             var nodeLongitude = -2 * Math.PI * days / (cycle * (orbitCycles >= 2 ? orbitCycles : 6));
             var inclination = enabled ? 0.08979719001510825 * Math.Sin(azimuth - nodeLongitude) * (1 - SolarLunar.Smooth(blood)) : 0;
