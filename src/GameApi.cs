@@ -43,7 +43,7 @@ internal sealed class GameApi
 		string key = type.FullName + "." + name;
 		if (!members.TryGetValue(key, out var value))
 		{
-			value = type.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) ?? ((MemberInfo)type.GetProperty(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic));
+			value = type.GetField(name, All) ?? ((MemberInfo)type.GetProperty(name, All));
 			members[key] = value;
 		}
 		object instance = (target is Type) ? null : target;
@@ -84,7 +84,7 @@ internal sealed class GameApi
 		string key = type.FullName + "::" + name + "/" + args.Length;
 		if (!members.TryGetValue(key, out var value))
 		{
-			value = (from x in type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+			value = (from x in type.GetMethods(All)
 				where x.Name == name && !x.IsGenericMethod && x.GetParameters().Length == args.Length && x.GetParameters().Select((ParameterInfo p, int i) => args[i] == null || p.ParameterType.IsInstanceOfType(args[i])).All((bool a) => a)
 				select x).FirstOrDefault();
 			members[key] = value;
@@ -99,11 +99,11 @@ internal sealed class GameApi
 			return false;
 		}
 		Type type = target as Type ?? target.GetType();
-		if (type.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null && type.GetProperty(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null)
+		if (type.GetField(name, All) == null && type.GetProperty(name, All) == null)
 		{
 			// Falls back to methods only when neither a field nor a property has that name; this
 			// call is not cached.
-			return type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Any((MethodInfo m) => m.Name == name);
+			return type.GetMethods(All).Any((MethodInfo m) => m.Name == name);
 		}
 		return true;
 	}
@@ -274,7 +274,7 @@ internal sealed class GameApi
 
 	public void Register(object rpc, string name, Action<long, string> callback)
 	{
-		MethodInfo methodInfo = rpc.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault((MethodInfo m) => m.Name == "Register" && m.IsGenericMethodDefinition && m.GetGenericArguments().Length == 1 && m.GetParameters().Length == 2);
+		MethodInfo methodInfo = rpc.GetType().GetMethods(All).FirstOrDefault((MethodInfo m) => m.Name == "Register" && m.IsGenericMethodDefinition && m.GetGenericArguments().Length == 1 && m.GetParameters().Length == 2);
 		if (methodInfo == null)
 		{
 			throw new MissingMethodException("ZRoutedRpc.Register<T>(string, Action<long,T>)");
@@ -316,7 +316,7 @@ internal sealed class GameApi
 
 	public void RegisterDirect(object rpc, string name, Action<object, string> callback)
 	{
-		MethodInfo methodInfo = rpc.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault((MethodInfo m) => m.Name == "Register" && m.IsGenericMethodDefinition && m.GetGenericArguments().Length == 1 && m.GetParameters().Length == 2);
+		MethodInfo methodInfo = rpc.GetType().GetMethods(All).FirstOrDefault((MethodInfo m) => m.Name == "Register" && m.IsGenericMethodDefinition && m.GetGenericArguments().Length == 1 && m.GetParameters().Length == 2);
 		if (methodInfo == null)
 		{
 			throw new MissingMethodException("ZRpc.Register<T>");
@@ -330,7 +330,7 @@ internal sealed class GameApi
 
 	public void SendDirect(object rpc, string name, string payload)
 	{
-		MethodInfo method = rpc.GetType().GetMethod("Invoke", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[2]
+		MethodInfo method = rpc.GetType().GetMethod("Invoke", All, null, new Type[2]
 		{
 			typeof(string),
 			typeof(object[])
