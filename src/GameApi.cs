@@ -366,17 +366,17 @@ internal sealed class GameApi
 	public string Validate()
 	{
 		List<string> missing = new List<string>();
-		string[] array = new string[11]
+		string[] required = new string[11]
 		{
 			"ZNet.GetTimeSeconds", "ZNet.IsServer", "ZNet.GetServerPeer", "ZNet.GetPeer", "ZNetPeer.m_uid", "ZRoutedRpc.InvokeRoutedRPC", "ZRoutedRpc.Register", "EnvMan.IsNight", "EnvMan.m_dayLengthSec", "RandEventSystem.m_randomEvent",
 			"RandomEvent.m_name"
 		};
-		foreach (string text in array)
+		foreach (string member in required)
 		{
-			string[] parts = text.Split('.');
+			string[] parts = member.Split('.');
 			if (!Has(Type(parts[0]), parts[1]))
 			{
-				missing.Add(text);
+				missing.Add(member);
 			}
 		}
 		// An empty string means every required member was found.
