@@ -299,7 +299,7 @@ internal sealed class GameApi
 		{
 			return new object[0];
 		}
-		List<object> list = new List<object>();
+		List<object> rpcs = new List<object>();
 		foreach (object peer in peers)
 		{
 			if (Call(peer, "IsReady") is bool result && result)
@@ -307,11 +307,11 @@ internal sealed class GameApi
 				object rpc = Get(peer, "m_rpc");
 				if (rpc != null)
 				{
-					list.Add(rpc);
+					rpcs.Add(rpc);
 				}
 			}
 		}
-		return list.ToArray();
+		return rpcs.ToArray();
 	}
 
 	public void RegisterDirect(object rpc, string name, Action<object, string> callback)
