@@ -349,7 +349,7 @@ internal sealed class GameApi
 
 	public void Unregister(object rpc, string name)
 	{
-		if (!(Get(rpc, "m_functions") is IDictionary dictionary))
+		if (!(Get(rpc, "m_functions") is IDictionary functions))
 		{
 			return;
 		}
@@ -357,9 +357,9 @@ internal sealed class GameApi
 		// Entries are keyed by the game's stable string hash, so the name is hashed the same way
 		// before it is removed.
 		object hash = Call(type, "GetStableHashCode", name);
-		if (hash != null && dictionary.Contains(hash))
+		if (hash != null && functions.Contains(hash))
 		{
-			dictionary.Remove(hash);
+			functions.Remove(hash);
 		}
 	}
 
