@@ -64,7 +64,7 @@ internal sealed class GameApi
 		// Tries the usual singleton field names in order. A destroyed Unity object compares as
 		// false and is returned as null.
 		object instance = Get(type, "instance") ?? Get(type, "s_instance") ?? Get(type, "m_instance");
-		if (!(instance is UnityEngine.Object unityObject) || (bool)unityObject)
+		if (!(instance is UnityEngine.Object unityObject) || unityObject)
 		{
 			return instance;
 		}
