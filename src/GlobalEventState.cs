@@ -106,7 +106,7 @@ internal sealed class GlobalEventState
 		{
 			// Clients count down locally by the elapsed time and apply the same end conditions as
 			// Apply on the host.
-			state.forcedSeconds = (float)Math.Max(0.0, (double)state.forcedSeconds - Math.Max(0.0, elapsed));
+			state.forcedSeconds = (float)Math.Max(0.0, state.forcedSeconds - Math.Max(0.0, elapsed));
 			if (state.forcedSeconds <= 0f || ((state.forcedKind == 1) ? state.night : (!state.night)) || (state.forcedKind < 3 && state.raidBlood))
 			{
 				state.forcedKind = 0;
