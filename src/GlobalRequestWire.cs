@@ -19,8 +19,8 @@ internal static class GlobalRequestWire
 		{
 			return false;
 		}
-		string[] array = payload.Split('|');
-		if (array.Length == 3 && long.TryParse(array[0], NumberStyles.None, CultureInfo.InvariantCulture, out id) && id > 0 && int.TryParse(array[1], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out kind) && kind >= -1 && kind <= 3 && int.TryParse(array[2], NumberStyles.None, CultureInfo.InvariantCulture, out seconds))
+		string[] parts = payload.Split('|');
+		if (parts.Length == 3 && long.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out id) && id > 0 && int.TryParse(parts[1], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out kind) && kind >= -1 && kind <= 3 && int.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out seconds))
 		{
 			if (kind > 0)
 			{
