@@ -37,7 +37,7 @@ internal static class GameLocalization
 			}
 			if (method == null)
 			{
-				method = type.GetMethod("GetSelectedLanguage", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+				method = type.GetMethod("GetSelectedLanguage", Flags, null, Type.EmptyTypes, null);
 			}
 			if (method == null)
 			{
@@ -47,10 +47,10 @@ internal static class GameLocalization
 			if (!method.IsStatic)
 			{
 				// Tries the static field first and then the property, both named "instance".
-				object instance = type.GetField("instance", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
+				object instance = type.GetField("instance", Flags)?.GetValue(null);
 				if (instance == null)
 				{
-					instance = type.GetProperty("instance", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null, null);
+					instance = type.GetProperty("instance", Flags)?.GetValue(null, null);
 				}
 				target = instance;
 				if (target == null)
