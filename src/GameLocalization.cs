@@ -21,8 +21,7 @@ internal static class GameLocalization
 		{
 			if (type == null)
 			{
-				Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
-				foreach (Assembly assembly in assemblies)
+				foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
 				{
 					type = assembly.GetType("Localization");
 					if (type != null)
