@@ -11,7 +11,7 @@ namespace AstralSkies {
 		/// Takes degrees and returns a unit vector with z toward declination +90.
 		/// </summary>
 		public static Astronomy.Vector Equatorial(double ra, double dec) {
-			ra *= Math.PI / 180; dec *= Math.PI / 180;
+			ra *= SkyMath.Deg; dec *= SkyMath.Deg;
 			double cosDec = Math.Cos(dec);
 			return new Astronomy.Vector(cosDec * Math.Cos(ra), cosDec * Math.Sin(ra), Math.Sin(dec));
 		}

@@ -209,7 +209,7 @@ namespace AstralSkies {
 			caption = target;
 			if( target.Length > 0 && config.ObservationAngles.Value ) {
 				// The clamp keeps float drift past ±1 from making Asin return NaN.
-				double altitude = Math.Asin( Mathf.Clamp( selectedDirection.y, -1f, 1f ) ) / ( Math.PI / 180 );
+				double altitude = Math.Asin( Mathf.Clamp( selectedDirection.y, -1f, 1f ) ) / SkyMath.Deg;
 				// Bearing 0° lies along +z and 90° along +x.
 				double azimuth = SkyMath.Fraction( Math.Atan2( selectedDirection.x, selectedDirection.z ) / ( 2 * Math.PI ) ) * 360;
 				string angles = "  ·  " + altitude.ToString( "F0" ) + "° / " + azimuth.ToString( "F0" ) + "°";

@@ -194,7 +194,7 @@ namespace AstralSkies
             bool hourKnown = api.TryDayFraction(out double dayFraction);
             celestial = config.CelestialFrame(s, hourKnown ? dayFraction : 0, BloodBlend, CoherentActive);
             if (CoherentActive && hourKnown)
-                config.ObservedMoonAltitude = (float)(Math.Asin(SkyMath.Clamp(celestial.Moon.y, -1, 1)) / (Math.PI / 180.0));
+                config.ObservedMoonAltitude = (float)(Math.Asin(SkyMath.Clamp(celestial.Moon.y, -1, 1)) / SkyMath.Deg);
             // An eclipse can only raise star visibility, never lower it.
             starVisibility = Mathf.Max(starVisibility, (float)EclipseMath.StarReveal(celestial.SolarCoverage, config.EclipseSkyFloor.Value));
             if (!config.ExternalMoon && textures.Moon) textures.UpdateMoon(phase, BloodBlend, celestial, config.MoonStyle.Value, config.MoonDetail.Value);
@@ -354,7 +354,7 @@ namespace AstralSkies
                 material.GetFloat("_Exposure") * Mathf.Lerp(1f, config.EclipseSkyFloor.Value, eclipseDim));
             float raidDim = BloodBlend * config.BloodDarkening.Value;
             if (raidDim > 0 && material.HasProperty("_Exposure")) material.SetFloat("_Exposure",
-                material.GetFloat("_Exposure") * (float)SkyMath.RaidLightFactor(1, raidDim, 0.45));
+                material.GetFloat("_Exposure") * (float)SkyMath.RaidLightFactor(1, raidDim, SkyMath.RaidSkyFloor));
             atmosphere.Apply(copper, discDirection, eclipseDim, raidDim, config.EclipseSkyFloor.Value);
             // The skybox is swapped last, after the frame is pushed, so AfterCamera or
             // RestoreFrames can always undo it.
