@@ -11,7 +11,7 @@ public static class SkyMath {
  public static double Fraction(double x){return x-Math.Floor(x);}
  public static double NightVisibility(double dayFraction,double twilightLength=1.8)
  {if(double.IsNaN(dayFraction)||double.IsInfinity(dayFraction))return 0;
-  // r is the distance from midnight (0.5). With twilight 1.8, s=0.18 and visibility rises from
+  // r is the distance from noon (0.5). With twilight 1.8, s=0.18 and visibility rises from
   // r=0.17 to r=0.35 through smoothstep. A non-finite input gives 0.
   double r=Math.Abs(Fraction(dayFraction)-0.5),s=0.1*Clamp(twilightLength,1,2.5),x=Clamp((r-(0.35-s))/s,0,1);return x*x*(3-2*x);}
  /// <summary>
